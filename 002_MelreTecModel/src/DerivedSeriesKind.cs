@@ -1,0 +1,21 @@
+namespace MelreTec.Model
+{
+    /// <summary>
+    /// What a derived series carries. A base series is None; the other values are the curves
+    /// derived from a parent series, one series node each.
+    /// </summary>
+    public enum DerivedSeriesKind
+    {
+        /// <summary>A base series.</summary>
+        None = 0,
+
+        /// <summary>WRM correction curve.</summary>
+        Wrm = 1,
+
+        /// <summary>Injection force curve.</summary>
+        Injectability = 2,
+
+        /// <summary>Intrinsic viscosity curve.</summary>
+        Intrinsic = 3,
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelreTec.Events
+{
+    /// <summary>
+    /// Marker message with no payload.
+    /// </summary>
+    public class FilterRequestEvent
+    {
+    }
+}

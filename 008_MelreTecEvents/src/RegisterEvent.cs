@@ -1,0 +1,6 @@
+namespace MelreTec.Events
+{
+    public class RegisterEvent
+    {
+    }
+}
