@@ -19,7 +19,7 @@ public sealed class InjectabilityReportHtmlBuilder : ReportHtmlBuilderBase
         builder.Append(ChartSection(document, "B", "Alternate View"));
         builder.Append(BuildSyringeGeometryTable(document));
         builder.Append(BuildCharacteristicsTable(document));
-        builder.Append(SeriesDataTables(document, injectability: true));
+        builder.Append(SeriesDataTables(document, includeInjectionColumns: true));
         builder.Append(JobsTable(document));
         return builder.ToString();
     }
