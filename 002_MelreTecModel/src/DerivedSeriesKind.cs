@@ -17,5 +17,14 @@ namespace MelreTec.Model
 
         /// <summary>Intrinsic viscosity curve.</summary>
         Intrinsic = 3,
+
+        /// <summary>Linear-equivalent curve of files from older versions.</summary>
+        Complex = 4,
+
+        /// <summary>Mean or standard-deviation curve of files from older versions.</summary>
+        Aggregate = 5,
+
+        /// <summary>Increasing or decreasing curve of files from older versions.</summary>
+        Direction = 6,
     }
 }

@@ -3,9 +3,9 @@ namespace MelreTec.Model
     public enum ErrorBarType
     {
         /// <summary>
-        /// STDV, not None, is value 0 and therefore the default.
+        /// StandardDeviation, not None, is value 0 and therefore the default.
         /// </summary>
-        STDV,
+        StandardDeviation,
         Range,
         None
     }

@@ -382,6 +382,30 @@ namespace MelreTec.Model
         public string   InverseConcentration_String => InverseConcentration_mL_mg.ToSignificantDigits(4);
         public string   ProcessedViscosity_mPa_S_String => ProcessedViscosity_mPa.ToSignificantDigits(4);
 
+        // Export-only readings. The instrument values are null when the source did not record them.
+        public string   ReprocessJobID      { get; set; }
+        /// <summary>Share of the row's data that was reprocessed, as a fraction (0.25 = 25%).</summary>
+        public double   ProcessedPercent    { get; set; }
+        public double   SpecificViscosity_ulpha_V_1 { get; set; }
+        /// <summary>Stored intrinsic viscosity; null when none was recorded.</summary>
+        public double?  IntrinsicViscosity_dL_g { get; set; }
+        public double?  Tau_LE0_Pa          { get; set; }
+        public double?  Tau_HE0_Pa          { get; set; }
+        public double?  TauCorrected_LE0_Pa { get; set; }
+        public double?  Tau_0_Pa            { get; set; }
+        public double?  ViscosityAtLE0_Pas  { get; set; }
+        public double?  ViscosityAtHE0_Pas  { get; set; }
+        public double?  ViscosityAtCorrectedLE0_Pas { get; set; }
+        public double?  Viscosity_Pas       { get; set; }
+        public double?  TBulk_C             { get; set; }
+        public string   MeasurementMethod   { get; set; }
+        public double?  PCParameter         { get; set; }
+        public double?  VelocityCorrectionFactor { get; set; }
+        public double?  MIV                 { get; set; }
+        public double?  SpeedRatio          { get; set; }
+        /// <summary>True when the measurement was skipped (overpressure), the state SensorTemperature_C_String flags.</summary>
+        public bool     IsSkipped           => State == DataState.SampleExpanding;
+
         public SolidColorBrush BackColor
         {
             get { return _backColor; }

@@ -88,7 +88,7 @@ namespace MelreTec.Model
             MarkerSize = 10;
             LineThickness = 2;
             IsLine = false;
-            ErrorBarType = ErrorBarType.STDV;
+            ErrorBarType = ErrorBarType.StandardDeviation;
         }
 
         //Calibration meida viscosity
@@ -617,6 +617,9 @@ namespace MelreTec.Model
         // True when the series is an intrinsic viscosity analysis.
         [JsonIgnore]
         public bool IsIntrinsicSeries { get { return AnalysisType == AnalysisType.IntrinsicViscosity; } }
+        // True when the series is an injectability (injection force) analysis.
+        [JsonIgnore]
+        public bool IsInjected { get { return AnalysisType == AnalysisType.Injectability; } }
         #endregion
 
         public List<MeasurementSummaryData> WRMData { get; set; }

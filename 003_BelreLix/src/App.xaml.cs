@@ -12,6 +12,7 @@ using MelreTec.Services;
 using MelreTec.View.Shell;
 using MelreTec.ViewModel.Shell;
 using GaldeBex;
+using ThemeManager = MelreTec.Common.ThemeManager;
 
 namespace BelreLix
 {
@@ -174,7 +175,7 @@ namespace BelreLix
                     "Clariti ran into a problem",
                     "You can keep working, but if this happens again the safest option is to close Clariti. " +
                     "Unsaved changes are lost when it closes.",
-                    details: e.Exception.ToString());
+                    pDetails: e.Exception.ToString());
             }
             catch (Exception)
             {

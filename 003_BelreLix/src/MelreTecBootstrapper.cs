@@ -15,7 +15,6 @@ using MelreTec.ViewModel.DataSelectionWorkflow;
 using MelreTec.ViewModel.FilterWorkflow;
 using MelreTec.ViewModel.Shell;
 using MelreTec.ViewModel.SummaryWorkflow;
-using Melretec.ViewModel.Shell;
 using BelreLix;
 using Unity;
 using Unity.Lifetime;

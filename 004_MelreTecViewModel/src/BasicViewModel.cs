@@ -216,7 +216,7 @@ namespace MelreTec.ViewModel
 
             // IV and Ross fits need concentration data. If the check fails, the parameters modal
             // is opened and the check runs once more. A second failure clears the model type.
-            bool needsConcentrationData = modelType == ModelFitType.IV || modelType == ModelFitType.Ross;
+            bool needsConcentrationData = modelType == ModelFitType.Quadratic || modelType == ModelFitType.RossMinton;
             bool isDataGoodForModeling = true;
 
             if (needsConcentrationData)

@@ -195,7 +195,7 @@ namespace MelreTec.ViewModel
                     
                     var dialogService = new DialogService();
                     // Cancelling here publishes nothing and leaves the focus where it was.
-                    if (!dialogService.Confirm("MicroVISC Pro - Limited segments", warningMessage, "Continue", isDestructive: false, cancelText: "Cancel"))
+                    if (!dialogService.Confirm("MicroVISC Pro - Limited segments", warningMessage, "Continue", pDestructive: false, pCancelLabel: "Cancel"))
                     {
                         return; // User cancelled
                     }
@@ -245,7 +245,7 @@ namespace MelreTec.ViewModel
             {
                 Parent = parent,
                 CurrentlyHighlightedRows = CurrentMeasurementProcessedData,
-                AnalysisType = AnalysisType.InjectabilityFactor,
+                AnalysisType = AnalysisType.Injectability,
                 Rows = parent.Rows?.Select(r => r.Clone()).ToList(),
             });
 
@@ -394,8 +394,8 @@ namespace MelreTec.ViewModel
                 "Delete series?",
                 message,
                 "Delete",
-                isDestructive: true,
-                cancelText: "Cancel");
+                pDestructive: true,
+                pCancelLabel: "Cancel");
             if (!confirmed)
             {
                 return;
@@ -439,7 +439,7 @@ namespace MelreTec.ViewModel
                 var next = parent ?? SeriesNearest(list, deletedIndex);
                 cfg.SelectedGroup = next;
                 FocusedRow = next;
-                cfg.Parent.PublishConfiguration(drawAllCharts: true);
+                cfg.Parent.PublishConfiguration(true, false);
             }
         }
 

@@ -56,7 +56,7 @@ namespace MelreTec.ViewModel
         private void PublishReprocessRequest(object _)
         {
             // The modal type tells the handler that the request came from express export settings.
-            _eventAggregator.PublishOnUIThread(new ReprocessRequestEvent { reprocessModalType = ReprocessModalType.SystemSettings_ExpressExport });
+            _eventAggregator.PublishOnUIThread(new ReprocessRequestEvent { reprocessModalType = ReprocessModalType.None });
         }
 
         private void PublishFilterRequest(object _)

@@ -348,7 +348,7 @@ namespace MelreTec.ViewModel
                 CurrentLine.LineType = ChartPropertiesModalViewModel.LineType;
 
                 // Only add control point for rounded end caps
-                if (CurrentLine.LineType == LineType.RoundedEnds)
+                if (CurrentLine.LineType == LineType.Curved)
                 {
                     Point start = new Point(CurrentLine.StartX, CurrentLine.StartY);
                     Point end = position;
@@ -487,7 +487,7 @@ namespace MelreTec.ViewModel
                 CurrentLine.LineType = ChartPropertiesModalViewModel.LineType;
 
                 // Add control point for rounded end caps
-                if (CurrentLine.LineType == LineType.RoundedEnds)
+                if (CurrentLine.LineType == LineType.Curved)
                 {
                     Point start = new Point(CurrentLine.StartX, CurrentLine.StartY);
                     Point end = position;
@@ -1007,7 +1007,7 @@ namespace MelreTec.ViewModel
 
             // A missing parent or analysis type counts as Steady, which keeps the axis pickers
             // available.
-            IsAxisTypeSelectable = (PlotConfigurationViewModel?.Parent?.AnalysisType ?? AnalysisType.Steady) == AnalysisType.Steady;
+            IsAxisTypeSelectable = (PlotConfigurationViewModel?.Parent?.AnalysisType ?? AnalysisType.Basic) == AnalysisType.Basic;
 
             bool isWrmSeries = group?.IsWrmData ?? false;
             XAxisCaption = ApplyAxisChecks(XAxisToolbarItems, _xAxisMenuItem, group?.XAxisDataType, isWrmSeries);

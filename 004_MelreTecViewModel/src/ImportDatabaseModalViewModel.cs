@@ -502,7 +502,7 @@ namespace MelreTec.ViewModel
 
         private void EnterCustomData()
         {
-            var vm = new ManualDataEntryModalViewModel(_eventAggregator, isCustomData: true);
+            var vm = new ManualDataEntryModalViewModel(_eventAggregator);
             new WindowManager().ShowDialog(vm);
             // This dialog closes only when the manual entry was actually submitted.
             if (vm.DataSubmitted)

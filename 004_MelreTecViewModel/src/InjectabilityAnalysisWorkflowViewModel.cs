@@ -246,7 +246,7 @@ namespace MelreTec.ViewModel
 			if (group == null || data == null || data.Count == 0)
 				return null;
 
-			var rowIds = group.RowIdSet(excludeChip: false);
+			var rowIds = group.RowIdSet();
 
 			var ordered = data
 				.Where(d => rowIds.Contains(d.RowId))

@@ -1288,7 +1288,7 @@ namespace MelreTec.ViewModel
          }
          // Rows that left the selection get their baseline values back in place. This stops them
          // keeping filter or reprocess results.
-         var removed = previousRows?.Except(processedData, ReferenceEqualityComparer.Instance).ToList();
+         var removed = previousRows?.Except<MeasurementProcessedData>(processedData, ReferenceEqualityComparer.Instance).ToList();
          if (removed?.Count > 0) RestoreFromBaseline(removed, removed, previousRows, previousBaseline);
          // The requested instances, not the clones, become the bound rows. The clones' computed
          // values live on only as the baseline snapshots.

@@ -49,7 +49,7 @@ namespace MelreTec.ViewModel
 
         /// <summary>An existing report file the user opened.</summary>
         public static OpenReport FromFile(string filePath, ReportMetadata metadata = null,
-            ReportType reportType = ReportType.None, string reportTypeDisplayName = null)
+            ReportType reportType = ReportType.Basic, string reportTypeDisplayName = null)
         {
             // Metadata is null when the file's details couldn't be read; such a tab can't be
             // edited and shows the "Opened from" status. GeneratedAt stays at its default.

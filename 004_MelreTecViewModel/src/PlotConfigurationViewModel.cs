@@ -11,7 +11,6 @@ using MelreTec.Model;
 using MelreTec.Repositories;
 using System.Windows.Media;
 using System.Collections.ObjectModel;
-using IntrinsicAnalysisWorkflowViewModel = MelreTec.ViewModel.ModelFitting.IntrinsicAnalysisWorkflowViewModel;
 using MelreTec.Common;
 
 
@@ -214,7 +213,7 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
         {
             GraphAllSelectedSeries();
         }
-        else if (value.AnalysisType != AnalysisType.Shear)
+        else if (value.AnalysisType != AnalysisType.Basic)
         {
             // Reselecting a shear series keeps the chart as it is.
             GraphOnlyTheSelected(value);
@@ -279,7 +278,7 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
         {
             // IV series are also matched on IsSolomonIV, so the two IV variants are never
             // compared.
-            if (_selectedGroup.AnalysisType == AnalysisType.IV) // For IV, only compare with other series of the same type (i.e. if the selected series is an IV, only show other IVs)
+            if (_selectedGroup.AnalysisType == AnalysisType.IntrinsicViscosity) // For IV, only compare with other series of the same type (i.e. if the selected series is an IV, only show other IVs)
             {
                 MeasurementSummaryGroupDataSameAnalysisType = new ObservableCollection<MeasurementSummaryGroupData>(
                     MeasurementSummaryGroupData.Where(g => g.AnalysisType == _selectedGroup.AnalysisType && g.IsSolomonIV == _selectedGroup.IsSolomonIV));
@@ -322,8 +321,8 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
         // drawn.
         if (DrawnSeriesOverride != null) return DrawnSeriesOverride.Contains(series);
         if (ReferenceEquals(series, _selectedGroup)) return true;
-        return series.IsPinned && series.AnalysisType == AnalysisType.Shear &&
-            _selectedGroup?.AnalysisType == AnalysisType.Shear;
+        return series.IsPinned && series.AnalysisType == AnalysisType.Basic &&
+            _selectedGroup?.AnalysisType == AnalysisType.Basic;
     }
 
     public List<MeasurementSummaryGroupData> DrawnSeries(AnalysisType analysisType)
@@ -338,18 +337,18 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
     {
         // Pinned series are never drawn while an override is set. selected must not be null.
         return DrawnSeriesOverride == null &&
-               selected.AnalysisType == AnalysisType.Shear &&
-               MeasurementSummaryGroupData.Any(g => !ReferenceEquals(g, selected) && g.IsPinned && g.AnalysisType == AnalysisType.Shear);
+               selected.AnalysisType == AnalysisType.Basic &&
+               MeasurementSummaryGroupData.Any(g => !ReferenceEquals(g, selected) && g.IsPinned && g.AnalysisType == AnalysisType.Basic);
     }
 
     public void TogglePin(MeasurementSummaryGroupData group)
     {
         // Only shear series can be pinned; other types are ignored. The pin still flips with no
         // shear selection, but the redraw waits until one is selected.
-        if (group == null || group.AnalysisType != AnalysisType.Shear) return;
+        if (group == null || group.AnalysisType != AnalysisType.Basic) return;
         group.IsPinned = !group.IsPinned;
         // Redraw while a shear series is selected so the pin shows at once.
-        if (_selectedGroup?.AnalysisType == AnalysisType.Shear) GraphAllSelectedSeries();
+        if (_selectedGroup?.AnalysisType == AnalysisType.Basic) GraphAllSelectedSeries();
     }
 
     public void GraphAllSelectedSeries()
@@ -398,7 +397,7 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
         MeasurementSummaryGroupData parent, AnalysisType analysisType, List<GroupReference> references, string seriesName,
         IEnumerable<ModelFitType> availableModels = null)
     {
-        var group = new MeasurementSummaryGroupData { AutoScaleMode = AutoScaleMode.ScaleToGroup };
+        var group = new MeasurementSummaryGroupData { AutoScaleMode = AutoScaleMode.FullRange };
 
         // Every analysis family offers Off.
         List<ModelFitType> offered;
@@ -412,7 +411,7 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
             offered = Parent.SummaryDataGridViewModel.AvailableModels.Select(m => m.ModelFitType).ToList();
         }
         // Off is always placed first: an offer of [A, B] becomes [Off, A, B].
-        offered.Insert(0, ModelFitType.Off);
+        offered.Insert(0, ModelFitType.None);
         group.ModelFittingData.AvailableModels = offered.ToArray();
 
         // The IV and injection force branches later replace these rows with references.
@@ -437,7 +436,7 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
 
         if (isWrm)
         {
-            group.GroupName = SeriesNaming.BuildName(parent?.GroupName, DerivedSeriesKind.Wrm);
+            group.GroupName = SeriesNaming.BuildName(parent?.GroupName, DerivedSeriesKind.Wrm, false);
             _auditRepository.AddAuditEvent("AddWRMSeries", Environment.UserName, "Created new WRM series: " + group.GroupName);
             group.WRMData = selectedRows;
             group.IsWrmData = true;
@@ -456,9 +455,8 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
                 // This replaces the offer set above. The parent's list is the source, so its
                 // leading Off is kept. The analysisType argument is not applied on the WRM branch.
                 var catalog = parent.ModelFittingData.AvailableModels
-                    .Where(m => m != ModelFitType.ISOVAMA &&
-                                m != ModelFitType.MEASURED &&
-                                m != ModelFitType.HARMONIC_EXTRAPOLATION).ToArray();
+                    .Where(m => m != ModelFitType.RossMinton &&
+                                m != ModelFitType.Quadratic).ToArray();
                 group.ModelFittingData.AvailableModels = catalog;
             }
         }
@@ -466,7 +464,7 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
         {
             switch (analysisType)
             {
-                case AnalysisType.Shear:
+                case AnalysisType.Basic:
                     // An empty name opens the prompt. Cancelling it returns null before anything
                     // is inserted, so callers must handle null.
                     if (string.IsNullOrEmpty(seriesName) && !SeriesNameModal(out seriesName))
@@ -482,8 +480,8 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
                     group.XAxisDataType = ParameterInfo[1].Item2 + " (" + ParameterInfo[1].Item3 + ")";
                     group.YAxisDataType = ParameterInfo[2].Item2 + " (" + ParameterInfo[2].Item3 + ")";
                     break;
-                case AnalysisType.IV:
-                    group.GroupName = SeriesNaming.BuildName(parent?.GroupName, DerivedSeriesKind.IV);
+                case AnalysisType.IntrinsicViscosity:
+                    group.GroupName = SeriesNaming.BuildName(parent?.GroupName, DerivedSeriesKind.Intrinsic, false);
                     group.AnalysisType = analysisType;
                     group.IsBaseData = false;
                     group.Rows = references;
@@ -505,9 +503,9 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
                     }
 
                     break;
-                case AnalysisType.InjectionForce:
+                case AnalysisType.Injectability:
                     // Injection force series start on log-log axes, like WRM.
-                    group.GroupName = SeriesNaming.BuildName(parent?.GroupName, DerivedSeriesKind.InjectionForce);
+                    group.GroupName = SeriesNaming.BuildName(parent?.GroupName, DerivedSeriesKind.Injectability, false);
                     group.AnalysisType = analysisType;
                     group.Rows = references;
                     group.IsBaseData = false;
@@ -616,9 +614,9 @@ public class PlotConfigurationViewModel : PropertyChangedBase, IPlotConfiguratio
         {
             case DerivedSeriesKind.Wrm:
                 return PointsText(ActivePointCount(group));
-            case DerivedSeriesKind.InjectionForce:
+            case DerivedSeriesKind.Injectability:
                 return NeedleSummary(group.InjectionSettings);
-            case DerivedSeriesKind.IV:
+            case DerivedSeriesKind.Intrinsic:
                 return ConcentrationSummary(group, parent);
             default:
                 return $"Basic · {PointsText(ActivePointCount(group))}";

@@ -1,6 +1,5 @@
 using Caliburn.Micro;
 using MelreTec.Model;
-using MelreTec.Model.Experiment;
 
 namespace MelreTec.ViewModel
 {

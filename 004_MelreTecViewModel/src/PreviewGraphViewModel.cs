@@ -632,7 +632,7 @@ namespace MelreTec.ViewModel
                 var target = retainRange && previousRange.HasValue
                     ? PreviewRangeCalculator.NormalizeRange(previousRange.Value.Minimum, previousRange.Value.Maximum,
                         FullMinimumX, FullMaximumX)
-                    : (FullMinimumX, FullMaximumX);
+                    : (Minimum: FullMinimumX, Maximum: FullMaximumX);
                 _minimumX = target.Minimum;
                 _maximumX = target.Maximum;
                 NotifyRangeChanged();
@@ -891,7 +891,7 @@ namespace MelreTec.ViewModel
             }
 
             IsOpeningChildWindow = true;
-            _eventAggregator.PublishOnUIThread(new ReprocessRequestEvent { reprocessModalType = ReprocessModalType.MeasurementDataGrid });
+            _eventAggregator.PublishOnUIThread(new ReprocessRequestEvent { reprocessModalType = ReprocessModalType.Single });
             IsOpeningChildWindow = false;
         }
 

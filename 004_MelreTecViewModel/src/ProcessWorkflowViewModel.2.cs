@@ -483,7 +483,7 @@ namespace MelreTec.ViewModel
 
         private void ToggleSegmentAverage()
         {
-            if (AvgType == AverageType.No)
+            if (AvgType == AverageType.None)
             {
                 // The click is audited before confirmation, so declined attempts are recorded too.
                 // AvgType values other than No and Segment do nothing here.
@@ -510,7 +510,7 @@ namespace MelreTec.ViewModel
                     return;
                 }
 
-                AvgType = AverageType.No;
+                AvgType = AverageType.None;
                 _auditRepository.AddAuditEvent("UnaverageDone", Environment.UserName, "User proceeded with unaveraging segments");
                 return;
             }
@@ -524,7 +524,7 @@ namespace MelreTec.ViewModel
 
         private void PublishReprocessRequest()
         {
-            _eventAggregator.PublishOnUIThread(new ReprocessRequestEvent() { reprocessModalType = ReprocessModalType.Reprocess });
+            _eventAggregator.PublishOnUIThread(new ReprocessRequestEvent() { reprocessModalType = ReprocessModalType.All });
         }
 
         private void PublishFilterRequest()
@@ -560,7 +560,7 @@ namespace MelreTec.ViewModel
             // current one. Series are added in tree order.
             foreach (var d in SeriesFamily.InTreeOrder(measurementWorkflowData.MeasurementSummaryGroupData))
             {
-                d.Color = ThemeManager.RemapSeriesColor(d.Color, sourceIsDark: !isDark, targetIsDark: isDark);
+                d.Color = ThemeManager.RemapSeriesColor(d.Color, fromDark: !isDark, toDark: isDark);
                 PlotConfigurationViewModel.MeasurementSummaryGroupData.Add(d);
             }
 
@@ -645,7 +645,7 @@ namespace MelreTec.ViewModel
                 if (exportOptions == null)
                     return;
 
-                await ExportSummaryData(false, exportOptions);
+                await ExportData(exportOptions, false);
             }
             catch (Exception ex)
             {
@@ -671,7 +671,7 @@ namespace MelreTec.ViewModel
                 if (exportOptions == null)
                     return;
 
-                await ExportSummaryData(true, exportOptions);
+                await ExportData(exportOptions, true);
             }
             catch (Exception ex)
             {

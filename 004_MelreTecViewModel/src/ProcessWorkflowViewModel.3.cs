@@ -116,7 +116,7 @@ namespace MelreTec.ViewModel
                 // Tick marks are set without notification and then published once by
                 // PublishConfiguration.
                 plotConfiguration.PlotConfigurationData.SetTickMarksSilently(originalTickMarks);
-                PublishConfiguration(canReorderTickMarks: true, refreshGrid: false);
+                PublishConfiguration(true, false);
                 // Axis titles are restored again after the publish, so they end as the originals.
                 AnalysisGraph.RestoreAxisTitles(originalAxisTitles);
             }
@@ -247,7 +247,7 @@ namespace MelreTec.ViewModel
                 {
                     return false;
                 }
-                return pc.SelectedGroup?.AnalysisType == AnalysisType.BasicSeriesPlot;
+                return pc.SelectedGroup?.AnalysisType == AnalysisType.Basic;
             }
         }
 
@@ -411,10 +411,10 @@ namespace MelreTec.ViewModel
 
                 PlotConfigurationViewModel.CreateNewGroup(
                     wrmSummaryData.ToList(),
-                    addingWRMPoints: true,
+                    isWrm: true,
                     parent: message.Parent,
                     analysisType: message.AnalysisType,
-                    rows: message.Rows,
+                    references: message.Rows,
                     message.SeriesName
                     );
                 PlotConfigurationViewModel.NotifyOfPropertyChange(nameof(PlotConfigurationViewModel.MeasurementSummaryGroupData));
@@ -448,7 +448,7 @@ namespace MelreTec.ViewModel
                 {
                     switch (message.AnalysisType)
                     {
-                        case AnalysisType.BasicSeriesPlot:
+                        case AnalysisType.Basic:
                             {
                                 if (!TryCreateBasicSeries(selectedDataFiltered, message))
                                 {
@@ -457,19 +457,19 @@ namespace MelreTec.ViewModel
                                 break;
                             }
                         //Just put the selected fitted objects on the graph
-                        case AnalysisType.IntrinsicViscosityPlot:
+                        case AnalysisType.IntrinsicViscosity:
                             {
                                 PlotConfigurationViewModel.CreateNewGroup(
                                     new List<MeasurementSummaryData>(),
                                     false,
                                     parent: message.Parent,
                                     analysisType: message.AnalysisType,
-                                    rows: message.Rows,
+                                    references: message.Rows,
                                     seriesName: message.SeriesName
                                     );
                                 break;
                             }
-                        case AnalysisType.ShearStabilityPlot:
+                        case AnalysisType.Injectability:
                             {
                                 var rowsById = SummaryDataGridViewModel.SummaryRowsById;
                                 // References with a null RowId are left out. An id missing from
@@ -495,7 +495,7 @@ namespace MelreTec.ViewModel
                                     false,
                                     parent: message.Parent,
                                     analysisType: message.AnalysisType,
-                                    rows: message.Rows,
+                                    references: message.Rows,
                                     seriesName: message.SeriesName
                                     );
                                 break;
@@ -566,10 +566,10 @@ namespace MelreTec.ViewModel
                                 .Select(m => m.ModelFitType);
                         splitSeries.Add(PlotConfigurationViewModel.CreateNewGroup(
                             runRows,
-                            addingWRMPoints: false,
+                            isWrm: false,
                             parent: message.Parent,
                             analysisType: message.AnalysisType,
-                            rows: message.Rows,
+                            references: message.Rows,
                             seriesName: baseName,
                             allowedModels));
                     }
@@ -588,10 +588,10 @@ namespace MelreTec.ViewModel
             // A non-null group means the series was created.
             return PlotConfigurationViewModel.CreateNewGroup(
                 items.ToList(),
-                addingWRMPoints: false,
+                isWrm: false,
                 parent: message.Parent,
                 analysisType: message.AnalysisType,
-                rows: message.Rows,
+                references: message.Rows,
                 seriesName: message.SeriesName
                 ) != null;
         }
@@ -622,7 +622,7 @@ namespace MelreTec.ViewModel
             var currentlyHighlightedSummaryRows = message.CurrentlyHighlightedSummaryRows;
             // This shortcut is used only in an averaged view that has highlighted summary rows.
             // NoneCurrent, or no highlighted summary rows, falls back to the raw rows.
-            if (AvgType != AverageType.NoneCurrent
+            if (AvgType != AverageType.None
                 && currentlyHighlightedSummaryRows != null
                 && currentlyHighlightedSummaryRows.Count > 0)
             {
@@ -641,12 +641,12 @@ namespace MelreTec.ViewModel
             // the highlighted rows.
             analysisService.CreateSummaryData(
                 averageType: AvgType,
-                groupAllSegments: IsGroupByAll,
-                groupBySegmentTemps: IsGroupByTemperature,
-                groupByShearRate: IsGroupByShearRate,
+                isGroupByAll: IsGroupByAll,
+                isGroupByTemperature: IsGroupByTemperature,
+                isGroupByShearRate: IsGroupByShearRate,
                 tempMargin: TempMargin,
-                shearRateMargin: ShearMargin,
-                data: currentlyHighlightedRows,
+                shearMargin: ShearMargin,
+                measurementProcessedData: currentlyHighlightedRows,
                 out var wrmSummaryData
                 );
 

@@ -1,17 +1,12 @@
 #region NAMESPACES
 
 using Caliburn.Micro;
-using MelreTec.AnalysisServices;
 using MelreTec.Common;
 using MelreTec.Event;
-using MelreTec.EventPublisher;
 using MelreTec.Events;
 using MelreTec.Model;
 using MelreTec.Services;
-using MelreTec.UtilityClasses;
 using GongSolutions.Wpf.DragDrop;
-using MelreTecRepositories;
-using MelreTecRepositories.Data;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -140,7 +135,7 @@ namespace MelreTec.ViewModel
             }
 
             // Custom error bars read the fifth tuple item. Every other type reads the fourth.
-            Func<Tuple<string, string, string, string, string>, string> selector = errorBarType == ErrorBarType.Custom
+            Func<Tuple<string, string, string, string, string>, string> selector = errorBarType == ErrorBarType.Range
                 ? p => p.Item5
                 : p => p.Item4;
 

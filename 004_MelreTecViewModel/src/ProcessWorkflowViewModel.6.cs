@@ -89,7 +89,7 @@ namespace MelreTec.ViewModel
                     case ReportType.Intrinsic:
                         // The concentration check uses the first drawn intrinsic series, but every
                         // drawn series is checked below.
-                        var intrinsicParentGroup = PlotConfigurationViewModel.DrawnSeries(MelreTec.Common.AnalysisType.Intrinsic).FirstOrDefault();
+                        var intrinsicParentGroup = PlotConfigurationViewModel.DrawnSeries(MelreTec.Common.AnalysisType.IntrinsicViscosity).FirstOrDefault();
                         if (intrinsicParentGroup == null)
                         {
                             new DialogService().ShowErrorMessage("No visible intrinsic series is available for report generation.");
@@ -118,7 +118,7 @@ namespace MelreTec.ViewModel
 
                         // Every drawn intrinsic series is validated before anything is published.
                         // One incomplete series stops the whole report.
-                        foreach (var seriesGroup in PlotConfigurationViewModel.DrawnSeries(MelreTec.Common.AnalysisType.Intrinsic))
+                        foreach (var seriesGroup in PlotConfigurationViewModel.DrawnSeries(MelreTec.Common.AnalysisType.IntrinsicViscosity))
                         {
                             var seriesParent = SeriesFamily.ParentOf(
                                 PlotConfigurationViewModel.MeasurementSummaryGroupData, seriesGroup);
@@ -141,7 +141,7 @@ namespace MelreTec.ViewModel
                         // Replaces summaryData and shownGroups and always assigns
                         // reportSeriesData.
                         ProcessIntrinsicOrInjectability(
-                            MelreTec.Common.AnalysisType.Intrinsic,
+                            MelreTec.Common.AnalysisType.IntrinsicViscosity,
                             ref summaryData,
                             ref shownGroups,
                             out reportSeriesData);
@@ -213,7 +213,7 @@ namespace MelreTec.ViewModel
             // Basic and any other value map to the basic pass.
             switch (reportType)
             {
-                case ReportType.Intrinsic: return MelreTec.Common.AnalysisType.Intrinsic;
+                case ReportType.Intrinsic: return MelreTec.Common.AnalysisType.IntrinsicViscosity;
                 case ReportType.Injectability: return MelreTec.Common.AnalysisType.Injectability;
                 default: return MelreTec.Common.AnalysisType.Basic;
             }
@@ -237,7 +237,7 @@ namespace MelreTec.ViewModel
             GetVisibleGroups(analysisType, out var visibleGroups, out shownGroups);
 
             reportSeriesData = new ReportSeriesData();
-            if (analysisType == MelreTec.Common.AnalysisType.Intrinsic)
+            if (analysisType == MelreTec.Common.AnalysisType.IntrinsicViscosity)
                 CreateIntrinsicReportData(visibleGroups, reportSeriesData);
             else if (analysisType == MelreTec.Common.AnalysisType.Injectability)
                 CreateInjectabilityReportData(visibleGroups, reportSeriesData);
@@ -508,7 +508,7 @@ namespace MelreTec.ViewModel
             var selected = PlotConfigurationViewModel.SelectedGroup?.AnalysisType;
             switch (selected)
             {
-                case MelreTec.Common.AnalysisType.Intrinsic: return ReportType.Intrinsic;
+                case MelreTec.Common.AnalysisType.IntrinsicViscosity: return ReportType.Intrinsic;
                 case MelreTec.Common.AnalysisType.Injectability: return ReportType.Injectability;
                 default: return ReportType.Basic;
             }
@@ -539,7 +539,7 @@ namespace MelreTec.ViewModel
                 ConstructGraph(configurationEvent);
             }
             
-            else if (AnalysisType == MelreTec.Common.AnalysisType.Intrinsic)
+            else if (AnalysisType == MelreTec.Common.AnalysisType.IntrinsicViscosity)
             {
                 var configurationEvent = new PlotConfigurationEvent
                 {
@@ -587,7 +587,6 @@ namespace MelreTec.ViewModel
 
             IntrinsicAnalysisWorkflowViewModel.ResetIntrinsicOutputData();
             IntrinsicAnalysisWorkflowViewModel.MediaViscosity = 0;
-            IntrinsicAnalysisWorkflowViewModel.NotifyOfPropertyChange(nameof(IntrinsicAnalysisWorkflowViewModel.SolventViscosity));
             IntrinsicAnalysisWorkflowViewModel.NotifyOfPropertyChange(nameof(IntrinsicAnalysisWorkflowViewModel.MediaViscosity));     
 
             // A null collection is tolerated here. A present one is emptied in place, so existing

@@ -64,13 +64,13 @@ namespace MelreTec.ViewModel
         private void CompleteSelectedGroupRefresh()
         {
             // BASIC analysis has no focused row to refresh.
-            if (AnalysisType == AnalysisType.INJECTABILITY)
+            if (AnalysisType == AnalysisType.Injectability)
             {
                 InjectabilityAnalysisWorkflowViewModel.CompleteFocusedRowRefresh();
 
                 return;
             }
-            else if (AnalysisType == AnalysisType.INTRINSIC)
+            else if (AnalysisType == AnalysisType.IntrinsicViscosity)
             {
                 IntrinsicAnalysisWorkflowViewModel.CompleteFocusedRowRefresh();
             }
@@ -159,17 +159,17 @@ namespace MelreTec.ViewModel
                 return;
             }
 
-            if (AnalysisType == AnalysisType.BASIC)
+            if (AnalysisType == AnalysisType.Basic)
             {
                 ConstructGraphBasic(message);
                 return;
             }
-            if (AnalysisType == AnalysisType.INTRINSIC)
+            if (AnalysisType == AnalysisType.IntrinsicViscosity)
             {
                 ConstructGraphIV(message);
                 return;
             }
-            if (AnalysisType == AnalysisType.INJECTABILITY)
+            if (AnalysisType == AnalysisType.Injectability)
             {
                 ConstructGraphIF(message);
                 return;
@@ -216,7 +216,7 @@ namespace MelreTec.ViewModel
             List<double> yPoints = new List<double>();
 
             AnalysisGraph.StatusMessage = "";
-            AnalysisGraph.ApplySavedAxisScales(AnalysisType.BASIC);
+            AnalysisGraph.ApplySavedAxisScales(AnalysisType.Basic);
 
             AnalysisGraph.TickMarks = message.TickMarks;
 
@@ -281,7 +281,7 @@ namespace MelreTec.ViewModel
             // the selected-group path or the fallback path.
             if (summaryData != null && message.PlotAllCharts && measurementSummaryGroupData.Any())
             {
-                measurementSummaryGroupData = PlotConfigurationViewModel.DrawnSeries(AnalysisType.BASIC);
+                measurementSummaryGroupData = PlotConfigurationViewModel.DrawnSeries(AnalysisType.Basic);
 
                 measurementSummaryGroupData?.ForEach(group =>
                 {
@@ -393,7 +393,7 @@ namespace MelreTec.ViewModel
                 return;
             }
 
-            AnalysisGraph.ApplySavedAxisScales(AnalysisType.INJECTABILITY);
+            AnalysisGraph.ApplySavedAxisScales(AnalysisType.Injectability);
 
             // Without a focused row, and with empty summary data below, the chart keeps its
             // previous series.
@@ -404,11 +404,11 @@ namespace MelreTec.ViewModel
             
             if (InjectabilityAnalysisWorkflowViewModel.CurrentSummaryDataGridViewModel.MeasurementSummaryData.Any())
             {
-                List<MeasurementSummaryGroupData> measurementSummaryGroupDataSeries = PlotConfigurationViewModel.MeasurementSummaryGroupData.Where(g => g.AnalysisType == AnalysisType.INJECTABILITY).ToList();
+                List<MeasurementSummaryGroupData> measurementSummaryGroupDataSeries = PlotConfigurationViewModel.MeasurementSummaryGroupData.Where(g => g.AnalysisType == AnalysisType.Injectability).ToList();
 
                 if (message.PlotAllCharts)
                 {
-                    measurementSummaryGroupDataSeries = PlotConfigurationViewModel.DrawnSeries(AnalysisType.INJECTABILITY);
+                    measurementSummaryGroupDataSeries = PlotConfigurationViewModel.DrawnSeries(AnalysisType.Injectability);
                 }
                 else
                 {

@@ -44,7 +44,7 @@ namespace MelreTec.ViewModel
                 return;
             }
 
-            AnalysisGraph.ApplySavedAxisScales(AnalysisType.IV);
+            AnalysisGraph.ApplySavedAxisScales(AnalysisType.IntrinsicViscosity);
 
             ObservableCollection<DataSeries> dataSeriesCollection = new ObservableCollection<DataSeries>();
             string YAxisLabel = "Reduced & Inherent Viscosity (mL/g)";
@@ -52,11 +52,11 @@ namespace MelreTec.ViewModel
             // When the message carries no groups, the chart keeps its previous series.
             if (message.MeasurementSummaryGroupData != null && message.MeasurementSummaryGroupData.Any())
             {
-                List<MeasurementSummaryGroupData> groupsToPlot = PlotConfigurationViewModel.MeasurementSummaryGroupData.Where(g => g.AnalysisType == AnalysisType.IV).ToList();
+                List<MeasurementSummaryGroupData> groupsToPlot = PlotConfigurationViewModel.MeasurementSummaryGroupData.Where(g => g.AnalysisType == AnalysisType.IntrinsicViscosity).ToList();
 
                 if (message.PlotAllCharts)
                 {
-                    groupsToPlot = PlotConfigurationViewModel.DrawnSeries(AnalysisType.IV);
+                    groupsToPlot = PlotConfigurationViewModel.DrawnSeries(AnalysisType.IntrinsicViscosity);
                 }
                 else if (message.PlotSelectedGroup)
                 {
@@ -500,7 +500,7 @@ namespace MelreTec.ViewModel
         private string GetDefaultAxisType(IReadOnlyCollection<string> availableAxisTypes, int parameterInfoIndex)
         {
             var defaultAxis = ParameterInfo != null && ParameterInfo.Count > parameterInfoIndex
-                ? BuildAxisDisplayLabel(ParameterInfo[parameterInfoIndex], withUnit: true)
+                ? BuildAxisDisplayLabel(ParameterInfo[parameterInfoIndex], preserveEmptyUnitSuffix: true)
                 : null;
             // The default is checked as a Y-type axis, so Sample Name or Run # from ParameterInfo
             // pass only through the options list. Otherwise the first non-blank option is used,

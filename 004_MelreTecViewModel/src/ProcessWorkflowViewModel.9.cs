@@ -51,7 +51,7 @@ namespace MelreTec.ViewModel
                 {
                     // If SelectedSeries has no selection, this falls to the empty default, and the
                     // check below shows the empty message.
-                    case ExportScope.SelectedSeries when selectedGroup != null:
+                    case ExportScope.SeriesOnly when selectedGroup != null:
                         exportGroups = new List<MeasurementSummaryGroupData> { selectedGroup };
                         break;
                     case ExportScope.AllData when selectedGroup != null:

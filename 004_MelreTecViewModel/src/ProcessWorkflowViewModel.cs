@@ -113,7 +113,7 @@ namespace MelreTec.ViewModel
             this.IsGroupByTemperature = true;
             this.IsGroupByShearRate = true;
 
-            this.AvgType = AverageType.All_Segments;
+            this.AvgType = AverageType.Segment;
             this.TempMargin = 0.1;
             this.ShearMargin = 1;
 
@@ -479,7 +479,7 @@ namespace MelreTec.ViewModel
             {
                 // Only the configuration is republished, because the remap changes colours and not
                 // data.
-                PublishConfiguration(true, includeRawData: false);
+                PublishConfiguration(true, false);
                 ApplyHighlight();
             }
         }
@@ -580,17 +580,17 @@ namespace MelreTec.ViewModel
         {
             // Nothing is published until a series is selected.
             if (this.PlotConfigurationViewModel?.SelectedGroup == null) return;
-            PublishConfiguration(includeSeriesSelection: true, includeRawData: false);
+            PublishConfiguration(true, false);
         }
 
         public ICommand LoadReferenceDataClicked => CommandCache.GetOrCreate(this, nameof(LoadReferenceDataClicked), _ =>
         {
-            this.LoadReferenceDataFromFile();
+            this.LoadReferenceSeriesClicked();
         });
 
         public ICommand SaveReferenceDataClicked => CommandCache.GetOrCreate(this, nameof(SaveReferenceDataClicked), _ =>
         {
-            this.SaveReferenceDataToFile();
+            this.SaveReferenceSeriesClicked();
         });
 
         public AnalysisType AnalysisType
@@ -618,7 +618,7 @@ namespace MelreTec.ViewModel
                 this.IsIntrinsic = false;
                 this.IsInjectability = false;
             }
-            else if (value == AnalysisType.Intrinsic)
+            else if (value == AnalysisType.IntrinsicViscosity)
             {
                 this.BasicViewModel.IsEnabled = false;
                 this.IntrinsicAnalysisWorkflowViewModel.IntrinsicSettingsViewModel.IsIntrinsic = true;

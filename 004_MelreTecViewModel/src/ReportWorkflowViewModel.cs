@@ -220,7 +220,7 @@ namespace MelreTec.ViewModel
                 metadata.YAxis,
                 preferences,
                 series,
-                isEditing: true,
+                isEditMode: true,
                 isFileBacked)
             {
                 Title = metadata.Title
@@ -291,7 +291,7 @@ namespace MelreTec.ViewModel
             AddAndActivate(MelreTec.ViewModel.OpenReport.FromFile(
                 filePath,
                 details?.Metadata,
-                details?.ReportType ?? ReportType.None,
+                details?.ReportType ?? ReportType.Basic,
                 details == null ? null : DisplayNameFor(details.ReportType)));
         }
 
@@ -357,9 +357,9 @@ namespace MelreTec.ViewModel
             var choice = new DialogService().ConfirmSaveChanges(
                 $"Save changes to “{report.Title}”?",
                 "This report hasn’t been saved as a report file. If you close it without saving, your changes will be lost.",
-                saveText: "Save",
-                discardText: "Don't save",
-                cancelText: "Cancel");
+                pSaveLabel: "Save",
+                pDiscardLabel: "Don't save",
+                pCancelLabel: "Cancel");
 
             if (choice == SaveChangesChoice.Cancel) return false;
             // A failed save, or no SaveReport handler, counts as cancel and keeps the tab open.
@@ -388,7 +388,7 @@ namespace MelreTec.ViewModel
                 var captured = await _busyService.RunAsync(
                     "Capturing charts…",
                     async ct => reportFilePath = await _processWorkflowViewModel.PrepareReportDataAsync(metadata, includedSeriesIds, ct),
-                    cancellable: true);
+                    allowCancel: true);
 
                 // A false result is treated as another busy operation already running.
                 if (!captured)
@@ -563,7 +563,7 @@ namespace MelreTec.ViewModel
         {
             switch (reportType)
             {
-                case ReportType.IVReport:
+                case ReportType.Intrinsic:
                     return "Intrinsic Viscosity";
                 case ReportType.Injectability:
                     return "Injectability";

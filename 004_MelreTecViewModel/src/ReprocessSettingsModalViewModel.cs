@@ -244,8 +244,8 @@ namespace MelreTec.ViewModel
         {
             _auditRepository.AddAuditEvent(
                 eventType: "ReprocessSettingsChanged",
-                eventUser: Environment.UserName,
-                eventComment: "User pressed save and apply from the reprocess settings.");
+                userName: Environment.UserName,
+                description: "User pressed save and apply from the reprocess settings.");
 
             Save(_reprocessSettingsViewModel.SettingsData);
 
@@ -345,76 +345,76 @@ namespace MelreTec.ViewModel
             if (oldCoeffSecondOrder != CoeffSecondOrder)
                 _auditRepository.AddAuditEvent(
                     eventType: "CoeffSecondOrderChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Coefficient Second Order to {CoeffSecondOrder}");
+                    userName: Environment.UserName,
+                    description: $"User changed Coefficient Second Order to {CoeffSecondOrder}");
 
             if (oldCoeffFirstOrder != CoeffFirstOrder)
                 _auditRepository.AddAuditEvent(
                     eventType: "CoeffFirstOrderChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Coefficient First Order to {CoeffFirstOrder}");
+                    userName: Environment.UserName,
+                    description: $"User changed Coefficient First Order to {CoeffFirstOrder}");
 
             if (oldDeltaViscOverViscOnSet != DeltaViscOverViscOnSet)
                 _auditRepository.AddAuditEvent(
                     eventType: "DeltaViscOverViscOnSetChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Delta Viscosity Over Viscosity Onset to {DeltaViscOverViscOnSet}");
+                    userName: Environment.UserName,
+                    description: $"User changed Delta Viscosity Over Viscosity Onset to {DeltaViscOverViscOnSet}");
 
             if (oldMaxFailPct != MaxFailPct)
                 _auditRepository.AddAuditEvent(
                     eventType: "MaxFailPctChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Maximum Fail Percentage to {MaxFailPct}");
+                    userName: Environment.UserName,
+                    description: $"User changed Maximum Fail Percentage to {MaxFailPct}");
 
             // For nullable fields, null to null logs nothing. Null to a value, or the reverse,
             // logs a change, and a cleared override prints no value in the text.
             if (oldMinReprocessRSquaredOverride != MinReprocessRSquaredOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "MinReprocessRSquaredOverrideChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Minimum Reprocess R-Squared Override to {MinReprocessRSquaredOverride}");
+                    userName: Environment.UserName,
+                    description: $"User changed Minimum Reprocess R-Squared Override to {MinReprocessRSquaredOverride}");
 
             if (oldMaxCumMinCumDiffOverride != MaxCumMinCumDiffOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "MaxCumMinCumDiffOverrideChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Max Cum-Min Cum Difference Override to {MaxCumMinCumDiffOverride}");
+                    userName: Environment.UserName,
+                    description: $"User changed Max Cum-Min Cum Difference Override to {MaxCumMinCumDiffOverride}");
 
             if (oldMaxFailPctOverride != MaxFailPctOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "MaxFailPctOverrideChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Maximum Fail Percentage Override to {MaxFailPctOverride}");
+                    userName: Environment.UserName,
+                    description: $"User changed Maximum Fail Percentage Override to {MaxFailPctOverride}");
 
             if (oldDeltaViscOverViscOverride != DeltaViscOverViscOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "DeltaViscOverViscOverrideChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Delta Viscosity Over Viscosity Override to {DeltaViscOverViscOverride}");
+                    userName: Environment.UserName,
+                    description: $"User changed Delta Viscosity Over Viscosity Override to {DeltaViscOverViscOverride}");
 
             if (oldSlope != Slope)
                 _auditRepository.AddAuditEvent(
                     eventType: "SlopeChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Slope to {Slope}");
+                    userName: Environment.UserName,
+                    description: $"User changed Slope to {Slope}");
 
             if (oldMSE != MSE)
                 _auditRepository.AddAuditEvent(
                     eventType: "MSEChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed MSE to {MSE}");
+                    userName: Environment.UserName,
+                    description: $"User changed MSE to {MSE}");
 
             if (oldWindowFactor != WindowFactor)
                 _auditRepository.AddAuditEvent(
                     eventType: "WindowFactorChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Window Factor to {WindowFactor}");
+                    userName: Environment.UserName,
+                    description: $"User changed Window Factor to {WindowFactor}");
 
             if (oldIsSmart != IsSmart)
                 _auditRepository.AddAuditEvent(
                     eventType: "IsSmartChanged",
-                    eventUser: Environment.UserName,
-                    eventComment: $"User changed Smart Processing to {(IsSmart ? "enabled" : "disabled")}");
+                    userName: Environment.UserName,
+                    description: $"User changed Smart Processing to {(IsSmart ? "enabled" : "disabled")}");
         }
     }
 }

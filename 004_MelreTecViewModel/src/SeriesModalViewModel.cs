@@ -77,12 +77,12 @@ public class SeriesModalViewModel : ViewAware
   /// <summary>
   /// Determine if the Show column is visible.
   /// </summary>
-  public bool IsShowColumnVisible => this.PlotConfigurationViewModel.SelectedGroup.AnalysisType == AnalysisType.BASIC;
+  public bool IsShowColumnVisible => this.PlotConfigurationViewModel.SelectedGroup.AnalysisType == AnalysisType.Basic;
 
   /// <summary>
   /// Determine if the Marker column is visible.
   /// </summary>
-  public bool IsMarkerColumnVisible => this.PlotConfigurationViewModel.SelectedGroup.AnalysisType != AnalysisType.INTRINSICVISCOSITY;
+  public bool IsMarkerColumnVisible => this.PlotConfigurationViewModel.SelectedGroup.AnalysisType != AnalysisType.IntrinsicViscosity;
 
   /// <summary>
   /// Disclaimer text shown at the bottom of the modal.
@@ -97,13 +97,13 @@ public class SeriesModalViewModel : ViewAware
       var disclaimerText = string.Empty;
       switch (selectedgroup)
       {
-        case AnalysisType.BASIC:
+        case AnalysisType.Basic:
           disclaimerText = "Only series on the Basic graph are shown";
           break;
-        case AnalysisType.INJECTIONFORCE:
+        case AnalysisType.Injectability:
           disclaimerText = "Only series on the Injection force graph are shown";
           break;
-        case AnalysisType.INTRINSICVISCOSITY:
+        case AnalysisType.IntrinsicViscosity:
           disclaimerText = "Only series on the Intrinsic viscosity graph are shown";
           break;
       }
@@ -307,13 +307,13 @@ public class SeriesPropertiesEdit : PropertyChangedBase
     }
   }
 
-  public bool HasErrorBars => _errorBarType != ErrorBarType.NONE;
+  public bool HasErrorBars => _errorBarType != ErrorBarType.None;
 
   /// <summary>Write the edit back to the source series.</summary>
   public void Apply()
   {
     // Pinning only applies to Basic series.
-    if (Source.AnalysisType == AnalysisType.BASIC)
+    if (Source.AnalysisType == AnalysisType.Basic)
     {
       // For other analysis types the source's pin state is left as it was.
       Source.IsPinned = _isPinned;

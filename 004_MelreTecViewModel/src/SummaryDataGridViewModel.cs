@@ -523,8 +523,8 @@ namespace MelreTec.ViewModel
             // at least two runs.
             if (numUniqueRuns >= 2)
             {
-                if (numUniqueRuns >= ModelFittingData.GetParameterCount(ModelFitType.RossMintonLiterature) + 1) models.Add(new AvailableModel(ModelFitType.RossMintonLiterature));
-                if (numUniqueRuns >= ModelFittingData.GetParameterCount(ModelFitType.CarreauLiterature) + 1) models.Add(new AvailableModel(ModelFitType.CarreauLiterature));
+                if (numUniqueRuns >= ModelFittingData.GetParameterCount(ModelFitType.RossMinton) + 1) models.Add(new AvailableModel(ModelFitType.RossMinton));
+                if (numUniqueRuns >= ModelFittingData.GetParameterCount(ModelFitType.Quadratic) + 1) models.Add(new AvailableModel(ModelFitType.Quadratic));
             }
             return models;
         }
@@ -829,11 +829,11 @@ namespace MelreTec.ViewModel
                         Name = "Arrhenius (μ vs T)";
                         Description = "This model, similar to the Andrade model, describes the temperature-dependent viscosity behavior of protein solutions. It can be used for predicting viscosity as a function of temperature.\n This model prefers a Viscosity vs Temperature plotting.";
                         break;
-                    case ModelFitType.RossMintonLiterature:
+                    case ModelFitType.RossMinton:
                         Name = "Ross Minton (μ vs c)";
                         Description = "Also known as the generalized Mooney equation, this model is commonly used to describe the concentration-dependent viscosity behavior of protein solutions.\nThis model prefers a Viscosity vs Concentration plotting.";
                         break;
-                    case ModelFitType.CarreauLiterature:
+                    case ModelFitType.Quadratic:
                         Name = "Quadratic (μ vs c)";
                         Description = "This model is a second-degree polynomial equation that can be used to describe the concentration-dependent viscosity behavior of protein solutions.\nThis model prefers a Viscosity vs Concentration plotting.";
                         break;

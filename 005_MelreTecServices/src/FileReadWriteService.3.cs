@@ -152,10 +152,10 @@ namespace MelreTec.Services
             anyReprocessed = selectedData.Any(d => d.IsReprocessed);
             // A vial name of "0" counts as no vial.
             includeVialColumn = sortedData.Any(m => !string.IsNullOrWhiteSpace(m.VialName) && !m.VialName.Trim().Equals("0", StringComparison.OrdinalIgnoreCase));
-            includeTrue = groups.Any(g => g.IsTrueSinglePoint);
+            includeTrue = groups.Any(g => g.IsSolomonIV);
             includeInjection = groups.Any(g => g.IsInjected);
-            includeIntrinsic = groups.Any(g => g.IsIntrinsicViscosity);
-            includeSinglePointIv = groups.Any(g => g.IsIntrinsicViscosity && g.IsSolomonIV);
+            includeIntrinsic = groups.Any(g => g.IsIntrinsicSeries);
+            includeSinglePointIv = groups.Any(g => g.IsIntrinsicSeries && g.IsSolomonIV);
             includeIonicStrength = sortedData.Any(m => m.Param2.HasValue);
             includePh = sortedData.Any(m => m.Param3.HasValue);
             MeasurementSummaryData paramRow = sortedData.FirstOrDefault(m => m.Param4.HasValue);
@@ -170,7 +170,7 @@ namespace MelreTec.Services
                     ? "Custom Parameter"
                     : "Custom Parameter: " + paramName.Trim())
                   + (string.IsNullOrWhiteSpace(paramUnits) ? "" : " (" + paramUnits.Trim() + ")");
-            // One membership column per group, keyed by DisplayName. Display names must be unique
+            // One membership column per group, keyed by GroupName. Group names must be unique
             // and must not equal any other column header, since Dictionary.Add throws on a
             // duplicate key. The same applies to model-fit parameter names.
             membership = groups.Select(g => (group: g, test: BuildGroupMembershipTest(g))).ToList();
@@ -193,7 +193,7 @@ namespace MelreTec.Services
             for (int index = 0; index < groups.Count; index++)
             {
                 MeasurementSummaryGroupData group = groups[index];
-                if (group.IsTrueSinglePoint)
+                if (group.IsSolomonIV)
                 {
                     // Only true-single-point groups get a WRM lookup, and a null WRMData gives an
                     // empty lookup.
@@ -203,7 +203,7 @@ namespace MelreTec.Services
                 // Overrides line up with groups by index. A shorter or null list leaves later
                 // groups without one, and only intrinsic-viscosity groups use them.
                 IReadOnlyDictionary<string, string> seriesOverride = seriesConcentrations?.ElementAtOrDefault(index);
-                if (seriesOverride != null && group.IsIntrinsicViscosity)
+                if (seriesOverride != null && group.IsIntrinsicSeries)
                 {
                     concentrationAppliers.TryAdd(group, SeriesConcentrationApplier(group, seriesOverride));
                 }
@@ -228,13 +228,13 @@ namespace MelreTec.Services
 
                 foreach ((MeasurementSummaryGroupData group, Func<MeasurementSummaryData, bool> test) entry in membership)
                 {
-                    dictionary.Add(entry.group.DisplayName, entry.test(ds));
+                    dictionary.Add(entry.group.GroupName, entry.test(ds));
                 }
 
                 if (includeTrue)
                 {
                     dictionary.Add("Analyze True Single Point Measurements",
-                        membership.Any(p => p.group.IsTrueSinglePoint && p.test(ds)));
+                        membership.Any(p => p.group.IsSolomonIV && p.test(ds)));
                 }
 
                 if (includeInjection)
@@ -246,7 +246,7 @@ namespace MelreTec.Services
                 if (includeIntrinsic)
                 {
                     dictionary.Add("Analyze Intrinsic Viscosity",
-                        membership.Any(p => p.group.IsIntrinsicViscosity && p.test(ds)));
+                        membership.Any(p => p.group.IsIntrinsicSeries && p.test(ds)));
                     // When no stored value exists, it is specific viscosity over concentration at
                     // three decimals, e.g. 0.45 / 2.0 = 0.225.
                     dictionary.Add("Intrinsic Viscosity (dL/g)", ds.IntrinsicViscosity_dL_g ?? Math.Round(ds.SpecificViscosity_ulpha_V_1 / ds.Concentration_mg_mL, 3));
@@ -256,8 +256,8 @@ namespace MelreTec.Services
                 {
                     // Rows in no Solomon intrinsic-viscosity group are labelled Tangential.
                     dictionary.Add("Single Point Technique", SinglePointMethodNaming.ExportLabel(
-                        membership.Where(p => p.group.IsIntrinsicViscosity && p.group.IsSolomonIV && p.test(ds)).Select(p => p.group.SinglePointMethod)
-                            .DefaultIfEmpty(SinglePointIVMethod.Tangential).First()));
+                        membership.Where(p => p.group.IsIntrinsicSeries && p.group.IsSolomonIV && p.test(ds)).Select(p => p.group.SinglePointMethod)
+                            .DefaultIfEmpty(SinglePointIVMethod.Billmeyer).First()));
                 }
 
                 dictionary.Add("Sensor Temp (°C)", ds.SensorTemperature_C);
@@ -297,11 +297,11 @@ namespace MelreTec.Services
                 // Uses the first intrinsic-viscosity group containing the row, or NominalU when
                 // there is none.
                 dictionary.Add("Intrinsic (dL/g)",
-                    membership.Where(p => p.group.IsIntrinsicViscosity && p.test(ds)).Select(p => p.group.IntrinsicViscosityResults)
+                    membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds)).Select(p => p.group.IntrinsicViscosityResults)
                         .Select(a => a.KraemerRh)
                         .DefaultIfEmpty(InflectionPointCalculator.NominalU)
                         .First());
-                dictionary.Add("Deb/Chatterjee [η]", membership.Where(p => p.group.IsIntrinsicViscosity && p.test(ds))
+                dictionary.Add("Deb/Chatterjee [η]", membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds))
                     .Select(p => p.group.IntrinsicViscosityResults.DebChatterjeeRh)
                     .DefaultIfEmpty(InflectionPointCalculator.NominalU)
                     .First());
@@ -311,13 +311,13 @@ namespace MelreTec.Services
                     modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) && fitSummary.UsesDafT && entry.test(ds));
                 // Takes the first intrinsic-viscosity member group whose fit has ApproxRh. First
                 // throws if none of those groups has one.
-                dictionary.Add("Change-in-State Approximated [η]", hasApprox ? membership.Where(entry => entry.group.IsIntrinsicViscosity && entry.test(ds))
+                dictionary.Add("Change-in-State Approximated [η]", hasApprox ? membership.Where(entry => entry.group.IsIntrinsicSeries && entry.test(ds))
                                                                                            .Select(entry => modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) ? fitSummary.ApproxRh : null)
                                                                                            .First(value => value.HasValue) : (double?)null);
-                dictionary.Add("Change-in-State Approximated Intrinsic [η∞]", usesDafT ? membership.Where(entry => entry.group.IsIntrinsicViscosity && entry.test(ds))
+                dictionary.Add("Change-in-State Approximated Intrinsic [η∞]", usesDafT ? membership.Where(entry => entry.group.IsIntrinsicSeries && entry.test(ds))
                                                                                                   .Select(entry => modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) ? (double?)fitSummary.IntrinsicConstant : null)
                                                                                                   .First(value => value.HasValue) : (double?)null);
-                dictionary.Add("Change-in-State Approximated Fitting Parameter [m]", usesDafT ? membership.Where(entry => entry.group.IsIntrinsicViscosity && entry.test(ds))
+                dictionary.Add("Change-in-State Approximated Fitting Parameter [m]", usesDafT ? membership.Where(entry => entry.group.IsIntrinsicSeries && entry.test(ds))
                                                                                                  .Select(entry => modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) ? (double?)fitSummary.Parameter3 : null)
                                                                                                  .First(value => value.HasValue) : (double?)null);
                 dictionary.Add("Was Measurement Reprocessed?", ds.IsReprocessed ? "Yes" : "No");
@@ -328,7 +328,7 @@ namespace MelreTec.Services
                 dictionary.Add("MIV", ds.MIV);
                 dictionary.Add("Speed Ratio", ds.SpeedRatio);
                 dictionary.Add("Effective Volume Fraction (φ)",
-                    analysisServiceVolumeFraction(ds, membership.Where(p => p.group.IsIntrinsicViscosity && p.test(ds)).Select(p => p.group)
+                    analysisServiceVolumeFraction(ds, membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds)).Select(p => p.group)
                         .FirstOrDefault()));
                 if (includeIonicStrength) dictionary.Add("Ionic Strength", ds.Param2);
                 if (includePh) dictionary.Add("pH", ds.Param3);
@@ -350,7 +350,7 @@ namespace MelreTec.Services
                     // A lookup exists only when the row's first intrinsic-viscosity group is also
                     // true single point. Among WRM rows with the same shear and viscosity, the one
                     // with the highest specific viscosity is used.
-                    MeasurementSummaryData avg = wrmByShearViscosity.TryGetValue(membership.Where(p => p.group.IsIntrinsicViscosity && p.test(ds)).Select(p => p.group).FirstOrDefault(), out ILookup<SummaryRowKey, MeasurementSummaryData> lookup)
+                    MeasurementSummaryData avg = wrmByShearViscosity.TryGetValue(membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds)).Select(p => p.group).FirstOrDefault(), out ILookup<SummaryRowKey, MeasurementSummaryData> lookup)
                                                  && lookup.Contains(SummaryRowKey.ShearViscosity(ds))
                         ? lookup[SummaryRowKey.ShearViscosity(ds)]
                               .OrderByDescending(w => w.SpecificViscosity_ulpha_V_1)
@@ -360,13 +360,13 @@ namespace MelreTec.Services
                     {
                         // The applier returns a clone, so the group's WRM rows are not changed by
                         // the override.
-                        if (concentrationAppliers.TryGetValue(membership.Where(p => p.group.IsIntrinsicViscosity && p.test(ds)).Select(p => p.group).FirstOrDefault(), out Func<MeasurementSummaryData, MeasurementSummaryData> applier))
+                        if (concentrationAppliers.TryGetValue(membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds)).Select(p => p.group).FirstOrDefault(), out Func<MeasurementSummaryData, MeasurementSummaryData> applier))
                         {
                             avg = applier(avg);
                         }
 
                         avgShear = avg.ShearRate_1_S;
-                        avgShearStdev = avg.ShearRate_STDEV_1_S;
+                        avgShearStdev = avg.ShearRateStandardDeviation;
                     }
                 }
 
@@ -383,6 +383,24 @@ namespace MelreTec.Services
         }
 
         /// <summary>
+        /// The effective volume fraction of a row: the stored value outside an intrinsic-viscosity
+        /// series, otherwise worked out from the series' [η] and molecular weight the way
+        /// SeriesConcentrationApplier does.
+        /// </summary>
+        private static double analysisServiceVolumeFraction(MeasurementSummaryData row, MeasurementSummaryGroupData group)
+        {
+            if (group == null)
+            {
+                return row.EffectiveVolumeFraction;
+            }
+
+            IntrinsicViscosityResults results = group.IntrinsicViscosityResults;
+            double baseRh = (double)(group.IsSolomonIV ? group.SinglePointMethod == SinglePointIVMethod.Billmeyer ? results.BillmeyerRh
+                         : group.SinglePointMethod == SinglePointIVMethod.SolomonCiuta ? results.SolomonRh : results.DebChatterjeeRh : results.KraemerRh);
+            return new AnalysisService().CalculateEffectiveVolumeFraction(row.Concentration_mg_mL, baseRh, results.MolecularWeight ?? -1d);
+        }
+
+        /// <summary>
         /// Builds a per-row override of concentration and effective volume fraction for one
         /// intrinsic-viscosity series.
         /// </summary>
@@ -393,8 +411,8 @@ namespace MelreTec.Services
             IntrinsicViscosityResults results = group.IntrinsicViscosityResults;
             // A non-Solomon series uses Kraemer. A Solomon series uses Billmeyer for Tangential,
             // Solomon for Secant, and Deb/Chatterjee for any other method.
-            double baseRh = group.IsSolomonIV ? group.SinglePointMethod == SinglePointIVMethod.Tangential ? results.BillmeyerRh
-                         : group.SinglePointMethod == SinglePointIVMethod.Secant ? results.SolomonRh : results.DebChatterjeeRh : results.KraemerRh;
+            double baseRh = (double)(group.IsSolomonIV ? group.SinglePointMethod == SinglePointIVMethod.Billmeyer ? results.BillmeyerRh
+                         : group.SinglePointMethod == SinglePointIVMethod.SolomonCiuta ? results.SolomonRh : results.DebChatterjeeRh : results.KraemerRh);
             // A missing molecular weight is passed on as -1.
             double molecularWeight = results.MolecularWeight ?? -1d;
             AnalysisService analysisService = new AnalysisService();
@@ -429,7 +447,7 @@ namespace MelreTec.Services
             string scopeLabel;
             switch (scope)
             {
-                case ExportScope.AveragedSeries:
+                case ExportScope.AllSeries:
                     scopeLabel = "All Series";
                     break;
                 case ExportScope.AllData:

@@ -3,7 +3,7 @@ using OfficeOpenXml;
 using OfficeOpenXml.Drawing.Chart;
 using OfficeOpenXml.Style;
 using MelreTec.Common;
-using MelreTec.License;
+using RSLicensing.Common;
 using MelreTec.Model;
 using GaldeBex;
 using System;
@@ -403,7 +403,7 @@ namespace MelreTec.Services
                     var value = dataRow[headers[i]];
                     if (value != null)
                     {
-                        var text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+                        var text = System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                         // Numeric text becomes a number unless the column is in ExcelTextColumns.
                         // Parsing is invariant, so "1,5" stays text. A null leaves the cell empty
                         // and does not affect the width.

@@ -1,6 +1,5 @@
-using MelreTec.Common.Variables;
 using MelreTec.Event;
-using MelreTec.License.Common;
+using RSLicensing.Common;
 using MelreTec.Model;
 using GaldeBex;
 using System;
@@ -10,7 +9,6 @@ using System.Linq;
 using System.Security.Principal;
 using System.Text;
 using Newtonsoft.Json;
-using MelreTec.Common.Utils;
 using System.Data.SQLite;
 using System.Data.Common;
 
@@ -72,7 +70,7 @@ namespace MelreTec.Services
                         // MIN makes auto-scale true only when every chart has it on, e.g. values
                         // 1, 0, 1 give 0 and so false. An empty table yields NULL, which also
                         // reads as false.
-                        metadata.AutoScaleGraph = (result != null && result != DBNull.Value && Convert.ToInt32(result) != 0);
+                        metadata.AutoScaleGraph = (result != null && result != DBNull.Value && System.Convert.ToInt32(result) != 0);
                     }
                 }
 
@@ -153,7 +151,7 @@ namespace MelreTec.Services
             using (var cmd = new SQLiteCommand("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = @name", connection))
             {
                 cmd.Parameters.Add("@name", DbType.String).Value = tableName;
-                return Convert.ToInt32(cmd.ExecuteScalar()) > 0;
+                return System.Convert.ToInt32(cmd.ExecuteScalar()) > 0;
             }
         }
 

@@ -69,7 +69,7 @@ namespace MelreTec.Services {
         /// Writes the report document info and the captured chart snapshots (the same <see cref="ReportChartData"/> the report generator draws)
         /// as low-level chart, series and point tables.
         /// </summary>
-        private static void WriteReportSchemaV2Tables(SQLiteConnection connection, ReportType reportType, IReadOnlyList<ReportChartData> capturedCharts) {
+        internal static void WriteReportSchemaV2Tables(SQLiteConnection connection, ReportType reportType, IReadOnlyList<ReportChartData> capturedCharts) {
             using (var cmd = new SQLiteCommand(@"CREATE TABLE ReportDocInfo (SchemaVersion INT, ReportType TEXT(50), CreatedUtc TEXT(50), AppVersion TEXT(50))", connection)) {
                 cmd.ExecuteNonQuery();
             }

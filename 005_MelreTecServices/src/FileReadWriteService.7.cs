@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using OfficeOpenXml;
-using MelretecCommonLibrary;
 using MelreTec.Common;
 using MelreTec.Event;
 using MelreTec.Model;
@@ -19,9 +18,30 @@ namespace MelreTec.Services
 {
     public partial class FileReadWriteService
     {
-        private sealed record ModelFitParameter(string Name, string Value);
+        private sealed record ModelFitParameter(string Name, string Value)
+        {
+            /// <summary>
+            /// The written value read back as a number, so the export holds what the report shows;
+            /// null when it is not a number ("NaN", "∞").
+            /// </summary>
+            public double? EffectiveValue => double.TryParse(Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double number) && double.IsFinite(number) ? number : null;
+        }
 
-        private sealed record ModelFitSummary(string Model, string Convergence, IReadOnlyList<ModelFitParameter> Parameters, string RSquared);
+        private sealed record ModelFitSummary(string Model, string Convergence, IReadOnlyList<ModelFitParameter> Parameters, string RSquared)
+        {
+            /// <summary>
+            /// [η] approximated by a concentration (change-in-state) fit; null for other models.
+            /// </summary>
+            public double? ApproxRh { get; init; }
+
+            /// <summary>
+            /// True for a fit that also yields [η∞] (IntrinsicConstant) and the fitting parameter m
+            /// (Parameter3). No model of ModelFitType has these, so they stay unset for now.
+            /// </summary>
+            public bool UsesDafT { get; init; }
+            public double IntrinsicConstant { get; init; }
+            public double Parameter3 { get; init; }
+        }
 
         private static Dictionary<(string, int, double, double), MeasurementSummaryData>? BuildWrmTrueValueIndex(
             List<MeasurementSummaryData>? wrmData)

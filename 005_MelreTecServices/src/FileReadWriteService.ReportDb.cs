@@ -424,7 +424,7 @@ namespace MelreTec.Services
                         var paramMwDa = sQLiteCommand.Parameters.Add("@mw_da", DbType.String);
                         var paramTempC = sQLiteCommand.Parameters.Add("@tempc", DbType.String);
 
-                        foreach (var group in measurementSummaryGroupData.Where(g => g.AnalysisType == AnalysisType.StandaloneGroup && g.IsSolomonIV))
+                        foreach (var group in measurementSummaryGroupData.Where(g => g.AnalysisType == AnalysisType.IntrinsicViscosity && g.IsSolomonIV))
                         {
                             // IntrinsicViscosityResults is dereferenced without a check, so every
                             // selected group must have one.
@@ -515,7 +515,7 @@ namespace MelreTec.Services
                         // Standalone Solomon IV groups: one row per unique concentration plus
                         // a final 0-concentration row per group, read from the stored rows.
                         var computedSeries = measurementSummaryGroupData
-                            .Where(g => g.AnalysisType == AnalysisType.StandaloneGroup && g.IsSolomonIV);
+                            .Where(g => g.AnalysisType == AnalysisType.IntrinsicViscosity && g.IsSolomonIV);
                         foreach (var serie in computedSeries)
                         {
                             // Resolve the serie's own rows from the shared dataset.

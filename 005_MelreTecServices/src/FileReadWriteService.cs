@@ -5,7 +5,6 @@ using System.Data.SQLite;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
-using LicenseContext = OfficeOpenXml.LicenseContext;
 using OfficeOpenXml;
 using Microsoft.Office.Interop.Excel;
 using Newtonsoft.Json;
@@ -19,7 +18,7 @@ using System.Data.SqlClient;
 using System.IO;
 using MelreTec.Event;
 using System.Linq.Expressions;
-using MelreTec.License;
+using RSLicensing.Common;
 
 
 namespace MelreTec.Services
@@ -80,7 +79,7 @@ namespace MelreTec.Services
         private static ModelFitSummary SummarizeModelFit(ModelFittingData fit)
         {
             // Callers get null both for a missing fit and for NoModel, and must handle it.
-            if (fit == null || fit.ModelType == ModelFitType.NoModel)
+            if (fit == null || fit.ModelType == ModelFitType.None)
             {
                 return null;
             }
@@ -100,7 +99,11 @@ namespace MelreTec.Services
 
             // R² is reported only for a fit whose convergence string is exactly "Converged".
             string rSquared = fit.ConvergenceString == "Converged" ? fit.RSquared.ToSignificantDigits(4) : "n/a";
-            return new ModelFitSummary(fit.ModelFunctionName, fit.ConvergenceString, parameters, rSquared);
+            // The Ross-Minton concentration fit carries [η] as its second parameter.
+            return new ModelFitSummary(fit.ModelFunctionName, fit.ConvergenceString, parameters, rSquared)
+            {
+                ApproxRh = fit.ModelType == ModelFitType.RossMinton && fit.ConvergenceString == "Converged" ? fit.ParamValues[1] : null
+            };
         }
         public void Convert(string xlsfile)
         {
@@ -136,12 +139,18 @@ namespace MelreTec.Services
                     }
                     // The COM wrappers are released workbook, then Workbooks, then Application. If
                     // any of them is kept, the Excel process can stay running after Quit.
-                    Marshal.ReleaseComObject(wkbk);
+                    if (Marshal.IsComObject(wkbk))
+                    {
+                        Marshal.ReleaseComObject(wkbk);
+                    }
                 }
 
                 if (wkbks != null)
                 {
-                    Marshal.ReleaseComObject(wkbks);
+                    if (Marshal.IsComObject(wkbks))
+                    {
+                        Marshal.ReleaseComObject(wkbks);
+                    }
                 }
 
                 if (oXL != null)
@@ -155,7 +164,10 @@ namespace MelreTec.Services
                     catch
                     {
                     }
-                    Marshal.ReleaseComObject(oXL);
+                    if (Marshal.IsComObject(oXL))
+                    {
+                        Marshal.ReleaseComObject(oXL);
+                    }
                 }
             }
         }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Threading.Tasks;
-using MelreTec.License;
+using RSLicensing.Common;
 using MelreTec.Common;
 using Newtonsoft.Json;
 

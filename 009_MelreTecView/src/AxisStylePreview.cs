@@ -34,7 +34,7 @@ namespace MelreTec.View
 
         public static readonly DependencyProperty AutoScaleModeProperty =
             DependencyProperty.Register(nameof(AutoScaleMode), typeof(AutoScaleMode), typeof(AxisStylePreview),
-                new PropertyMetadata(AutoScaleMode.PadPercent, OnPreviewInputChanged));
+                new PropertyMetadata(AutoScaleMode.Robust, OnPreviewInputChanged));
 
         public static readonly DependencyProperty ClampXToZeroProperty =
             DependencyProperty.Register(nameof(ClampXToZero), typeof(bool), typeof(AxisStylePreview),

@@ -6,6 +6,7 @@ namespace MelreTec.View
     {
         public ExpressSettingsView()
         {
+            InitializeComponent();
         }
     }
 }

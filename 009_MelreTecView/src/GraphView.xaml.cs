@@ -588,7 +588,7 @@ namespace MelreTec.View
                 Point currentPosition = e.GetPosition(drawingCanvas);
                 // The two control points sit at the chord's midpoint, CONTROL_POINT_DISTANCE off
                 // each side. Start (0,0) and end (100,0) give (50,50) and (50,-50).
-                if (ViewModel.ChartPropertiesModalViewModel.LineType == LineType.Bezier && _lastMousePosition.HasValue)
+                if (ViewModel.ChartPropertiesModalViewModel.LineType == LineType.Curved && _lastMousePosition.HasValue)
                 {
                     var start = new Point(ViewModel.CurrentLine.StartX, ViewModel.CurrentLine.StartY);
                     var end = currentPosition;

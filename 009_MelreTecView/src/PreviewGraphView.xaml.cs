@@ -13,6 +13,7 @@ using DevExpress.Xpf.Core;
 using MelreTec.Common;
 using MelreTec.Services;
 using MelreTec.ViewModel;
+using ThemeManager = MelreTec.Common.ThemeManager;
 
 namespace MelreTec.View
 {

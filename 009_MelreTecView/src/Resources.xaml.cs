@@ -5,8 +5,8 @@ namespace MelreTec.View
     public partial class Resources : ResourceDictionary
     {
         /// <summary>
-        /// This is the code-behind partial for Resources.xaml, whose dictionary declares no
-        /// entries.
+        /// This is the code-behind partial for Resources.xaml, the dictionary of the converters
+        /// and templates that the views share.
         /// </summary>
         public Resources()
         {

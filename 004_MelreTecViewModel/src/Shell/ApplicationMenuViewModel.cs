@@ -11,7 +11,7 @@ using MelreTec.ViewModel;
 using MelreTec.ViewModel.Shell;
 using MelreTec.Common;
 
-namespace Melretec.ViewModel.Shell {
+namespace MelreTec.ViewModel.Shell {
 
     public class ApplicationMenuViewModel : PropertyChangedBase, IApplicationMenuViewModel {
 
@@ -135,7 +135,7 @@ namespace Melretec.ViewModel.Shell {
         public ICommand ShowNewFeatures => CommandCache.GetOrCreate(this, nameof(ShowNewFeatures), _ => ShowNewFeaturesWindow());
 
         private void ShowNewFeaturesWindow() {
-            var vm = new NewFeaturesViewModel(showDontShowAgain: false);
+            var vm = new NewFeaturesViewModel(showCheckbox: false);
             new WindowManager().ShowDialog(vm);
         }
 

@@ -10,19 +10,15 @@ using MelreTec.Repositories;
 using MelreTec.Services;
 using MelreTec.Common;
 using MelreTec.ViewModel.DataSelectionWorkflow;
-using MelreTec.ViewModel.Dialogs;
 using MelreTec.ViewModel.FilterWorkflow;
 using MelreTec.ViewModel.SummaryWorkflow;
 using Action = System.Action;
 using System.ComponentModel;
 using System.Reflection;
 using System.Security.Principal;
-using MelreTec.Common.Contracts;
 using GongSolutions.Wpf.DragDrop.Utilities;
 using System.Diagnostics;
-using MelreTec.ViewModel.Help;
-using MelreTec.Reports.AnalysisRSR;
-using Melretec.ViewModel.Shell;
+using RSLicensing.Common;
 
 namespace MelreTec.ViewModel.Shell
 {
@@ -252,8 +248,8 @@ namespace MelreTec.ViewModel.Shell
             string statusTraceMessage = "";
             int numSavedSeriesPlots = -1;    // -1 if none
 
-            RunTypes runType = licenseService.GetLicenseStatus( ref daysRemaining, ref userMessage,
-                                            ref salesPersonMessage, ref numSavedSeriesPlots );
+            RunTypes runType = licenseService.GetLicenseStatus( out daysRemaining, out userMessage,
+                                            out salesPersonMessage, out numSavedSeriesPlots );
 
             // The file could not be read at all; surface the service message verbatim.
             LicenseStatusMessage = licenseService.LicenseFileAccessMessage;

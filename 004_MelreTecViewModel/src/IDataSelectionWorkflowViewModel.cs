@@ -1,0 +1,9 @@
+namespace MelreTec.ViewModel.DataSelectionWorkflow
+{
+    /// <summary>
+    /// Registered in the container for the data selection workflow; ShellViewModel resolves it.
+    /// </summary>
+    public interface IDataSelectionWorkflowViewModel
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MelreTec.ViewModel.FilterWorkflow
+{
+    /// <summary>
+    /// Registered in the container for the filter settings; ShellViewModel resolves it.
+    /// </summary>
+    public interface IFilterSettingsViewModel
+    {
+    }
+}

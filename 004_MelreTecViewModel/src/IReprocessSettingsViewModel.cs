@@ -1,0 +1,9 @@
+namespace MelreTec.ViewModel.FilterWorkflow
+{
+    /// <summary>
+    /// Registered in the container for the reprocess settings; ShellViewModel resolves it.
+    /// </summary>
+    public interface IReprocessSettingsViewModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace MelreTec.Repositories
+{
+    /// <summary>
+    /// The columns of a SQLiteTable, in the order they are created.
+    /// </summary>
+    public class SQLiteColumnList : List<SQLiteColumn>
+    {
+    }
+}
