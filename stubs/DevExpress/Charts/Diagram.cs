@@ -1,4 +1,4 @@
-// Plain stand-in for the DevExpress WPF chart diagram, pane and their events. Nothing is laid out or
+// Plain stand-in for the DevExpress WPF chart diagram, pane and coordinate results. Nothing is laid out or
 // drawn: the diagram keeps its axes, pane and series (as logical children), and coordinate mapping
 // answers "not a number" because there is no plot area to map to.
 using System;
