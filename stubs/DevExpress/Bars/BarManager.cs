@@ -30,11 +30,6 @@ namespace DevExpress.Xpf.Bars
         {
             return (PopupMenu)element.GetValue(DXContextMenuProperty);
         }
-
-        public static void SetDXContextMenu(UIElement element, PopupMenu value)
-        {
-            element.SetValue(DXContextMenuProperty, value);
-        }
     }
 
     public class Bar : FrameworkContentElement
