@@ -679,13 +679,13 @@ namespace MelreTec.ViewModel
             }
         }
 
-        /// <summary>Concentration pairs from the parent series' analysis parameters, for injectability series.</summary>
+        /// <summary>Concentration pairs from the parent series' analysis parameters, for intrinsic viscosity series.</summary>
         private Dictionary<string, string> GetSeriesConcentrations(MeasurementSummaryGroupData group)
         {
-            // Only non-reference injectability series get concentrations. For other series, or
+            // Only non-reference intrinsic viscosity series get concentrations. For other series, or
             // when the parent has no parameters, the result is null rather than an empty
             // dictionary.
-            if (group == null || group.AnalysisType != AnalysisType.Injectability || group.IsReference)
+            if (group == null || group.AnalysisType != AnalysisType.IntrinsicViscosity || group.IsReference)
                 return null;
 
             var analysisParams = SeriesFamily.ParentOf(PlotConfigurationViewModel.MeasurementSummaryGroupData, group)

@@ -145,7 +145,9 @@ namespace MelreTec.Services
 
         private void ReprocessSegment(ReprocessEvent message, MeasurementProcessedData row, List<MeasurementRawData> rows, double shearRateToFlowRateFactor)
         {
-            // Percent settings: DeltaViscOverViscPctOverride replaces the onset limit when given.
+            // Percent settings: the onset is found with DeltaViscOverViscMaxOnSet; the points after
+            // it are judged by DeltaViscOverViscPctOverride when given, else by the onset limit.
+            double onsetLimit = (message.DeltaViscOverViscMaxOnSet ?? 0.3) / 100.0;
             double deviationLimit = (message.DeltaViscOverViscPctOverride ?? message.DeltaViscOverViscMaxOnSet ?? 0.3) / 100.0;
             double[] viscosity = rows.Select(r => r.Viscosity_mPa_S).ToArray();
             int count = viscosity.Length;
@@ -168,7 +170,7 @@ namespace MelreTec.Services
 
             int onset = message.IsSmart
                 ? FindOnsetByMovingRegression(viscosity, window, message.Slope, message.MSE)
-                : FindOnsetByDeviation(rows, deviationLimit);
+                : FindOnsetByDeviation(rows, onsetLimit);
             row.OnSetMethod = message.IsSmart ? 3 : 1;
             row.OnSetTime = onset * SAMPLE_INTERVAL_S;
             double meanShearRate = rows.Skip(1).Select(r => r.ShearRate_1_S).DefaultIfEmpty(0).Average();

@@ -109,7 +109,7 @@ public partial class MeasurementDataGridView : WorkflowViewBase
                 }
 
                 // Only select the allowed datasets
-                if (data?.State == DataState.Allowed || data?.State == DataState.ReprocessAllowed)
+                if (data?.State == DataState.Default || data?.State == DataState.CustomSelected)
                 {
                     MeasurementDataGrid.SelectItem(rowHandle);
                 }

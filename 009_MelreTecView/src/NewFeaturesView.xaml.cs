@@ -11,7 +11,7 @@ namespace MelreTec.View
     {
 
         /// <summary>
-        /// The window's XAML holds only an empty Grid.
+        /// The window's XAML shows the release features of NewFeaturesViewModel.
         /// </summary>
         public NewFeaturesView()
         {
