@@ -121,6 +121,30 @@ namespace MelreTec.Tests
             Assert.Null(preview.Messages.Last().RawData);
         }
 
+        // Job 4, preview of a segment: a zoomed window fits Y to what is visible in it, line
+        // crossings of its edges included, and a requested window stays inside the data.
+        [Fact]
+        public void PreviewZoomFitsYToTheVisibleWindowAndStaysInsideTheData()
+        {
+            PreviewPlotPoint P(double x, double y) => new PreviewPlotPoint(x, y, null, 0);
+            var series = new[]
+            {
+                new PreviewPlotSeries("raw", "Raw", "raw", new[] { P(0, 0), P(10, 20), P(20, 10) }, true, true),
+                new PreviewPlotSeries("passed", "Passed", "passed", new[] { P(4, 8) }, true, false),
+                new PreviewPlotSeries("failed", "Failed", "failed", new[] { P(6, 100) }, false, false),
+            };
+
+            PreviewBounds visible = PreviewRangeCalculator.CalculateVisibleBounds(series, 5, 15);
+            // Inside: 20 at x = 10; crossings: 10 at x = 5 and 15 at x = 15; padded by 5 %.
+            Assert.Equal((5.0, 15.0, 9.5, 20.5), (visible.MinimumX, visible.MaximumX, visible.MinimumY, visible.MaximumY));
+            Assert.Same(series[1].Points[0], PreviewRangeCalculator.FindNearest(series, 4.2));
+
+            Assert.Equal((0.0, 20.0), PreviewRangeCalculator.NormalizeRange(120, -10, 0, 20));
+            var atEdge = PreviewRangeCalculator.NormalizeRange(25, 30, 0, 20);
+            Assert.Equal(19.98, atEdge.Minimum, 9);
+            Assert.Equal(20.0, atEdge.Maximum);
+        }
+
         // Job 16: the audit window lists the events of a type newest first. (AuditLoginViewModel's
         // login names Application.Current, so it cannot run here.)
         [Fact]

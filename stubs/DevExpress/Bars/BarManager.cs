@@ -1,12 +1,13 @@
-// Plain stand-in for the DevExpress WPF bars (menus and toolbars). Nothing is drawn: the manager and
-// toolbars keep their items and bars, items keep their content and command, and PerformClick does
-// what a click does (raises ItemClick, then runs the command); links name their item by BarItemName.
+// Plain stand-in for the DevExpress WPF bars (menus and toolbars). The manager keeps its items and bars
+// and draws nothing; a toolbar lists its items; an item shows its content and a left click on it (or
+// PerformClick) does what a click does: raise ItemClick, then run the command with its parameter.
+// Links name their item by BarItemName. A popup menu opens at the element it is shown for.
 using System;
+using System.Collections;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using DevExpress.Xpf.Editors.Settings;
 
 namespace DevExpress.Xpf.Bars
@@ -30,6 +31,11 @@ namespace DevExpress.Xpf.Bars
         {
             return (PopupMenu)element.GetValue(DXContextMenuProperty);
         }
+
+        public static void SetDXContextMenu(UIElement element, PopupMenu value)
+        {
+            element.SetValue(DXContextMenuProperty, value);
+        }
     }
 
     public class Bar : FrameworkContentElement
@@ -51,21 +57,15 @@ namespace DevExpress.Xpf.Bars
         public ObservableCollection<BarItemLinkBase> ItemLinks { get; }
     }
 
-    public abstract class BarItem : FrameworkContentElement
+    public abstract class BarItem : ContentControl
     {
-        public static readonly DependencyProperty ContentProperty =
-            DependencyProperty.Register(nameof(Content), typeof(object), typeof(BarItem));
-
         public static readonly DependencyProperty CommandProperty =
             DependencyProperty.Register(nameof(Command), typeof(ICommand), typeof(BarItem));
 
-        public event ItemClickEventHandler ItemClick;
+        public static readonly DependencyProperty CommandParameterProperty =
+            DependencyProperty.Register(nameof(CommandParameter), typeof(object), typeof(BarItem));
 
-        public object Content
-        {
-            get => GetValue(ContentProperty);
-            set => SetValue(ContentProperty, value);
-        }
+        public event ItemClickEventHandler ItemClick;
 
         public ICommand Command
         {
@@ -73,16 +73,29 @@ namespace DevExpress.Xpf.Bars
             set => SetValue(CommandProperty, value);
         }
 
+        public object CommandParameter
+        {
+            get => GetValue(CommandParameterProperty);
+            set => SetValue(CommandParameterProperty, value);
+        }
+
         /// <summary>
-        /// Does what a click on the item does: raises ItemClick, then runs the command if it can run.
+        /// Does what a click on the item does: raises ItemClick, then runs the command with the
+        /// command parameter if it can run.
         /// </summary>
         public void PerformClick()
         {
             ItemClick?.Invoke(this, new ItemClickEventArgs());
-            if (Command != null && Command.CanExecute(null))
+            if (Command != null && Command.CanExecute(CommandParameter))
             {
-                Command.Execute(null);
+                Command.Execute(CommandParameter);
             }
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            PerformClick();
         }
     }
 
@@ -92,6 +105,14 @@ namespace DevExpress.Xpf.Bars
 
     public class BarCheckItem : BarItem
     {
+        public static readonly DependencyProperty IsCheckedProperty =
+            DependencyProperty.Register(nameof(IsChecked), typeof(bool?), typeof(BarCheckItem));
+
+        public bool? IsChecked
+        {
+            get => (bool?)GetValue(IsCheckedProperty);
+            set => SetValue(IsCheckedProperty, value);
+        }
     }
 
     public class BarEditItem : BarItem
@@ -116,20 +137,6 @@ namespace DevExpress.Xpf.Bars
         }
     }
 
-    /// <summary>
-    /// A toolbar that holds its items directly.
-    /// </summary>
-    [ContentProperty(nameof(Items))]
-    public class ToolBarControl : Control
-    {
-        public ToolBarControl()
-        {
-            Items = new ObservableCollection<BarItem>();
-        }
-
-        public ObservableCollection<BarItem> Items { get; }
-    }
-
     public class BarSubItem : BarItem
     {
         public BarSubItem()
@@ -138,6 +145,13 @@ namespace DevExpress.Xpf.Bars
         }
 
         public ObservableCollection<BarItemLinkBase> ItemLinks { get; }
+    }
+
+    /// <summary>
+    /// A toolbar that lists the items it holds.
+    /// </summary>
+    public class ToolBarControl : ItemsControl
+    {
     }
 
     public abstract class BarItemLinkBase : FrameworkContentElement
@@ -165,13 +179,31 @@ namespace DevExpress.Xpf.Bars
     }
 
     /// <summary>
-    /// A context menu that opens at the element it is shown for.
+    /// A context menu whose entries come from ItemLinksSource through the ItemTemplate.
     /// </summary>
     public class PopupMenu : ContextMenu
     {
+        public static readonly DependencyProperty ItemLinksSourceProperty =
+            DependencyProperty.Register(nameof(ItemLinksSource), typeof(IEnumerable), typeof(PopupMenu),
+                new PropertyMetadata(null, (d, e) => ((PopupMenu)d).ItemsSource = (IEnumerable)e.NewValue));
+
+        public IEnumerable ItemLinksSource
+        {
+            get => (IEnumerable)GetValue(ItemLinksSourceProperty);
+            set => SetValue(ItemLinksSourceProperty, value);
+        }
+
+        /// <summary>
+        /// Opens the menu at the element; the menu takes the element's DataContext, so its bindings
+        /// resolve against what the element shows.
+        /// </summary>
         public void ShowPopup(UIElement control)
         {
             PlacementTarget = control;
+            if (control is FrameworkElement element)
+            {
+                DataContext = element.DataContext;
+            }
             IsOpen = true;
         }
     }

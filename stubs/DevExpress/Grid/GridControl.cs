@@ -1,6 +1,7 @@
 // Plain stand-in for the DevExpress WPF data grid. It draws no rows; it keeps its items source,
-// columns and view, and answers row questions with row handle = list index (this stand-in neither
-// sorts, groups nor filters, so every row is visible in list order).
+// columns, view and selection (mirrored into a bound SelectedItems list), and answers row questions
+// with row handle = list index (this stand-in neither sorts, groups nor filters, so every row is
+// visible in list order).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -124,28 +125,47 @@ namespace DevExpress.Xpf.Grid
         {
         }
 
+        /// <summary>
+        /// Selects the row; a bound SelectedItems list gets the row too.
+        /// </summary>
         public void SelectItem(int rowHandle)
         {
             if (IsValidRowHandle(rowHandle) && !_selectedRowHandles.Contains(rowHandle))
             {
                 _selectedRowHandles.Add(rowHandle);
+                object row = GetRow(rowHandle);
+                if (SelectedItems != null && !SelectedItems.Contains(row))
+                {
+                    SelectedItems.Add(row);
+                }
             }
         }
 
+        /// <summary>
+        /// Unselects the row; it also leaves a bound SelectedItems list.
+        /// </summary>
         public void UnselectItem(int rowHandle)
         {
-            _selectedRowHandles.Remove(rowHandle);
+            if (_selectedRowHandles.Remove(rowHandle))
+            {
+                SelectedItems?.Remove(GetRow(rowHandle));
+            }
         }
 
         public void SelectAll()
         {
-            _selectedRowHandles.Clear();
-            _selectedRowHandles.AddRange(Enumerable.Range(0, Rows.Count));
+            for (int rowHandle = 0; rowHandle < Rows.Count; rowHandle++)
+            {
+                SelectItem(rowHandle);
+            }
         }
 
         public void UnselectAll()
         {
-            _selectedRowHandles.Clear();
+            foreach (int rowHandle in _selectedRowHandles.ToArray())
+            {
+                UnselectItem(rowHandle);
+            }
         }
 
         public int[] GetSelectedRowHandles()
