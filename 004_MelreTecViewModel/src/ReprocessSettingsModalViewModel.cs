@@ -244,8 +244,8 @@ namespace MelreTec.ViewModel
         {
             _auditRepository.AddAuditEvent(
                 eventType: "ReprocessSettingsChanged",
-                userName: Environment.UserName,
-                description: "User pressed save and apply from the reprocess settings.");
+                eventUser: Environment.UserName,
+                eventComment: "User pressed save and apply from the reprocess settings.");
 
             Save(_reprocessSettingsViewModel.SettingsData);
 
@@ -345,76 +345,76 @@ namespace MelreTec.ViewModel
             if (oldCoeffSecondOrder != CoeffSecondOrder)
                 _auditRepository.AddAuditEvent(
                     eventType: "CoeffSecondOrderChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Coefficient Second Order to {CoeffSecondOrder}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Coefficient Second Order to {CoeffSecondOrder}");
 
             if (oldCoeffFirstOrder != CoeffFirstOrder)
                 _auditRepository.AddAuditEvent(
                     eventType: "CoeffFirstOrderChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Coefficient First Order to {CoeffFirstOrder}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Coefficient First Order to {CoeffFirstOrder}");
 
             if (oldDeltaViscOverViscOnSet != DeltaViscOverViscOnSet)
                 _auditRepository.AddAuditEvent(
                     eventType: "DeltaViscOverViscOnSetChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Delta Viscosity Over Viscosity Onset to {DeltaViscOverViscOnSet}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Delta Viscosity Over Viscosity Onset to {DeltaViscOverViscOnSet}");
 
             if (oldMaxFailPct != MaxFailPct)
                 _auditRepository.AddAuditEvent(
                     eventType: "MaxFailPctChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Maximum Fail Percentage to {MaxFailPct}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Maximum Fail Percentage to {MaxFailPct}");
 
             // For nullable fields, null to null logs nothing. Null to a value, or the reverse,
             // logs a change, and a cleared override prints no value in the text.
             if (oldMinReprocessRSquaredOverride != MinReprocessRSquaredOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "MinReprocessRSquaredOverrideChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Minimum Reprocess R-Squared Override to {MinReprocessRSquaredOverride}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Minimum Reprocess R-Squared Override to {MinReprocessRSquaredOverride}");
 
             if (oldMaxCumMinCumDiffOverride != MaxCumMinCumDiffOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "MaxCumMinCumDiffOverrideChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Max Cum-Min Cum Difference Override to {MaxCumMinCumDiffOverride}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Max Cum-Min Cum Difference Override to {MaxCumMinCumDiffOverride}");
 
             if (oldMaxFailPctOverride != MaxFailPctOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "MaxFailPctOverrideChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Maximum Fail Percentage Override to {MaxFailPctOverride}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Maximum Fail Percentage Override to {MaxFailPctOverride}");
 
             if (oldDeltaViscOverViscOverride != DeltaViscOverViscOverride)
                 _auditRepository.AddAuditEvent(
                     eventType: "DeltaViscOverViscOverrideChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Delta Viscosity Over Viscosity Override to {DeltaViscOverViscOverride}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Delta Viscosity Over Viscosity Override to {DeltaViscOverViscOverride}");
 
             if (oldSlope != Slope)
                 _auditRepository.AddAuditEvent(
                     eventType: "SlopeChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Slope to {Slope}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Slope to {Slope}");
 
             if (oldMSE != MSE)
                 _auditRepository.AddAuditEvent(
                     eventType: "MSEChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed MSE to {MSE}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed MSE to {MSE}");
 
             if (oldWindowFactor != WindowFactor)
                 _auditRepository.AddAuditEvent(
                     eventType: "WindowFactorChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Window Factor to {WindowFactor}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Window Factor to {WindowFactor}");
 
             if (oldIsSmart != IsSmart)
                 _auditRepository.AddAuditEvent(
                     eventType: "IsSmartChanged",
-                    userName: Environment.UserName,
-                    description: $"User changed Smart Processing to {(IsSmart ? "enabled" : "disabled")}");
+                    eventUser: Environment.UserName,
+                    eventComment: $"User changed Smart Processing to {(IsSmart ? "enabled" : "disabled")}");
         }
     }
 }

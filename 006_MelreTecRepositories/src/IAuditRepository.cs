@@ -6,7 +6,7 @@ namespace MelreTec.Repositories
     {
         void EnsureDatabaseExists();
         void CloseConnection();
-        void AddAuditEvent(string eventType, string userName, string description, string additionalInfo = null);
+        void AddAuditEvent(string eventType, string eventUser, string eventComment, string additionalInfo = null);
         /// <summary>
         /// Every tuple in the batch is recorded under the single userName passed alongside it.
         /// </summary>
