@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 using MelreTec.Common;
 using MelreTec.Model;
-
-[assembly: InternalsVisibleTo("MelreTec.Tests")]
 
 namespace MelreTec.Services
 {
