@@ -1,18 +1,21 @@
 // Plain stand-in for the DevExpress WPF bars (menus and toolbars). The manager keeps its items and bars
-// and draws nothing; a toolbar lists its items; an item shows its content and a left click on it (or
+// and shows its main-menu bar as a plain WPF Menu; a toolbar lists its items; an item shows its content and a left click on it (or
 // PerformClick) does what a click does: raise ItemClick, then run the command with its parameter.
 // Links name their item by BarItemName. A popup menu opens at the element it is shown for.
 using System;
 using System.Collections;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
 using DevExpress.Xpf.Editors.Settings;
 
 namespace DevExpress.Xpf.Bars
 {
-    public class BarManager : Control
+    public class BarManager : ContentControl
     {
         public static readonly DependencyProperty DXContextMenuProperty =
             DependencyProperty.RegisterAttached("DXContextMenu", typeof(PopupMenu), typeof(BarManager));
@@ -21,11 +24,64 @@ namespace DevExpress.Xpf.Bars
         {
             Items = new ObservableCollection<BarItem>();
             Bars = new ObservableCollection<Bar>();
+            Loaded += (sender, e) => ShowMainMenu();
         }
 
         public ObservableCollection<BarItem> Items { get; }
 
         public ObservableCollection<Bar> Bars { get; }
+
+        /// <summary>
+        /// Shows the main-menu bar as a WPF Menu: a sub item becomes a menu holding its links, a
+        /// button item a menu entry that runs its command, an edit item with combo-box settings a
+        /// combo box bound to its edit value. The items take the manager's data context.
+        /// </summary>
+        private void ShowMainMenu()
+        {
+            foreach (BarItem item in Items)
+            {
+                item.SetBinding(DataContextProperty, new Binding(nameof(DataContext)) { Source = this });
+                if (item is BarEditItem editItem && editItem.EditSettings != null)
+                {
+                    editItem.EditSettings.SetBinding(FrameworkContentElement.DataContextProperty, new Binding(nameof(DataContext)) { Source = this });
+                }
+            }
+
+            Menu menu = new Menu();
+            foreach (BarItemLinkBase link in Bars.Where(bar => bar.IsMainMenu).SelectMany(bar => bar.ItemLinks))
+            {
+                menu.Items.Add(CreateMenuEntry(link));
+            }
+
+            Content = menu;
+        }
+
+        private object CreateMenuEntry(BarItemLinkBase link)
+        {
+            BarItem item = Items.FirstOrDefault(i => i.Name == link.BarItemName);
+            if (item is BarEditItem editItem && editItem.EditSettings is ComboBoxEditSettings settings)
+            {
+                ComboBox comboBox = new ComboBox { DisplayMemberPath = settings.DisplayMember, MinWidth = 120 };
+                comboBox.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ComboBoxEditSettings.ItemsSource)) { Source = settings });
+                comboBox.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(BarEditItem.EditValue)) { Source = editItem, Mode = BindingMode.TwoWay });
+                return comboBox;
+            }
+
+            MenuItem menuItem = new MenuItem { Header = item?.Content };
+            if (item is BarSubItem subItem)
+            {
+                foreach (BarItemLinkBase subLink in subItem.ItemLinks)
+                {
+                    menuItem.Items.Add(CreateMenuEntry(subLink));
+                }
+            }
+            else if (item != null)
+            {
+                menuItem.Click += (sender, e) => item.PerformClick();
+            }
+
+            return menuItem;
+        }
 
         public static PopupMenu GetDXContextMenu(UIElement element)
         {
