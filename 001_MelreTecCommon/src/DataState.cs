@@ -31,10 +31,6 @@ namespace MelreTec.Common
         /// <summary>Segment flagged by the ping check.</summary>
         PING_SET,
         /// <summary>Priming segment.</summary>
-        PRIME_SET,
-        /// <summary>Segment that may be selected.</summary>
-        Allowed,
-        /// <summary>Segment that may be selected for reprocessing.</summary>
-        ReprocessAllowed
+        PRIME_SET
     }
 }

@@ -3,9 +3,9 @@ namespace MelreTec.Model
     public enum ErrorBarType
     {
         /// <summary>
-        /// StandardDeviation, not None, is value 0 and therefore the default.
+        /// STDV, not None, is value 0 and therefore the default.
         /// </summary>
-        StandardDeviation,
+        STDV,
         Range,
         None
     }

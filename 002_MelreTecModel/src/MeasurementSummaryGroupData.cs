@@ -88,7 +88,7 @@ namespace MelreTec.Model
             MarkerSize = 10;
             LineThickness = 2;
             IsLine = false;
-            ErrorBarType = ErrorBarType.StandardDeviation;
+            ErrorBarType = ErrorBarType.STDV;
         }
 
         //Calibration meida viscosity

@@ -267,7 +267,7 @@ namespace MelreTec.ViewModel
 				double errorValue;
 				switch (group.ErrorBarType)
 				{
-					case ErrorBarType.StandardDeviation:
+					case ErrorBarType.STDV:
 						errorValue = item.StandardDeviation;
 						break;
 					case ErrorBarType.Range:

@@ -312,7 +312,7 @@ namespace MelreTec.ViewModel
             // Strip the display hyphens before validation.
             string keyToValidate = CompactProductKey(ProductKey);
             ValidationResult validationResult = SerialKeyValidator.ValidateWithResult(
-                keyToValidate, ProductTypes.Clariti, 0, _saltIndex, _baseString);
+                keyToValidate, ProductTypes.Clariti, 0, _saltIndex, BaseString);
 
             if (validationResult.IsValid)
             {

@@ -336,4 +336,16 @@ namespace MelreTec.ViewModel
             return values.Count % 2 == 1 ? values[mid] : (values[mid - 1] + values[mid]) / 2;
         }
     }
+
+    internal static class EnumerableExtensions
+    {
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            // A null source or action does nothing rather than throwing.
+            if (source == null || action == null) return;
+
+            foreach (var item in source)
+                action(item);
+        }
+    }
 }

@@ -338,7 +338,7 @@ namespace MelreTec.ViewModel
                         XValue = t1,
                         YValue = yPoints[pointCount],
                         ErrorValue = hasErrorBar && plottedErrorValues.Count > pointCount && !double.IsNaN(plottedErrorValues[pointCount])
-                            ? (group.ErrorBarType == ErrorBarType.StandardDeviation
+                            ? (group.ErrorBarType == ErrorBarType.STDV
                                 ? plottedErrorValues[pointCount]
                                 : plottedErrorValues[pointCount] / 2.0)
                             : 0

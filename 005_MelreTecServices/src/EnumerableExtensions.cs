@@ -120,22 +120,6 @@ namespace MelreTec.Services
         }
 
         /// <summary>
-        /// Runs the action on each element; a null source or action does nothing.
-        /// </summary>
-        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
-        {
-            if (source == null || action == null)
-            {
-                return;
-            }
-
-            foreach (T item in source)
-            {
-                action(item);
-            }
-        }
-
-        /// <summary>
         /// A list that also carries the fixed key it was created with, so it can be returned as an
         /// IGrouping.
         /// </summary>

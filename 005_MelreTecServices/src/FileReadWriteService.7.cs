@@ -30,14 +30,12 @@ namespace MelreTec.Services
         private sealed record ModelFitSummary(string Model, string Convergence, IReadOnlyList<ModelFitParameter> Parameters, string RSquared)
         {
             /// <summary>
-            /// [η] approximated by a concentration (change-in-state) fit; null for other models.
+            /// [η] approximated by a change-in-state fit (ApproxRh); UsesDafT is true for a fit that
+            /// also yields [η∞] (IntrinsicConstant) and the fitting parameter m (Parameter3). No model
+            /// of ModelFitType has these, so they stay unset for now.
             /// </summary>
             public double? ApproxRh { get; init; }
 
-            /// <summary>
-            /// True for a fit that also yields [η∞] (IntrinsicConstant) and the fitting parameter m
-            /// (Parameter3). No model of ModelFitType has these, so they stay unset for now.
-            /// </summary>
             public bool UsesDafT { get; init; }
             public double IntrinsicConstant { get; init; }
             public double Parameter3 { get; init; }

@@ -99,11 +99,7 @@ namespace MelreTec.Services
 
             // R² is reported only for a fit whose convergence string is exactly "Converged".
             string rSquared = fit.ConvergenceString == "Converged" ? fit.RSquared.ToSignificantDigits(4) : "n/a";
-            // The Ross-Minton concentration fit carries [η] as its second parameter.
-            return new ModelFitSummary(fit.ModelFunctionName, fit.ConvergenceString, parameters, rSquared)
-            {
-                ApproxRh = fit.ModelType == ModelFitType.RossMinton && fit.ConvergenceString == "Converged" ? fit.ParamValues[1] : null
-            };
+            return new ModelFitSummary(fit.ModelFunctionName, fit.ConvergenceString, parameters, rSquared);
         }
         public void Convert(string xlsfile)
         {

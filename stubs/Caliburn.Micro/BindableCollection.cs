@@ -13,8 +13,6 @@ namespace Caliburn.Micro
     public interface IObservableCollection<T> : IList<T>, INotifyPropertyChangedEx, INotifyCollectionChanged
     {
         void AddRange(IEnumerable<T> items);
-
-        void RemoveRange(IEnumerable<T> items);
     }
 
     /// <summary>
@@ -103,28 +101,6 @@ namespace Caliburn.Micro
                 {
                     base.InsertItem(index, item);
                     index++;
-                }
-                IsNotifying = previous;
-                Refresh();
-            });
-        }
-
-        /// <summary>
-        /// Removes the items and raises one Reset.
-        /// </summary>
-        public virtual void RemoveRange(IEnumerable<T> items)
-        {
-            Execute.OnUIThread(() =>
-            {
-                bool previous = IsNotifying;
-                IsNotifying = false;
-                foreach (T item in items)
-                {
-                    int index = IndexOf(item);
-                    if (index >= 0)
-                    {
-                        base.RemoveItem(index);
-                    }
                 }
                 IsNotifying = previous;
                 Refresh();

@@ -10,7 +10,7 @@ namespace Caliburn.Micro
     /// <summary>
     /// Starts the framework: with an application, installs the UI-thread hook of Execute from its
     /// dispatcher and hooks its Startup and dispatcher exceptions; then takes the assemblies to search
-    /// for views, runs Configure and feeds IoC from GetInstance, GetAllInstances and BuildUp.
+    /// for views, runs Configure and feeds IoC from GetInstance.
     /// </summary>
     public class BootstrapperBase
     {
@@ -44,8 +44,6 @@ namespace Caliburn.Micro
 
             Configure();
             IoC.GetInstance = GetInstance;
-            IoC.GetAllInstances = GetAllInstances;
-            IoC.BuildUp = BuildUp;
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace Caliburn.Micro
     /// Runs actions on the UI thread. The bootstrapper installs the marshalling hook from the
     /// WPF dispatcher; until then every action runs at once on the calling thread.
     /// </summary>
-    public static class Execute
+    internal static class Execute
     {
         private static Action<Action> _onUIThread;
         private static Func<bool> _checkAccess;

@@ -1,12 +1,10 @@
 // Stands in for Caliburn.Micro 3: IoC (the service locator the bootstrapper feeds).
 using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace Caliburn.Micro
 {
     /// <summary>
-    /// Static access to the container; BootstrapperBase.Initialize sets the three functions.
+    /// Static access to the container; BootstrapperBase.Initialize sets GetInstance.
     /// </summary>
     public static class IoC
     {
@@ -18,30 +16,9 @@ namespace Caliburn.Micro
             throw new InvalidOperationException("IoC is not initialized.");
         };
 
-        /// <summary>
-        /// Gets all instances of a type.
-        /// </summary>
-        public static Func<Type, IEnumerable<object>> GetAllInstances = service =>
-        {
-            throw new InvalidOperationException("IoC is not initialized.");
-        };
-
-        /// <summary>
-        /// Injects dependencies into an existing instance.
-        /// </summary>
-        public static Action<object> BuildUp = instance =>
-        {
-            throw new InvalidOperationException("IoC is not initialized.");
-        };
-
         public static T Get<T>(string key = null)
         {
             return (T)GetInstance(typeof(T), key);
-        }
-
-        public static IEnumerable<T> GetAll<T>()
-        {
-            return GetAllInstances(typeof(T)).Cast<T>();
         }
     }
 }

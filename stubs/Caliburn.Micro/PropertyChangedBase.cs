@@ -1,6 +1,5 @@
 // Stands in for Caliburn.Micro 3: INotifyPropertyChangedEx and PropertyChangedBase.
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
@@ -61,20 +60,6 @@ namespace Caliburn.Micro
         public void NotifyOfPropertyChange<TProperty>(Expression<Func<TProperty>> property)
         {
             NotifyOfPropertyChange(GetMemberName(property));
-        }
-
-        /// <summary>
-        /// Sets the field and raises PropertyChanged when the value changed.
-        /// </summary>
-        public virtual bool Set<T>(ref T oldValue, T newValue, [CallerMemberName] string propertyName = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(oldValue, newValue))
-            {
-                return false;
-            }
-            oldValue = newValue;
-            NotifyOfPropertyChange(propertyName ?? string.Empty);
-            return true;
         }
 
         protected void OnPropertyChanged(PropertyChangedEventArgs e)

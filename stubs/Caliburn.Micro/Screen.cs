@@ -39,7 +39,7 @@ namespace Caliburn.Micro
         /// <summary>
         /// True once the first activation has run OnInitialize.
         /// </summary>
-        public bool IsInitialized { get; private set; }
+        private bool IsInitialized { get; set; }
 
         public event EventHandler<ActivationEventArgs> Activated;
 
@@ -53,15 +53,14 @@ namespace Caliburn.Micro
             {
                 return;
             }
-            bool initialized = false;
             if (!IsInitialized)
             {
-                IsInitialized = initialized = true;
+                IsInitialized = true;
                 OnInitialize();
             }
             IsActive = true;
             OnActivate();
-            Activated?.Invoke(this, new ActivationEventArgs { WasInitialized = initialized });
+            Activated?.Invoke(this, new ActivationEventArgs());
         }
 
         public void Deactivate(bool close)
@@ -70,10 +69,10 @@ namespace Caliburn.Micro
             {
                 return;
             }
-            AttemptingDeactivation?.Invoke(this, new DeactivationEventArgs { WasClosed = close });
+            AttemptingDeactivation?.Invoke(this, new DeactivationEventArgs());
             IsActive = false;
             OnDeactivate(close);
-            Deactivated?.Invoke(this, new DeactivationEventArgs { WasClosed = close });
+            Deactivated?.Invoke(this, new DeactivationEventArgs());
         }
 
         /// <summary>

@@ -61,17 +61,9 @@ namespace Caliburn.Micro
 
     public class ActivationEventArgs : EventArgs
     {
-        /// <summary>
-        /// True when this activation also initialized the screen.
-        /// </summary>
-        public bool WasInitialized { get; set; }
     }
 
     public class DeactivationEventArgs : EventArgs
     {
-        /// <summary>
-        /// True when the screen was closed.
-        /// </summary>
-        public bool WasClosed { get; set; }
     }
 }

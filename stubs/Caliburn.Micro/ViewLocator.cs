@@ -31,7 +31,7 @@ namespace Caliburn.Micro
         /// <summary>
         /// The view type for the model type, or null when none is found.
         /// </summary>
-        public static Type LocateTypeForModelType(Type modelType)
+        internal static Type LocateTypeForModelType(Type modelType)
         {
             string name = modelType.Name;
             if (name.EndsWith("ViewModel", StringComparison.Ordinal))

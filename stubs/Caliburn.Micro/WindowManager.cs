@@ -4,21 +4,18 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 
 namespace Caliburn.Micro
 {
     /// <summary>
-    /// Shows view models in windows, dialogs and popups.
+    /// Shows view models in windows and dialogs.
     /// </summary>
     public interface IWindowManager
     {
         bool? ShowDialog(object rootModel, object context = null, IDictionary<string, object> settings = null);
 
         void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null);
-
-        void ShowPopup(object rootModel, object context = null, IDictionary<string, object> settings = null);
     }
 
     /// <summary>
@@ -42,29 +39,6 @@ namespace Caliburn.Micro
         public virtual void ShowWindow(object rootModel, object context = null, IDictionary<string, object> settings = null)
         {
             CreateWindow(rootModel, false, context, settings).Show();
-        }
-
-        /// <summary>
-        /// Shows the model in a popup at the mouse; the popup closes when it loses focus.
-        /// </summary>
-        public virtual void ShowPopup(object rootModel, object context = null, IDictionary<string, object> settings = null)
-        {
-            UIElement view = WpfViews.CreateView(rootModel);
-            WpfViews.SetModel(view, rootModel);
-            Popup popup = new Popup
-            {
-                Child = view,
-                Placement = PlacementMode.MousePoint,
-                StaysOpen = false
-            };
-            ApplySettings(popup, settings);
-            (rootModel as IViewAware)?.AttachView(popup, context);
-            (rootModel as IActivate)?.Activate();
-            if (rootModel is IDeactivate deactivate)
-            {
-                popup.Closed += (sender, e) => deactivate.Deactivate(true);
-            }
-            popup.IsOpen = true;
         }
 
         protected virtual Window CreateWindow(object rootModel, bool isDialog, object context, IDictionary<string, object> settings)

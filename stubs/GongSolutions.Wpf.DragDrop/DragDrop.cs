@@ -1,6 +1,6 @@
 // Stand-in for the DragDrop attached properties of the GongSolutions.Wpf.DragDrop library, which
 // is not available here. IsDragSource and IsDropTarget hand an element's drag and drop (WPF drag
-// events) to a handler: DragHandler / DropHandler when set, otherwise the element's DataContext.
+// events) to the element's DataContext.
 using System;
 using System.Windows;
 using System.Windows.Input;
@@ -26,12 +26,6 @@ namespace GongSolutions.Wpf.DragDrop
         public static readonly DependencyProperty IsDropTargetProperty = DependencyProperty.RegisterAttached(
             "IsDropTarget", typeof(bool), typeof(DragDrop), new PropertyMetadata(false, OnIsDropTargetChanged));
 
-        public static readonly DependencyProperty DragHandlerProperty = DependencyProperty.RegisterAttached(
-            "DragHandler", typeof(IDragSource), typeof(DragDrop));
-
-        public static readonly DependencyProperty DropHandlerProperty = DependencyProperty.RegisterAttached(
-            "DropHandler", typeof(IDropTarget), typeof(DragDrop));
-
         public static bool GetIsDragSource(UIElement target) => (bool)target.GetValue(IsDragSourceProperty);
 
         public static void SetIsDragSource(UIElement target, bool value) => target.SetValue(IsDragSourceProperty, value);
@@ -39,14 +33,6 @@ namespace GongSolutions.Wpf.DragDrop
         public static bool GetIsDropTarget(UIElement target) => (bool)target.GetValue(IsDropTargetProperty);
 
         public static void SetIsDropTarget(UIElement target, bool value) => target.SetValue(IsDropTargetProperty, value);
-
-        public static IDragSource GetDragHandler(UIElement target) => (IDragSource)target.GetValue(DragHandlerProperty);
-
-        public static void SetDragHandler(UIElement target, IDragSource value) => target.SetValue(DragHandlerProperty, value);
-
-        public static IDropTarget GetDropHandler(UIElement target) => (IDropTarget)target.GetValue(DropHandlerProperty);
-
-        public static void SetDropHandler(UIElement target, IDropTarget value) => target.SetValue(DropHandlerProperty, value);
 
         private static void OnIsDragSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -99,7 +85,7 @@ namespace GongSolutions.Wpf.DragDrop
                 return;
 
             _dragStart = null;
-            IDragSource handler = GetDragHandler(element) ?? element.DataContext as IDragSource;
+            IDragSource handler = element.DataContext as IDragSource;
             var dragInfo = new DragInfo(_dragItem);
             if (handler == null || !handler.CanStartDrag(dragInfo))
                 return;
@@ -128,7 +114,7 @@ namespace GongSolutions.Wpf.DragDrop
         private static IDropTarget DropHandlerOf(object sender)
         {
             var element = (FrameworkElement)sender;
-            return GetDropHandler(element) ?? element.DataContext as IDropTarget;
+            return element.DataContext as IDropTarget;
         }
 
         private static DropInfo MakeDropInfo(object sender, DragEventArgs e)

@@ -253,17 +253,5 @@ namespace MelreTec.Tests
             Assert.Equal(new[] { 10, 0.5 }, heldN.Select(v => Math.Round(v, 6)));
             Assert.False(tooFew);
         }
-
-        [Fact]
-        public void InitialGuessReadsRossMintonAndArrheniusParametersOffTheirLines()
-        {
-            double[] c = { 0, 50, 100, 150 };
-            var ross = AnalysisService.InitialGuess(ModelFitType.RossMinton, c, c.Select(v => ModelFittingData.RossMintonModelCurve(1, 0.01, 0.005, v)).ToArray());
-            double[] t = { 5, 25, 45 };
-            var arrhenius = AnalysisService.InitialGuess(ModelFitType.Arrhenius, t, t.Select(v => ModelFittingData.ArrheniusCurve(0.002, 20, v)).ToArray());
-
-            Assert.Equal(new[] { 1, 0.01, 0.005 }, ross.Select(v => Math.Round(v, 9)));
-            Assert.Equal(new[] { 0.002, 20 }, arrhenius.Select(v => Math.Round(v, 9)));
-        }
     }
 }

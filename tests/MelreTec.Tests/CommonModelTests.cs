@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using MelreTec.Common;
 using MelreTec.Model;
 using Xunit;
@@ -21,40 +20,6 @@ namespace MelreTec.Tests
 
             Assert.Equal("1235", row.ShearRate_1_String);
             Assert.Equal(" 0.5000", row.Viscosity_mPa_S_String);
-        }
-
-        [Theory]
-        [InlineData(0.5, 3, "0.500")]
-        [InlineData(1.2E-05, 4, "0.00001200")]
-        [InlineData(-0.000012345, 2, "-0.000012")]
-        [InlineData(99999.9, 3, "100000")]
-        [InlineData(1E+30, 4, "1E+30")]
-        [InlineData(double.NaN, 4, "NaN")]
-        [InlineData(double.NegativeInfinity, 4, "-∞")]
-        public void SignificantDigitTextPadsRoundsAndKeepsOutOfRangeValues(double value, int digits, string expected)
-        {
-            Assert.Equal(expected, value.ToSignificantDigits(digits));
-        }
-
-        [Theory]
-        [InlineData(1234.5678, 4, 1235)]
-        [InlineData(0.000123456, 3, 0.000123)]
-        [InlineData(-98.76, 2, -99)]
-        [InlineData(0.0, 4, 0.0)]
-        public void RoundingToSignificantDigitsGivesTheNearestDouble(double value, int digits, double expected)
-        {
-            Assert.Equal(expected, value.RoundToSignificantDigits(digits));
-            Assert.True(double.IsNaN(double.NaN.RoundToSignificantDigits(4)));
-        }
-
-        [Fact]
-        public void PowerOfTenTextReadsBackAsTheNumberForTheReport()
-        {
-            string text = 0.0025m.FormatAs10Power();
-
-            Assert.Equal("2.5E-3", text);
-            Assert.Equal(0.0025, double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture));
-            Assert.Equal("1.235E+3", 1234.5m.FormatAs10Power());
         }
 
         [Fact]

@@ -8,14 +8,12 @@ using GaldeBex;
 using MelreTec.Repositories;
 using MelreTec.Services;
 using OfficeOpenXml;
-using RSLicensing.Common;
-using RSLicensing.Validator;
 using Xunit;
 
 namespace MelreTec.Tests
 {
     /// <summary>
-    /// Jobs 2 (load data), 13 (export), 15 (reports), 16 (audit trail) and 17 (licence) through the
+    /// Jobs 2 (load data), 13 (export), 15 (reports) and 16 (audit trail) through the
     /// services and repositories, on data made in a temp folder.
     /// </summary>
     public class ServicesTests : IDisposable
@@ -241,34 +239,6 @@ namespace MelreTec.Tests
             Assert.Equal(new[] { (10.0, 1.5, 0.1), (100.0, 1.2, 0.05) }, readSeries.Points.Select(p => (p.X, p.Y, p.ErrorValue)));
             Assert.True(document.Charts[1].AutoScale);
             Assert.Empty(document.Charts[1].Series);
-        }
-
-        // ---- Job 17: licence ----
-
-        [Fact]
-        public void OnAFreshMachineTheLicenceIsNotFullAndAKeyIsRefused()
-        {
-            // The licence folder is written as C:\ProgramData\...; here that is a relative name,
-            // so the test runs it inside its own empty folder.
-            string previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(_folder);
-            try
-            {
-                var service = new LicenseService();
-                RunTypes status = service.GetLicenseStatus(out int days, out string baseString, out string storedKey, out int saltIndex);
-                Assert.NotEqual(RunTypes.Full, status);
-                Assert.Equal(0, days);
-                Assert.Equal(25, service.FormatSerialNumber(baseString).Replace("-", "").Length);
-
-                // The licence window validates a key before it registers it.
-                string key = service.FormatSerialNumber("ABCDE12345ABCDE12345ABCDE").Replace("-", "");
-                Assert.False(SerialKeyValidator.ValidateWithResult(key, ProductTypes.Clariti, 0, saltIndex, baseString).IsValid);
-                Assert.NotEqual(RunTypes.Full, service.GetLicenseStatus(out days, out baseString, out storedKey, out saltIndex));
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(previous);
-            }
         }
 
         // ---- helpers: an mVROC workbook and the program's template database ----

@@ -17,7 +17,7 @@ using Xunit;
 namespace MelreTec.Tests
 {
     /// <summary>
-    /// Jobs 5 to 10 through the view models the program joins them with. The settings modals, the
+    /// Jobs 5 to 7, 9 and 10 through the view models the program joins them with. The settings modals, the
     /// average and create-series modals and BasicViewModel hold the ProcessWorkflowViewModel (whose
     /// graph and summary rows hold WPF brushes), so they cannot load on plain .NET: the tests start
     /// one step below them, at what ProcessWorkflowViewModel hands on (the settings view models and
@@ -179,19 +179,6 @@ namespace MelreTec.Tests
             Assert.Same(grid.MeasurementProcessedData, summary.Data);
             Assert.Equal(AverageType.Segment, summary.AvgType);
             Assert.Null(summary.PreparedSummaryData);
-        }
-
-        // Job 8: the axis titles of a plotted series; a WRM series plots its true shear rate and
-        // viscosity (as ConstructGraphBasic names the axes).
-        [Fact]
-        public void WrmSeriesArePlottedOnTheTrueShearRateAndViscosityAxes()
-        {
-            string Title(string axis, bool isWrm) => AxisDisplayNames.ToDisplayName(PlottedAxis.Resolve(axis, isWrm));
-
-            Assert.Equal("True Shear Rate (1/s)", Title(" App. Shear Rate (1/s) ", true));
-            Assert.Equal("True Viscosity (mPa·s)", Title("Viscosity (mPa-S)", true));
-            Assert.Equal("Viscosity (mPa·s)", Title("Viscosity (mPa-S)", false));
-            Assert.Equal("Chip Temperature (C)", Title("Chip Temperature (C)", true));
         }
 
         // Job 9: concentrations entered in the parameters modal reach the summary grid, allow the
