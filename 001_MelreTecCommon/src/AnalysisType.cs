@@ -11,6 +11,10 @@ namespace MelreTec.Common
         /// <summary>Intrinsic viscosity: Huggins, Kraemer, Martin and single-point series.</summary>
         IntrinsicViscosity,
         /// <summary>Injectability: injection force (IF) series.</summary>
-        Injectability
+        Injectability,
+        /// <summary>Small-amplitude oscillatory shear.</summary>
+        SAOS,
+        /// <summary>Stress growth.</summary>
+        STRESS_GROWTH
     }
 }

@@ -78,7 +78,7 @@ public sealed class AxisScaleSettings
         if (group == null)
         {
             // Without a group, SAOS gets a log axis and other analyses a linear one.
-            return Default(analysisType == AnalysisType.Basic);
+            return Default(analysisType == AnalysisType.SAOS);
         }
 
         var settings = isXAxis
@@ -102,7 +102,7 @@ public sealed class AxisScaleSettings
         // Stress growth plotted against inverse Kelvin always gets a log Y axis, whatever flag is
         // stored.
         if (!isXAxis &&
-            analysisType == AnalysisType.Basic &&
+            analysisType == AnalysisType.STRESS_GROWTH &&
             (group.XAxisDataType?.Contains("Inverse Kelvin") ?? false))
         {
             settings = settings.WithLogarithmic(true);
