@@ -11,27 +11,8 @@ using Xunit;
 namespace MelreTec.Tests
 {
     /// <summary>Job 15 (reports): the GaldeBex side, from a report database to report.html and the signed PDF.</summary>
-    public class ReportTests : IDisposable
+    public class ReportTests : TempFolderTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "melretec-report-" + Guid.NewGuid().ToString("N"));
-
-        public ReportTests()
-        {
-            Directory.CreateDirectory(_folder);
-        }
-
-        public void Dispose()
-        {
-            SQLiteConnection.ClearAllPools();
-            try
-            {
-                Directory.Delete(_folder, true);
-            }
-            catch (IOException)
-            {
-            }
-        }
-
         private string MakeDatabase(params string[] sql)
         {
             string path = Path.Combine(_folder, "report.db");

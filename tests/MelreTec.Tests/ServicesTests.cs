@@ -16,27 +16,8 @@ namespace MelreTec.Tests
     /// Jobs 2 (load data), 13 (export), 15 (reports) and 16 (audit trail) through the
     /// services and repositories, on data made in a temp folder.
     /// </summary>
-    public class ServicesTests : IDisposable
+    public class ServicesTests : TempFolderTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "melretec-services-" + Guid.NewGuid().ToString("N"));
-
-        public ServicesTests()
-        {
-            Directory.CreateDirectory(_folder);
-        }
-
-        public void Dispose()
-        {
-            SQLiteConnection.ClearAllPools();
-            try
-            {
-                Directory.Delete(_folder, true);
-            }
-            catch (IOException)
-            {
-            }
-        }
-
         // ---- Job 16: audit trail ----
 
         [Fact]

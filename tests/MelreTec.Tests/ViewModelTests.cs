@@ -25,64 +25,11 @@ namespace MelreTec.Tests
     [Collection("ServiceLocator")]
     public class ViewModelTests
     {
-        private sealed class Recorder<T> : IHandle<T>
-        {
-            public readonly List<T> Messages = new List<T>();
-
-            public void Handle(T message) => Messages.Add(message);
-        }
-
-        /// <summary>Keeps the audit events in memory instead of the machine-wide audit database.</summary>
-        private sealed class MemoryAudit : IAuditRepository
-        {
-            public readonly List<string> EventTypes = new List<string>();
-
-            public void EnsureDatabaseExists() { }
-            public void CloseConnection() { }
-            public void AddAuditEvent(string eventType, string userName, string description, string additionalInfo = null) => EventTypes.Add(eventType);
-            public void AddAuditEvents(IEnumerable<(string EventType, string Description)> events, string userName) => EventTypes.AddRange(events.Select(e => e.EventType));
-            public System.Data.DataTable GetAuditEvents(DateTime startDate, DateTime endDate, string eventType = null, int limit = 0, int offset = 0, int maxId = 0) => new System.Data.DataTable();
-            public int GetAuditEventCount(DateTime startDate, DateTime endDate, string eventType = null, int maxId = 0) => EventTypes.Count;
-            public int GetLatestAuditEventId() => EventTypes.Count;
-        }
-
-        /// <summary>The container the view models resolve their services from.</summary>
-        private sealed class Locator : ServiceLocatorImplBase
-        {
-            private readonly Dictionary<Type, object> _services;
-
-            public Locator(Dictionary<Type, object> services) => _services = services;
-
-            protected override object DoGetInstance(Type serviceType, string key) => _services[serviceType];
-
-            protected override IEnumerable<object> DoGetAllInstances(Type serviceType) => new[] { _services[serviceType] };
-        }
-
-        private static MemoryAudit UseServices(IAnalysisService analysisService = null)
-        {
-            var audit = new MemoryAudit();
-            var services = new Dictionary<Type, object>
-            {
-                [typeof(IAuditRepository)] = audit,
-                [typeof(IAnalysisService)] = analysisService ?? new AnalysisService(),
-                [typeof(IBusyService)] = new BusyService(),
-            };
-            ServiceLocator.SetLocatorProvider(() => new Locator(services));
-            return audit;
-        }
-
-        /// <summary>Runs a command whose last step closes its window; only that step may fail here.</summary>
-        private static void ExecuteUpToWindowClose(System.Windows.Input.ICommand command)
-        {
-            var error = Record.Exception(() => command.Execute(null));
-            Assert.True(error == null || error is FileNotFoundException, error?.ToString());
-        }
-
         // Job 12: needle picked from the ISO 9626 table, then the injection calculator.
         [Fact]
         public void NeedlePickedFromIsoTableFeedsTheInjectionCalculator()
         {
-            var audit = UseServices();
+            var audit = Locator.UseServices();
             var events = new EventAggregator();
             var committed = new Recorder<InjectionSettingsCommittedEvent>();
             events.Subscribe(committed);
@@ -122,7 +69,7 @@ namespace MelreTec.Tests
         [Fact]
         public void InjectionCalculatorWithoutNeedleSizesShowsNoTime()
         {
-            UseServices();
+            Locator.UseServices();
             var settings = new InjectionSettingsViewModel(new EventAggregator());
             // The needle length and barrel ID start unset.
             var calculator = new InjectionCalculatorViewModel(new AnalysisService(), 10.0, 20.0, settings.InjectionSettings);
@@ -190,7 +137,7 @@ namespace MelreTec.Tests
             // Three rows and the spare row for the next entry.
             Assert.Equal(4, entry.Rows.Count);
 
-            ExecuteUpToWindowClose(entry.ProceedClicked);
+            Locator.ExecuteUpToWindowClose(entry.ProceedClicked);
 
             var data = Assert.Single(loaded.Messages).Data;
             Assert.Equal(new[] { 1, 2, 1 }, data.Select(r => r.Segment));
@@ -225,7 +172,7 @@ namespace MelreTec.Tests
         [Fact]
         public void DatabaseSelectionCountsVisibleAndHiddenChoices()
         {
-            UseServices();
+            Locator.UseServices();
             var import = new ImportDatabaseModalViewModel(new EventAggregator());
             var databases = new[] { "Run A", "Run B", "Run C", "Run D" }
                 .Select(name => new DatabaseEntry(name, Path.Combine(Path.GetTempPath(), name + ".db"))).ToList();
@@ -294,7 +241,7 @@ namespace MelreTec.Tests
             options.ProcessingTypeArray[1] = false;
             options.ProcessingTypeArray[2] = true;
             options.ApplyWRM = true;
-            ExecuteUpToWindowClose(options.SaveCloseClicked);
+            Locator.ExecuteUpToWindowClose(options.SaveCloseClicked);
 
             Assert.Equal("Express Settings: R2Filter=False, Reprocess=True, WRM=True, GenIF=True", stored.ToString());
         }

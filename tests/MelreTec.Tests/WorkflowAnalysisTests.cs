@@ -27,52 +27,6 @@ namespace MelreTec.Tests
     [Collection("ServiceLocator")]
     public class WorkflowAnalysisTests
     {
-        private sealed class Recorder<T> : IHandle<T>
-        {
-            public readonly List<T> Messages = new List<T>();
-
-            public void Handle(T message) => Messages.Add(message);
-        }
-
-        /// <summary>Keeps the audit events in memory instead of the machine-wide audit database.</summary>
-        private sealed class MemoryAudit : IAuditRepository
-        {
-            public readonly List<(string Type, string Description)> Events = new List<(string, string)>();
-
-            public void EnsureDatabaseExists() { }
-            public void CloseConnection() { }
-            public void AddAuditEvent(string eventType, string userName, string description, string additionalInfo = null) => Events.Add((eventType, description));
-            public void AddAuditEvents(IEnumerable<(string EventType, string Description)> events, string userName) => Events.AddRange(events);
-            public System.Data.DataTable GetAuditEvents(DateTime startDate, DateTime endDate, string eventType = null, int limit = 0, int offset = 0, int maxId = 0) => new System.Data.DataTable();
-            public int GetAuditEventCount(DateTime startDate, DateTime endDate, string eventType = null, int maxId = 0) => Events.Count;
-            public int GetLatestAuditEventId() => Events.Count;
-        }
-
-        private sealed class Locator : ServiceLocatorImplBase
-        {
-            private readonly IAuditRepository _audit;
-
-            public Locator(IAuditRepository audit) => _audit = audit;
-
-            protected override object DoGetInstance(Type serviceType, string key) => _audit;
-
-            protected override IEnumerable<object> DoGetAllInstances(Type serviceType) => new object[] { _audit };
-        }
-
-        private static MemoryAudit UseAudit()
-        {
-            var audit = new MemoryAudit();
-            ServiceLocator.SetLocatorProvider(() => new Locator(audit));
-            return audit;
-        }
-
-        /// <summary>Runs a command whose last step closes its window; only that step may fail here.</summary>
-        private static void ExecuteUpToWindowClose(System.Windows.Input.ICommand command)
-        {
-            var error = Record.Exception(() => command.Execute(null));
-            Assert.True(error == null || error is FileNotFoundException, error?.ToString());
-        }
-
         private static MeasurementProcessedData Segment(int segment, double rSquared, int priming = 0, double viscosity = 10) => new MeasurementProcessedData
         {
             ID = "J1", RunID = 1, Segment = segment, RSquareSlopFit = rSquared, Priming = priming, Viscosity_mPa_S = viscosity,
@@ -159,7 +113,7 @@ namespace MelreTec.Tests
         [Fact]
         public void AverageSettingsAreAuditedAndTheSummaryRequestCarriesTheGridRows()
         {
-            var audit = UseAudit();
+            var audit = Locator.UseServices();
             var events = new EventAggregator();
             var summaries = new Recorder<SummaryEvent>();
             events.Subscribe(summaries);
@@ -167,7 +121,7 @@ namespace MelreTec.Tests
             var average = new AverageModalViewModel();
 
             average.ResetToDefaultsClicked.Execute(null);
-            ExecuteUpToWindowClose(average.ApplyClicked);
+            Locator.ExecuteUpToWindowClose(average.ApplyClicked);
 
             Assert.True(average.IsContinueClicked && average.GroupByMargin);
             Assert.Equal(("SegmentAveragingSettingsChanged", "Updated segment averaging settings: Group by margin, Shear Rate margin: 1%, Temperature margin: 0.1°C"),
@@ -186,7 +140,7 @@ namespace MelreTec.Tests
         [Fact]
         public void EnteredConcentrationsReachTheSummaryGridAndFitALineWhenTheQuadraticTermIsFixed()
         {
-            var audit = UseAudit();
+            var audit = Locator.UseServices();
             var events = new EventAggregator();
             var summaryGrid = new SummaryDataGridViewModel(events, new AnalysisService());
             var parameters = EnterParametersModalViewModel.CreateHeaderRows();
@@ -197,7 +151,7 @@ namespace MelreTec.Tests
             {
                 modal.AnalysisParameters[i + 2].SecondColumn = new[] { "0", "5", "10" }[i];
             }
-            ExecuteUpToWindowClose(modal.ContinueClicked);
+            Locator.ExecuteUpToWindowClose(modal.ContinueClicked);
 
             Assert.False(modal.DoNotSave);
             Assert.Contains(audit.Events, e => e.Type == "ParametersUpdated");
@@ -217,7 +171,7 @@ namespace MelreTec.Tests
         [Fact]
         public void SeriesNameMustBeNewNotBlankAndFreeOfDerivedSeriesTags()
         {
-            var audit = UseAudit();
+            var audit = Locator.UseServices();
             var modal = new SeriesNameModalViewModel(new List<string> { "Run A", "Run A (WRM)" });
 
             foreach (var (name, error) in new[] { ("Run A", "You cannot have duplicate series names."), ("", "You cannot have a blank series name."),
@@ -229,7 +183,7 @@ namespace MelreTec.Tests
             }
 
             modal.SeriesName = "Run B";
-            ExecuteUpToWindowClose(modal.ContinueClicked);
+            Locator.ExecuteUpToWindowClose(modal.ContinueClicked);
 
             Assert.Equal((false, true), (modal.IsError, modal.IsValid));
             Assert.Equal("Graph Created", Assert.Single(audit.Events).Type);

@@ -31,84 +31,14 @@ namespace MelreTec.Tests
     /// settings test of ViewModelTests.
     /// </summary>
     [Collection("ServiceLocator")]
-    public class WorkflowOutputTests : IDisposable
+    public class WorkflowOutputTests : TempFolderTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "melretec-output-" + Guid.NewGuid().ToString("N"));
-
-        public WorkflowOutputTests()
-        {
-            Directory.CreateDirectory(_folder);
-        }
-
-        public void Dispose()
-        {
-            SQLiteConnection.ClearAllPools();
-            try
-            {
-                Directory.Delete(_folder, true);
-            }
-            catch (IOException)
-            {
-            }
-        }
-
-        private sealed class Recorder<T> : IHandle<T>
-        {
-            public readonly List<T> Messages = new List<T>();
-
-            public void Handle(T message) => Messages.Add(message);
-        }
-
-        /// <summary>Keeps the audit events in memory instead of the machine-wide audit database.</summary>
-        private sealed class MemoryAudit : IAuditRepository
-        {
-            public readonly List<string> EventTypes = new List<string>();
-
-            public void EnsureDatabaseExists() { }
-            public void CloseConnection() { }
-            public void AddAuditEvent(string eventType, string userName, string description, string additionalInfo = null) => EventTypes.Add(eventType);
-            public void AddAuditEvents(IEnumerable<(string EventType, string Description)> events, string userName) => EventTypes.AddRange(events.Select(e => e.EventType));
-            public System.Data.DataTable GetAuditEvents(DateTime startDate, DateTime endDate, string eventType = null, int limit = 0, int offset = 0, int maxId = 0) => new System.Data.DataTable();
-            public int GetAuditEventCount(DateTime startDate, DateTime endDate, string eventType = null, int maxId = 0) => EventTypes.Count;
-            public int GetLatestAuditEventId() => EventTypes.Count;
-        }
-
-        private sealed class Locator : ServiceLocatorImplBase
-        {
-            private readonly Dictionary<Type, object> _services;
-
-            public Locator(Dictionary<Type, object> services) => _services = services;
-
-            protected override object DoGetInstance(Type serviceType, string key) => _services[serviceType];
-
-            protected override IEnumerable<object> DoGetAllInstances(Type serviceType) => new[] { _services[serviceType] };
-        }
-
-        private static MemoryAudit UseServices()
-        {
-            var audit = new MemoryAudit();
-            var services = new Dictionary<Type, object>
-            {
-                [typeof(IAuditRepository)] = audit,
-                [typeof(IAnalysisService)] = new AnalysisService(),
-            };
-            ServiceLocator.SetLocatorProvider(() => new Locator(services));
-            return audit;
-        }
-
-        /// <summary>Runs a command whose last step closes its window; only that step may fail here.</summary>
-        private static void ExecuteUpToWindowClose(System.Windows.Input.ICommand command)
-        {
-            var error = Record.Exception(() => command.Execute(null));
-            Assert.True(error == null || error is FileNotFoundException, error?.ToString());
-        }
-
         // Job 11: the molecular weight of IntrinsicSettingsView goes to IntrinsicAnalysisWorkflowViewModel
         // as IntrinsicPlotConfigurationEvent; the view's commit (Enter or focus loss) audits a change once.
         [Fact]
         public void MolecularWeightIsPublishedForTheIvPlotAndAuditedOncePerChange()
         {
-            var audit = UseServices();
+            var audit = Locator.UseServices();
             var events = new EventAggregator();
             var published = new Recorder<IntrinsicPlotConfigurationEvent>();
             events.Subscribe(published);
@@ -135,7 +65,7 @@ namespace MelreTec.Tests
         [Fact]
         public void InjectionSettingsClassifyANewtonianSampleAndDeriveRateAndForce()
         {
-            UseServices();
+            Locator.UseServices();
             var settings = new InjectionSettingsViewModel(new EventAggregator());
             var injection = settings.InjectionSettings;
             injection.NeedleLength = 12.7;
@@ -184,7 +114,7 @@ namespace MelreTec.Tests
             options.SortByShear = false;
             Assert.False(options.IsSortingSelectionValid);
             options.SortOff = true;
-            ExecuteUpToWindowClose(options.ContinueClicked);
+            Locator.ExecuteUpToWindowClose(options.ContinueClicked);
             Assert.True(options.IsContinueClicked);
 
             var chart = new ReportChartData { Slot = "A", XAxisTitle = "Shear Rate (1/s)", YAxisTitle = "Viscosity (mPa s)" };
@@ -260,7 +190,7 @@ namespace MelreTec.Tests
             setup.Title = "Batch 7 (checked)";
             setup.XAxisTitle = "Wall shear rate (1/s)";
             setup.AutoScaleGraph = false;
-            ExecuteUpToWindowClose(setup.CreateClicked);
+            Locator.ExecuteUpToWindowClose(setup.CreateClicked);
             Assert.True(setup.IsValid);
             Assert.Null(setup.IncludedSeriesIds);
 

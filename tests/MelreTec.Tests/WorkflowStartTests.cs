@@ -29,14 +29,12 @@ namespace MelreTec.Tests
     /// drives, and the theme store the menu reads and writes.
     /// </summary>
     [Collection("ServiceLocator")]
-    public class WorkflowStartTests : IDisposable
+    public class WorkflowStartTests : TempFolderTests
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "melretec-workflow-" + Guid.NewGuid().ToString("N"));
         private readonly IUnityContainer _container;
 
         public WorkflowStartTests()
         {
-            Directory.CreateDirectory(_folder);
             // As MelreTecBootstrapper.Configure registers the services these view models take, in a
             // container of their own (MelreTecServiceLocator's first use is StartTests' subject).
             var locator = new UnityServiceLocator(new UnityContainer());
@@ -47,24 +45,10 @@ namespace MelreTec.Tests
             ServiceLocator.SetLocatorProvider(() => locator);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             _container.Resolve<IAuditRepository>().CloseConnection();
-            SQLiteConnection.ClearAllPools();
-            try
-            {
-                Directory.Delete(_folder, true);
-            }
-            catch (IOException)
-            {
-            }
-        }
-
-        private sealed class Recorder<T> : IHandle<T>
-        {
-            public readonly List<T> Messages = new List<T>();
-
-            public void Handle(T message) => Messages.Add(message);
+            base.Dispose();
         }
 
         private static void WaitFor(Func<bool> done)
