@@ -1,18 +1,23 @@
-// Plain stand-in for the DevExpress WPF data grid. It draws no rows; it keeps its items source,
-// columns, view and selection (mirrored into a bound SelectedItems list), and answers row questions
-// with row handle = list index (this stand-in neither sorts, groups nor filters, so every row is
-// visible in list order).
+// Plain stand-in for the DevExpress WPF data grid. It shows its rows in a plain WPF DataGrid: one column
+// per GridColumn (a text column bound to FieldName, editable where the row's property is writable and
+// the view's ShowingEditor lets it; with a CellTemplate, the template over a cell object whose
+// RowData.Row is the row). It keeps its items source, columns, view and selection (mirrored into a bound
+// SelectedItems list and both ways into the DataGrid, whose current row is the view's focused row), and
+// answers row questions with row handle = list index (this stand-in neither sorts, groups nor filters,
+// so every row is visible in list order).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace DevExpress.Xpf.Grid
 {
-    public class GridControl : Control
+    public class GridControl : ContentControl
     {
         public static readonly DependencyProperty ItemsSourceProperty =
             DependencyProperty.Register(nameof(ItemsSource), typeof(object), typeof(GridControl),
@@ -26,7 +31,9 @@ namespace DevExpress.Xpf.Grid
             DependencyProperty.Register(nameof(SelectedItems), typeof(IList), typeof(GridControl));
 
         public static readonly DependencyProperty SelectionModeProperty =
-            DependencyProperty.Register(nameof(SelectionMode), typeof(MultiSelectMode), typeof(GridControl));
+            DependencyProperty.Register(nameof(SelectionMode), typeof(MultiSelectMode), typeof(GridControl),
+                new PropertyMetadata(MultiSelectMode.None, (d, e) => ((GridControl)d)._dataGrid.SelectionMode =
+                    (MultiSelectMode)e.NewValue == MultiSelectMode.Row ? DataGridSelectionMode.Extended : DataGridSelectionMode.Single));
 
         public static readonly DependencyProperty CurrentItemProperty =
             DependencyProperty.Register(nameof(CurrentItem), typeof(object), typeof(GridControl));
@@ -37,9 +44,24 @@ namespace DevExpress.Xpf.Grid
 
         private readonly List<int> _selectedRowHandles = new List<int>();
 
+        private readonly DataGrid _dataGrid = new DataGrid
+        {
+            AutoGenerateColumns = false,
+            CanUserAddRows = false,
+            CanUserDeleteRows = false,
+            CanUserSortColumns = false,
+            SelectionMode = DataGridSelectionMode.Single
+        };
+
         public GridControl()
         {
             Columns = new ObservableCollection<GridColumn>();
+            Columns.CollectionChanged += (sender, e) => ShowColumns();
+            _dataGrid.SetBinding(DataGrid.CurrentItemProperty, new Binding(nameof(CurrentItem)) { Source = this, Mode = BindingMode.TwoWay });
+            _dataGrid.CurrentCellChanged += DataGrid_CurrentCellChanged;
+            _dataGrid.SelectionChanged += DataGrid_SelectionChanged;
+            _dataGrid.BeginningEdit += DataGrid_BeginningEdit;
+            Content = _dataGrid;
         }
 
         public event RoutedEventHandler FilterChanged
@@ -138,6 +160,7 @@ namespace DevExpress.Xpf.Grid
                 {
                     SelectedItems.Add(row);
                 }
+                ShowRowSelection(row, true);
             }
         }
 
@@ -148,7 +171,9 @@ namespace DevExpress.Xpf.Grid
         {
             if (_selectedRowHandles.Remove(rowHandle))
             {
-                SelectedItems?.Remove(GetRow(rowHandle));
+                object row = GetRow(rowHandle);
+                SelectedItems?.Remove(row);
+                ShowRowSelection(row, false);
             }
         }
 
@@ -191,10 +216,105 @@ namespace DevExpress.Xpf.Grid
         {
         }
 
+        private void ShowColumns()
+        {
+            _dataGrid.Columns.Clear();
+            foreach (GridColumn column in Columns)
+            {
+                _dataGrid.Columns.Add(column.CreateShownColumn());
+            }
+        }
+
+        /// <summary>
+        /// Shows a selection change made by code in the DataGrid, unless the DataGrid shows it already.
+        /// </summary>
+        private void ShowRowSelection(object row, bool selected)
+        {
+            if (_dataGrid.SelectionMode == DataGridSelectionMode.Single)
+            {
+                if (selected || ReferenceEquals(_dataGrid.SelectedItem, row))
+                {
+                    _dataGrid.SelectedItem = selected ? row : null;
+                }
+            }
+            else if (!selected)
+            {
+                _dataGrid.SelectedItems.Remove(row);
+            }
+            else if (!_dataGrid.SelectedItems.Contains(row))
+            {
+                _dataGrid.SelectedItems.Add(row);
+            }
+        }
+
+        /// <summary>
+        /// A user's selection in the DataGrid goes through SelectItem/UnselectItem (a row the view's CanSelectRow
+        /// refuses is taken back); a change the grid already holds, as one made by code, is passed over.
+        /// </summary>
+        private void DataGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource == _dataGrid)
+            {
+                HandOver(e.RemovedItems, false);
+                HandOver(e.AddedItems, true);
+            }
+        }
+
+        private void HandOver(IList rows, bool selected)
+        {
+            foreach (object row in rows)
+            {
+                int rowHandle = _dataGrid.Items.IndexOf(row);
+                if (!selected)
+                {
+                    UnselectItem(rowHandle);
+                }
+                else if (!_selectedRowHandles.Contains(rowHandle) && (View as TableView)?.AllowsSelecting(row) == false)
+                {
+                    ShowRowSelection(row, false);
+                }
+                else
+                {
+                    SelectItem(rowHandle);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The DataGrid's current row is the focused row and, where one row at a time is selected, the selected row.
+        /// </summary>
+        private void DataGrid_CurrentCellChanged(object sender, EventArgs e)
+        {
+            object row = _dataGrid.CurrentItem;
+            int rowHandle = _dataGrid.Items.IndexOf(row);
+            if (rowHandle < 0)
+            {
+                return;
+            }
+            _dataGrid.ScrollIntoView(row);
+            if (SelectionMode == MultiSelectMode.None)
+            {
+                _dataGrid.SelectedItem = row;
+            }
+            if (View != null)
+            {
+                View.FocusedRowHandle = rowHandle;
+            }
+        }
+
+        private void DataGrid_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
+        {
+            GridColumn column = Columns.First(c => c.ShownColumn == e.Column);
+            PropertyDescriptor property = TypeDescriptor.GetProperties(e.Row).Find(column.FieldName, false);
+            e.Cancel = property == null || property.IsReadOnly || (View as TableView)?.ShowEditor(column, e.Row) == false;
+        }
+
         private static void OnItemsSourceChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var grid = (GridControl)d;
             grid._selectedRowHandles.Clear();
+            grid._dataGrid.ItemsSource = e.NewValue as IEnumerable;
+            grid._dataGrid.SelectedItem = null;
             grid.ItemsSourceChanged?.Invoke(grid, new ItemsSourceChangedEventArgs());
         }
 
@@ -221,6 +341,9 @@ namespace DevExpress.Xpf.Grid
 
         public static readonly DependencyProperty CellTemplateProperty =
             DependencyProperty.Register(nameof(CellTemplate), typeof(DataTemplate), typeof(GridColumn));
+
+        public static readonly DependencyProperty VisibleProperty =
+            DependencyProperty.Register(nameof(Visible), typeof(bool), typeof(GridColumn), new PropertyMetadata(true));
 
         public string FieldName
         {
@@ -250,6 +373,38 @@ namespace DevExpress.Xpf.Grid
         {
             get => (DataTemplate)GetValue(CellTemplateProperty);
             set => SetValue(CellTemplateProperty, value);
+        }
+
+        public bool Visible
+        {
+            get => (bool)GetValue(VisibleProperty);
+            set => SetValue(VisibleProperty, value);
+        }
+
+        internal DataGridColumn ShownColumn { get; private set; }
+
+        /// <summary>
+        /// The DataGrid column that shows this one, hidden while Visible is false: a text column bound to FieldName
+        /// or, with a CellTemplate, a read-only column (the template's own controls edit the row) that shows the
+        /// template over a cell object with RowData.Row = the row, as DevExpress cell templates bind.
+        /// </summary>
+        internal DataGridColumn CreateShownColumn()
+        {
+            ShownColumn = CellTemplate == null
+                ? new DataGridTextColumn { Binding = new Binding(FieldName) }
+                : new TemplateColumn { CellTemplate = CellTemplate, IsReadOnly = true };
+            ShownColumn.Header = Header;
+            BindingOperations.SetBinding(ShownColumn, DataGridColumn.VisibilityProperty,
+                new Binding(nameof(Visible)) { Source = this, Converter = new BooleanToVisibilityConverter() });
+            return ShownColumn;
+        }
+
+        private class TemplateColumn : DataGridTemplateColumn
+        {
+            protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+            {
+                return new ContentPresenter { Content = new { RowData = new RowData(dataItem) }, ContentTemplate = CellTemplate };
+            }
         }
     }
 

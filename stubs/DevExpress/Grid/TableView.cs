@@ -1,6 +1,8 @@
 // Plain stand-in for the DevExpress WPF grid views (DataViewBase <- GridViewBase <- TableView). They
-// draw nothing; they keep the focused row handle, the border templates and the format conditions
-// set on them, and raise FocusedRowHandleChanged when the focused row handle changes.
+// draw nothing (the grid shows the rows); they keep the focused row handle (the grid's current row), the
+// border templates and the format conditions set on them (not applied), raise FocusedRowHandleChanged
+// when the focused row handle changes, and ShowingEditor / CanSelectRow when the grid asks before a cell
+// edit or before a user selects a row (CanUnselectRow is not raised).
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -53,6 +55,10 @@ namespace DevExpress.Xpf.Grid
             object row = view.Grid?.GetRow((int)e.NewValue);
             view.FocusedRowHandleChanged?.Invoke(view,
                 new FocusedRowHandleChangedEventArgs(row == null ? null : new RowData(row)));
+            if (row != null)
+            {
+                view.Grid.CurrentItem = row;
+            }
         }
     }
 
@@ -93,11 +99,31 @@ namespace DevExpress.Xpf.Grid
         public ObservableCollection<FormatCondition> FormatConditions { get; }
 
         /// <summary>
-        /// This stand-in shows no cells, so a hit never lands on a column or a row.
+        /// This stand-in does not hit-test the grid's rows, so a hit never lands on a column or a row.
         /// </summary>
         public TableViewHitInfo CalcHitInfo(DependencyObject d)
         {
             return new TableViewHitInfo(null, int.MinValue, false);
+        }
+
+        /// <summary>
+        /// Raises ShowingEditor; false when a handler cancels the editor.
+        /// </summary>
+        internal bool ShowEditor(GridColumn column, object row)
+        {
+            var e = new ShowingEditorEventArgs(column, row);
+            ShowingEditor?.Invoke(this, e);
+            return !e.Cancel;
+        }
+
+        /// <summary>
+        /// Raises CanSelectRow; false when a handler refuses the row.
+        /// </summary>
+        internal bool AllowsSelecting(object row)
+        {
+            var e = new CanSelectRowEventArgs(row);
+            CanSelectRow?.Invoke(this, e);
+            return e.CanSelectRow;
         }
 
         /// <summary>
