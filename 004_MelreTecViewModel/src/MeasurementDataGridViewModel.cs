@@ -1775,46 +1775,9 @@ namespace MelreTec.ViewModel
          return failCollection.Distinct().ToList();
       }
 
-      // Interestingly enough, this is not built in to C#.
-      // You have to convert to string, then back to decimal to get rid of the trailing 0s
+      /// <summary>The value as text with exactly significantDigits significant digits (MelreTec.Common.Extensions).</summary>
       public static string ToSignificantDigits(double value, int significantDigits)
-      {
-         // Examples: 0.5 with 3 digits gives "0.500", 1234.5678 with 4 gives "1235", and 1.2E-05
-         // with 4 gives "0.00001200". Values outside decimal range, such as 1E+30, fail the parse
-         // and return the "G" form unchanged.
-         if (double.IsNaN(value)) return "NaN";
-         if (double.IsPositiveInfinity(value)) return "∞";
-         if (double.IsNegativeInfinity(value)) return "-∞";
-         if (significantDigits < 1)
-            return value.ToString(CultureInfo.InvariantCulture);
-
-         // Take out the significant digits
-         var v1 = value.ToString("G" + significantDigits, CultureInfo.InvariantCulture);
-
-         // Convert back to decimal and make into a string without any trailing 0s
-         if (!decimal.TryParse(
-               v1,
-               NumberStyles.Float,
-               CultureInfo.InvariantCulture,
-               out var v2))
-            return v1;
-
-         var v3 = v2.ToString("0.###################################################################################################", CultureInfo.InvariantCulture);
-         var v4 = v3.Replace(".", "").Replace("-", "").TrimStart('0');
-
-         if (significantDigits > v4.Length)
-         {
-            if (!v3.Contains(".")) v3 = v3 + ".";
-            v3 = v3 + new string('0', (significantDigits - v4.Length));
-         }
-         else if (v3.EndsWith("."))
-         {
-            v3 = v3.Substring(0, v3.Length - 1);
-         }
-
-         // A negative value that rounds to zero would print as "-0", so it is returned as "0".
-         return v3 != "-0" ? v3 : "0";
-      }
+         => value.ToSignificantDigits(significantDigits);
 
       /// <summary>
       /// Identity used to deduplicate raw rows: doubles are compared bit for bit, strings
