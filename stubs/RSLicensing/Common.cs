@@ -3,13 +3,15 @@
 namespace RSLicensing.Common
 {
     /// <summary>
-    /// How the program may run, as the licence check reports it.
+    /// How the program may run, as the licence check reports it. An expired licence is the
+    /// not-authorised state (the licence service answers Expired on every failed check); Expired
+    /// is declared first so that the value reads "Expired".
     /// </summary>
     public enum RunTypes
     {
         unknown,
-        NotAuthorized,
         Expired,
+        NotAuthorized = Expired,
         subscription,
         Full
     }

@@ -171,8 +171,10 @@ namespace MelreTec.Tests
             // The refusal is told in a dialog, which needs WPF here; nothing is registered before it.
             var error = Record.Exception(() => licence.ApplyClicked.Execute(null));
             Assert.IsType<FileNotFoundException>(error);
+            // Without licence files the status is the one ShellViewModel counts as not licensed
+            // (IsLicensed = runType != NotAuthorized), so the welcome screen shows it expired.
             var check = new LicenseService();
-            Assert.NotEqual(RSLicensing.Common.RunTypes.Full, check.GetLicenseStatus(out int days, out _, out _, out _));
+            Assert.Equal(RSLicensing.Common.RunTypes.NotAuthorized, check.GetLicenseStatus(out int days, out _, out _, out _));
             Assert.Equal(0, days);
         }
 
