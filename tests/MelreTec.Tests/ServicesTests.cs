@@ -130,7 +130,7 @@ namespace MelreTec.Tests
             string xlsxPath = WriteXlsx("bad.xlsx", cells);
             string dbPath = Path.Combine(_folder, "bad.db");
 
-            var error = Assert.Throws<Exception>(() => new FileReadWriteService().ImportExcelWorkbook(new FileInfo(xlsxPath), WriteTemplateDatabase(), dbPath));
+            var error = Assert.Throws<Exception>(() => new FileReadWriteService().ImportExcelWorkbook(new FileInfo(xlsxPath), ShippedTemplate, dbPath));
             Assert.Equal("Not a valid mVROC file. Please choose another.", error.Message);
             Assert.False(File.Exists(dbPath));
         }
@@ -282,39 +282,18 @@ namespace MelreTec.Tests
             return path;
         }
 
+        /// <summary>The empty measurement database that ships beside the program.</summary>
+        private static readonly string ShippedTemplate = AppDomain.CurrentDomain.BaseDirectory + "clariti.db";
+
         /// <summary>
         /// Imports as ImportFromExcelIntoSqlite does after copying or converting the workbook:
-        /// into a copy of the template database.
+        /// into a copy of the shipped template.
         /// </summary>
         private string ImportWorkbook(string workbookPath)
         {
             string dbPath = Path.Combine(_folder, Path.GetFileNameWithoutExtension(workbookPath) + ".db");
-            new FileReadWriteService().ImportExcelWorkbook(new FileInfo(workbookPath), WriteTemplateDatabase(), dbPath);
+            new FileReadWriteService().ImportExcelWorkbook(new FileInfo(workbookPath), ShippedTemplate, dbPath);
             return dbPath;
-        }
-
-        /// <summary>
-        /// The empty measurement database the program ships as clariti.db.
-        /// </summary>
-        private string WriteTemplateDatabase()
-        {
-            string path = Path.Combine(_folder, "clariti-" + Guid.NewGuid().ToString("N") + ".db");
-            using (var connection = new SQLiteConnection("Data Source=" + path))
-            {
-                connection.Open();
-                using (var command = new SQLiteCommand(@"
-                    CREATE TABLE Job (ID TEXT, Name TEXT, Description TEXT, SeqNo INT, CreationUserId INT, IsTemplate INT, Retired INT, TrayId INT, CreationTime TEXT, TempCtrlOn INT, ViscometerType INT);
-                    CREATE TABLE JobRun (RunId INT, JobId TEXT, VialName TEXT, SampleName TEXT, MeasurementProtocolId INT, AverageViscosity REAL);
-                    CREATE TABLE JobRunInfo (JobId TEXT, RunUserId INT, ChipId TEXT, SyringeTypeId INT, MaxPressure_Pa REAL, ChannelWidth_mm REAL, ChannelDepth_um REAL, MinTemperature_C REAL, MaxTemperature_C REAL);
-                    CREATE TABLE MeasurementProtocol (MeasurementProtocolId INT, MeasurementProtocolName TEXT, MeasurementRateTypeId INT, MeasurementProtocolDescription TEXT, CreationUserId INT, CreationTime TEXT, TempMargin REAL);
-                    CREATE TABLE MeasurementStep (MeasurementStepId INT, MeasurementProtocolId INT, MeasurementStepOrder INT, Rate REAL, WaitTime REAL, MeasurementTime REAL, Priming INT, Temperature REAL);
-                    CREATE TABLE MeasurementRawData (ID TEXT, RunID INT, Segment INT, SensorTemperature_C REAL, Viscosity_mPa_S REAL, ShearRate_1_S REAL, ShearStress_Pa REAL, PressureS1_Pa REAL, PressureS2_Pa REAL, PressureS3_Pa REAL, PressureS4_Pa REAL, RSquareSlopeFit REAL, MeasurementRawDataTypeId INT, DateTime TEXT);
-                    CREATE TABLE MeasurementProcessedData (ID TEXT, RunID INT, Segment INT, SensorTemperature_C REAL, Viscosity_mPa_S REAL, ShearRate_1_S REAL, ShearStress_Pa REAL, FlowRate_ul_min REAL, PercentageFullScale REAL, RSquareSlopFit REAL, MeasuredVolume_ul REAL, DateTime TEXT, SyringeTemperature_C REAL, TrayTemperature_C REAL, LoadedVolume_ul REAL);", connection))
-                {
-                    command.ExecuteNonQuery();
-                }
-            }
-            return path;
         }
     }
 }
