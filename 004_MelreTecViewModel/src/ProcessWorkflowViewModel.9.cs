@@ -116,7 +116,8 @@ namespace MelreTec.ViewModel
                 // hasRows is only set from inside the busy operation. It stays false if that never
                 // runs.
                 var completed = await _busyService.RunAsync(isExcel ? "Exporting to Excel…" : "Exporting to CSV…",
-                    async () => hasRows = await fileReadWriteService.ExportAsync(snapshot, seriesConcentrations, chartGroups, filePath, isExcel, scope, averagedSegment, addChart));
+                    async () => hasRows = await fileReadWriteService.ExportAsync(snapshot, seriesConcentrations, chartGroups, filePath, isExcel, scope, averagedSegment, addChart,
+                        options.SortByShear, options.SortByTemp, options.SortByTempAndShear, options.UseTempToleranceForSorting, options.TemperatureTolerance));
 
                 // The export can still find no rows to write after the earlier check passed. The
                 // same scope message is then shown instead of opening an empty file.

@@ -20,7 +20,8 @@ namespace MelreTec.Services
         /// up with the snapshot's groups.
         /// </summary>
         public Task<bool> ExportAsync(MeasurementWorkflowData snapshot, IReadOnlyList<IReadOnlyDictionary<string, string>> seriesConcentrations,
-            List<MeasurementSummaryGroupData> chartGroups, string filePath, bool isExcel, ExportScope scope, bool isAveragedSegment, bool addChart)
+            List<MeasurementSummaryGroupData> chartGroups, string filePath, bool isExcel, ExportScope scope, bool isAveragedSegment, bool addChart,
+            bool sortByShearRate, bool sortByChipTemp, bool sortByTempAndShear, bool useTempToleranceForSorting, double temperatureTolerance)
         {
             return Task.Run(() =>
             {
@@ -32,7 +33,7 @@ namespace MelreTec.Services
                     {
                         MeasurementSummaryGroupData group = groups[index];
                         List<Dictionary<string, object>> rows = BuildExportRows(snapshot.MeasurementSummaryData, new[] { group }, isAveragedSegment,
-                            false, false, false, false, false, 0, new[] { seriesConcentrations?.ElementAtOrDefault(index) });
+                            sortByShearRate, sortByChipTemp, sortByTempAndShear, false, useTempToleranceForSorting, temperatureTolerance, new[] { seriesConcentrations?.ElementAtOrDefault(index) });
                         if (rows == null)
                         {
                             continue;
@@ -54,7 +55,7 @@ namespace MelreTec.Services
                 }
 
                 List<Dictionary<string, object>> exportRows = BuildExportRows(snapshot.MeasurementSummaryData, groups, isAveragedSegment,
-                    false, false, false, scope == ExportScope.AllData, false, 0, seriesConcentrations);
+                    sortByShearRate, sortByChipTemp, sortByTempAndShear, scope == ExportScope.AllData, useTempToleranceForSorting, temperatureTolerance, seriesConcentrations);
                 if (exportRows == null)
                 {
                     return false;
@@ -66,12 +67,21 @@ namespace MelreTec.Services
 
         /// <summary>
         /// One chart holding a series per group: the plotted X and Y of the group's rows, with the
-        /// standard deviation as error.
+        /// standard deviation as error. The axes take the first group's data types and scales.
         /// </summary>
         private static ReportChartData BuildExportChart(List<MeasurementSummaryData> summary, IEnumerable<MeasurementSummaryGroupData> groups)
         {
-            var chart = new ReportChartData { Slot = "A" };
-            foreach (MeasurementSummaryGroupData group in groups ?? Enumerable.Empty<MeasurementSummaryGroupData>())
+            groups = groups?.ToList() ?? new List<MeasurementSummaryGroupData>();
+            MeasurementSummaryGroupData first = groups.FirstOrDefault();
+            var chart = new ReportChartData
+            {
+                Slot = "A",
+                XAxisTitle = first?.XAxisDataType,
+                YAxisTitle = first?.YAxisDataType,
+                XLogarithmic = first?.IsXScaleLogarithmic ?? false,
+                YLogarithmic = first?.IsYScaleLogarithmic ?? false
+            };
+            foreach (MeasurementSummaryGroupData group in groups)
             {
                 var color = group.Color;
                 var series = new ReportChartSeriesData

@@ -94,7 +94,7 @@ namespace MelreTec.Tests
         }
 
         // Job 13: the choices of ExportOptionsModalView as ProcessWorkflowViewModel.ExportData reads them
-        // (Scope, AddChart), then the Excel workbook FileReadWriteService writes with its chart.
+        // (Scope, sort, tolerance, AddChart), then the Excel workbook FileReadWriteService writes with its chart.
         [Fact]
         public void ExcelExportOfTheSelectedSeriesCarriesItsChart()
         {
@@ -114,10 +114,21 @@ namespace MelreTec.Tests
             options.SortByShear = false;
             Assert.False(options.IsSortingSelectionValid);
             options.SortOff = true;
+            options.SortByTempAndShear = true;
+            options.UseTempToleranceForSorting = true;
+            options.TemperatureTolerance = 0.5;
             Locator.ExecuteUpToWindowClose(options.ContinueClicked);
             Assert.True(options.IsContinueClicked);
+            Assert.False(options.SortOff);
 
-            var chart = new ReportChartData { Slot = "A", XAxisTitle = "Shear Rate (1/s)", YAxisTitle = "Viscosity (mPa s)" };
+            // ExportAsync hands these choices to BuildExportRows, whose summary rows hold WPF brushes:
+            // its temperature-and-shear sort with tolerance is checked on (temperature, shear) pairs.
+            var unsorted = new[] { (25.3, 1000.0), (37.0, 100.0), (25.0, 500.0), (25.4, 100.0), (36.8, 50.0) };
+            var sorted = unsorted.GroupByWithTempTolerance(r => r.Item1, options.TemperatureTolerance)
+                .SelectMany(g => g.OrderBy(r => r.Item2)).ToList();
+            Assert.Equal(new[] { (25.4, 100.0), (25.0, 500.0), (25.3, 1000.0), (36.8, 50.0), (37.0, 100.0) }, sorted);
+
+            var chart = new ReportChartData { Slot = "A", XAxisTitle = "Shear Rate (1/s)", YAxisTitle = "Viscosity (mPa s)", XLogarithmic = true };
             var series = new ReportChartSeriesData { SeriesName = "Sample A", ColorArgb = unchecked((int)0xFF336699), MarkerKind = "Circle", MarkerSize = 8, ShowErrorbar = true };
             series.Points.Add(new ReportChartPointData { X = 100, Y = 12.5, ErrorValue = 0.2 });
             series.Points.Add(new ReportChartPointData { X = 1000, Y = 11.0, ErrorValue = 0 });
@@ -135,6 +146,7 @@ namespace MelreTec.Tests
             {
                 var excelChart = (ExcelChart)Assert.Single(package.Workbook.Worksheets["Sheet 1"].Drawings);
                 Assert.Equal(1, excelChart.Series.Count);
+                Assert.Equal(new double?[] { 10, null }, new[] { excelChart.XAxis.LogBase, excelChart.YAxis.LogBase });
                 var points = package.Workbook.Worksheets["Chart Data"];
                 Assert.Equal(new object[] { "Sample A", "Shear Rate (1/s)", "Viscosity (mPa s)", "± Error" },
                     new[] { points.Cells[2, 1].Value, points.Cells[3, 1].Value, points.Cells[3, 2].Value, points.Cells[3, 3].Value });
