@@ -55,6 +55,10 @@ namespace MelreTec.Tests
             Assert.Contains("13.75", html);
             Assert.Contains("Injection Force (N)", html);
             Assert.DoesNotContain("{{BODY}}", html);
+            // The boxes the signature fields land on close the page.
+            Assert.Equal(3, html.Split("class=\"signature-box\"").Length - 1);
+            Assert.True(html.IndexOf("Signed by") < html.IndexOf("Reviewed by") && html.IndexOf("Reviewed by") < html.IndexOf("Approved by"));
+            Assert.Contains("background: #fffffe", File.ReadAllText(Path.Combine(staging, "report.css")));
             Assert.True(File.Exists(Path.Combine(staging, "report.css")));
         }
 

@@ -27,6 +27,8 @@ namespace MelreTec.ViewModel.Shell {
 
         public ICommand AuditSection => CommandCache.GetOrCreate(this, nameof(AuditSection), _ => ShowAuditLogin());
 
+        public ICommand StatusColors => CommandCache.GetOrCreate(this, nameof(StatusColors), _ => ShowStatusColorsModal());
+
         private ThemeItem _currentTheme;
         public ThemeItem CurrentTheme {
             get => _currentTheme;
@@ -124,6 +126,10 @@ namespace MelreTec.ViewModel.Shell {
             var licenseModal      = new LicenseModalViewModel();
             var windowManager     = new WindowManager();
             windowManager.ShowDialog(licenseModal);
+        }
+
+        private void ShowStatusColorsModal() {
+            new WindowManager().ShowDialog(new StatusColorsModalViewModel());
         }
 
         private void ShowAuditLogin() {
