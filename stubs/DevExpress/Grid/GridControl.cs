@@ -4,7 +4,8 @@
 // RowData.Row is the row). It keeps its items source, columns, view and selection (mirrored into a bound
 // SelectedItems list and both ways into the DataGrid, whose current row is the view's focused row), and
 // answers row questions with row handle = list index (this stand-in neither sorts, groups nor filters,
-// so every row is visible in list order).
+// so every row is visible in list order). Keys pressed in the DataGrid reach the view's PreviewKeyDown
+// handlers first, and the view's CalcHitInfo finds the DataGrid row and cell that hold an element.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,6 +15,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
+using DevExpress.Xpf.Core.Native;
 
 namespace DevExpress.Xpf.Grid
 {
@@ -61,6 +64,7 @@ namespace DevExpress.Xpf.Grid
             _dataGrid.CurrentCellChanged += DataGrid_CurrentCellChanged;
             _dataGrid.SelectionChanged += DataGrid_SelectionChanged;
             _dataGrid.BeginningEdit += DataGrid_BeginningEdit;
+            _dataGrid.PreviewKeyDown += DataGrid_PreviewKeyDown;
             Content = _dataGrid;
         }
 
@@ -300,6 +304,38 @@ namespace DevExpress.Xpf.Grid
             {
                 View.FocusedRowHandle = rowHandle;
             }
+        }
+
+        /// <summary>
+        /// Raises PreviewKeyDown on the view, which is not in the visual tree. A key that its handlers
+        /// handle, or that moves the focused row, is not acted on by the DataGrid again.
+        /// </summary>
+        private void DataGrid_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (View == null)
+            {
+                return;
+            }
+            int focusedRowHandle = View.FocusedRowHandle;
+            var viewArgs = new KeyEventArgs(e.KeyboardDevice, e.InputSource, e.Timestamp, e.Key) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
+            View.RaiseEvent(viewArgs);
+            e.Handled = viewArgs.Handled || View.FocusedRowHandle != focusedRowHandle;
+        }
+
+        /// <summary>
+        /// The row handle and column of the DataGrid row and cell that hold the element; not in a row when no row
+        /// of this grid holds it.
+        /// </summary>
+        internal TableViewHitInfo CalcHitInfo(DependencyObject d)
+        {
+            DataGridRow row = LayoutHelper.FindParentObject<DataGridRow>(d);
+            if (row == null || ItemsControl.ItemsControlFromItemContainer(row) != _dataGrid)
+            {
+                return new TableViewHitInfo(null, int.MinValue, false);
+            }
+            DataGridColumn shownColumn = LayoutHelper.FindParentObject<DataGridCell>(d)?.Column;
+            GridColumn column = shownColumn == null ? null : Columns.FirstOrDefault(c => c.ShownColumn == shownColumn);
+            return new TableViewHitInfo(column, _dataGrid.Items.IndexOf(row.Item), true);
         }
 
         private void DataGrid_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)

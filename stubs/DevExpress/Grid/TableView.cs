@@ -2,7 +2,8 @@
 // draw nothing (the grid shows the rows); they keep the focused row handle (the grid's current row), the
 // border templates and the format conditions set on them (not applied), raise FocusedRowHandleChanged
 // when the focused row handle changes, and ShowingEditor / CanSelectRow when the grid asks before a cell
-// edit or before a user selects a row (CanUnselectRow is not raised).
+// edit or before a user selects a row (CanUnselectRow is not raised). The grid hands them the keys pressed
+// in it (PreviewKeyDown) and finds the row under an element for CalcHitInfo.
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -99,11 +100,11 @@ namespace DevExpress.Xpf.Grid
         public ObservableCollection<FormatCondition> FormatConditions { get; }
 
         /// <summary>
-        /// This stand-in does not hit-test the grid's rows, so a hit never lands on a column or a row.
+        /// The row handle and column of the grid row under the element; not in a row without a grid or a row.
         /// </summary>
         public TableViewHitInfo CalcHitInfo(DependencyObject d)
         {
-            return new TableViewHitInfo(null, int.MinValue, false);
+            return Grid?.CalcHitInfo(d) ?? new TableViewHitInfo(null, int.MinValue, false);
         }
 
         /// <summary>
