@@ -101,7 +101,15 @@ public class LineDraw : INotifyPropertyChanged
     public int LineThickness
     {
         get { return _lineThickness; }
-        set { _lineThickness = value; OnPropertyChanged(); }
+        set
+        {
+            _lineThickness = value;
+            if (LineType == LineType.ArrowOnEnd || LineType == LineType.ArrowOnBothEnds)
+            {
+                UpdatePathGeometry();
+            }
+            OnPropertyChanged();
+        }
     }
 
     public bool IsVisible
