@@ -618,14 +618,14 @@ namespace MelreTec.Model
             get
             {
                 string temp;
-                // Only a 17-character value in the "MM/dd/yy HH:mm:ss" layout is shown. Dropping
-                // the trailing 8 characters ("HH:mm:ss") leaves "MM/dd/yy " padded to 10. Values
-                // with ".fff" (21 characters) or any other length display as 10 blanks.
-                if (!string.IsNullOrEmpty(_dateTime) && _dateTime.Length == 17)
+                // Only a 17-character "MM/dd/yy HH:mm:ss" or 21-character "MM/dd/yy HH:mm:ss.fff"
+                // value is shown. Keeping the first 9 characters leaves "MM/dd/yy " padded to 10.
+                // Any other length displays as 10 blanks.
+                if (!string.IsNullOrEmpty(_dateTime) && (_dateTime.Length == 17 || _dateTime.Length == 21))
                 {
                     try
                     {
-                        temp = _dateTime.Substring(0, _dateTime.Length - 8).PadRight(10);
+                        temp = _dateTime.Substring(0, 9).PadRight(10);
                     }
                     catch (Exception)
                     {

@@ -143,6 +143,8 @@ namespace MelreTec.Tests
             Assert.Equal(new[] { 1, 2, 1 }, data.Select(r => r.Segment));
             Assert.Equal(50, data[0].ShearStress_Pa);
             Assert.All(data, r => Assert.Equal("Manual job", r.ID));
+            // The grid shows the date of the stamp the rows are given.
+            Assert.All(data, r => Assert.Matches(@"^\d\d/\d\d/\d\d  $", r.DateTime));
             Assert.True(entry.DataSubmitted);
         }
 
