@@ -171,7 +171,7 @@ namespace MelreTec.ViewModel
                 fixedParams = fixedParams.Substring(0, fixedParams.Length - 2);
                 fixedParams = " with fixed parameters: " + fixedParams;
             }
-            _auditRepository.AddAuditEvent("FitModelClicked", Environment.UserName, $"User chose to fit series '{ProcessWorkflowViewModel.PlotConfigurationViewModel.SelectedGroup.GroupName}' with {ModelFittingData.ModelFunctionName}{fixedParams}");
+            _auditRepository.AddAuditEvent("FitModelClicked", Environment.UserName, $"User chose to fit series '{ProcessWorkflowViewModel.PlotConfigurationViewModel.SelectedGroup?.GroupName ?? "Unknown"}' with {ModelFittingData.ModelFunctionName}{fixedParams}");
 
             _analysisService.ModelFit(XValues, YValues, ModelFittingData);
             ProcessWorkflowViewModel.ReloadBasicGraph(ModelFittingData.XDataType, ModelFittingData.YDataType);
@@ -261,7 +261,7 @@ namespace MelreTec.ViewModel
                 ResetCalculator();
                 // Logged only after a successful reset, unlike FitModel, which logs before
                 // fitting.
-                _auditRepository.AddAuditEvent("ResetModelParamsClicked", Environment.UserName, $"User chose to reset series '{ProcessWorkflowViewModel.PlotConfigurationViewModel.SelectedGroup.GroupName}' with {ModelFittingData.ModelFunctionName} back to the default guess prior to fitting");
+                _auditRepository.AddAuditEvent("ResetModelParamsClicked", Environment.UserName, $"User chose to reset series '{ProcessWorkflowViewModel.PlotConfigurationViewModel.SelectedGroup?.GroupName ?? "Unknown"}' with {ModelFittingData.ModelFunctionName} back to the default guess prior to fitting");
             }
         }
 
