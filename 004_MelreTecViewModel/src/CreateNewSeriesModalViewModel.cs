@@ -376,6 +376,7 @@ namespace MelreTec.ViewModel
         private void DeleteRow()
         {
             _auditRepository.AddAuditEvent("DeleteClicked", Environment.UserName, "User clicked delete series button");
+            if (FocusedRow == null) return;
             var message = "Are you sure you want to delete this series?";
 
             // The series derived from the focused one, which are deleted together with it.
@@ -709,7 +710,7 @@ namespace MelreTec.ViewModel
             // chart keeps that known-good workflow configuration path.
             bool selfSelected = drawnOnApply
                 && plotVm.SelectedGroup != selected
-                && selected.AnalysisType == AnalysisType.IntrinsicViscosity;
+                && selected.AnalysisType != AnalysisType.IntrinsicViscosity;
 
             // selfSelected is computed above from the selection as it stood before this
             // assignment. Computed after it, the group would be compared with itself and the flag
