@@ -283,7 +283,7 @@ namespace MelreTec.ViewModel
                     );
                 }
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 new DialogService().ShowError("Delete database error", "Cannot delete this database. Make sure file is not in use and try again.");
                 return;
@@ -442,7 +442,7 @@ namespace MelreTec.ViewModel
                                     var path = Path.GetDirectoryName(database.Item2);
                                     // Spreadsheets are converted into a SQLite database in the
                                     // destination, and any other file is copied as is.
-                                    if (extension == ".xls" || extension == ".xlsx")
+                                    if (string.Equals(extension, ".xls", StringComparison.OrdinalIgnoreCase) || string.Equals(extension, ".xlsx", StringComparison.OrdinalIgnoreCase))
                                         fileReadWriteService.ImportFromExcelIntoSqlite(filename, path, destination);
                                     else
                                         fileReadWriteService.CopyFile(filename, path, destination);
@@ -472,7 +472,7 @@ namespace MelreTec.ViewModel
                         var extension = Path.GetExtension(sourcePath);
                         var filename = Path.GetFileName(sourcePath);
 
-                        var actionType = extension == ".xls" || extension == ".xlsx" ? "ImportedFromExcel" : "ImportedFile";
+                        var actionType = string.Equals(extension, ".xls", StringComparison.OrdinalIgnoreCase) || string.Equals(extension, ".xlsx", StringComparison.OrdinalIgnoreCase) ? "ImportedFromExcel" : "ImportedFile";
 
                         _auditRepository.AddAuditEvent(
                             actionType,

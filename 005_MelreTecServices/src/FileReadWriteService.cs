@@ -205,9 +205,8 @@ namespace MelreTec.Services
             var excelFilePath = dirPath + @"\" + excelFileName;
             var excelFile = new FileInfo(excelFilePath);
 
-            // The comparison is case-sensitive, so only a lower-case ".xls" extension goes through
-            // conversion.
-            if (Path.GetExtension(excelFileName) == ".xls")
+            // An ".xls" extension in any case goes through conversion.
+            if (string.Equals(Path.GetExtension(excelFileName), ".xls", StringComparison.OrdinalIgnoreCase))
             {
                 //Copy the file into the db folder
                 var destinationExcelFile = @"C:\ProgramData\MelreTec Clariti\db\" + excelFileName;
