@@ -122,7 +122,7 @@ namespace MelreTec.ViewModel
 		/// </summary>
 		private void AuditCommittedChanges()
 		{
-			if (FocusedRow == null || _auditedSettings == null)
+			if (FocusedRow == null || _auditedSettings == null || _focusedRowRefreshPending)
 				return;
 			var previous = _auditedSettings;
 			var current = SnapshotInputs();
