@@ -448,6 +448,9 @@ namespace MelreTec.ViewModel
             {
                 var rate = _analysisService.CalculateInjectionRate(InjectionSettings.InjectionShearRate, InjectionSettings.NeedleID);
                 InjectionSettings.SetInjectionRate(rate);
+                InjectionTime = InjectionSettings.InjectionRate > 0
+                    ? InjectionSettings.LoadedVolume / InjectionSettings.InjectionRate
+                    : 0;
             }
 
             var isNewtonian = _analysisService.DetermineBehavior(

@@ -91,6 +91,8 @@ namespace MelreTec.Tests
             injection.SetInjectionShearRate(20000);
             settings.UpdateCalculations(false);
             Assert.Equal(20000 * Math.PI * Math.Pow(0.241 / 2, 3) / 4 / 1000, injection.InjectionRate, 12);
+            // The injection time follows the derived rate, not the one before it.
+            Assert.Equal(1 / injection.InjectionRate, settings.InjectionTime, 9);
         }
 
         // Job 13: the choices of ExportOptionsModalView as ProcessWorkflowViewModel.ExportData reads them
