@@ -1626,7 +1626,7 @@ namespace MelreTec.ViewModel
          var seriesFilteredList = new List<MeasurementRawData>();
          // Samples are 0.2 s apart, so an OnSetTime of 1.0 s gives index 5. The index is clamped
          // to 0 through Count - 1.
-         var indexOffSet = (int)(dataRow.OnSetTime / .2);
+         var indexOffSet = (int)Math.Round(dataRow.OnSetTime / .2);
          if (indexOffSet < 0) indexOffSet = 0;
 
          if (prefilteredRows.Count == 0)
