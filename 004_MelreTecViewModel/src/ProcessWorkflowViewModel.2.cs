@@ -259,8 +259,16 @@ namespace MelreTec.ViewModel
             {
                 // If the filter can't be cleared, this returns before the try block, so nothing is
                 // restored and nothing is reprocessed.
-                if (!await ToggleFilterAsync())
+                try
+                {
+                    if (!await ToggleFilterAsync())
+                        return;
+                }
+                catch (Exception ex)
+                {
+                    new DialogService().ShowErrorMessage(ex.Message);
                     return;
+                }
 
                 filterCleared = true;
             }
