@@ -521,7 +521,7 @@ namespace MelreTec.ViewModel
             // Only selected rows that are present in the grid are kept, grouped into one list per
             // ID and RunID. IDs are ordered descending by current culture, and runs ascending
             // within an ID.
-            var runGroups = SummaryDataGridViewModel.MeasurementSummaryData
+            var runGroups = (SummaryDataGridViewModel.MeasurementSummaryData ?? Enumerable.Empty<MeasurementSummaryData>())
                                                      .Where(selectedRows.Contains)
                                                      .GroupBy(m => new { m.ID, m.RunID })
                                                      .OrderByDescending(g => g.Key.ID, StringComparer.CurrentCulture)
