@@ -359,7 +359,7 @@ namespace MelreTec.ViewModel
                     MarkerSize = group.MarkerSize,
                     LineThickness = group.LineThickness,
                     DashStyle = group.DashStyle,
-                    IsLine = !xType.Contains("Segment #") && xType != "Run #" && group.IsLine,
+                    IsLine = xType?.Contains("Segment #") != true && xType != "Run #" && group.IsLine,
                     ShowErrorbar = hasErrorBar,
 
                     ShowRegressionLine = false,
