@@ -273,6 +273,7 @@ namespace MelreTec.ViewModel
             var originalChartTitle = AnalysisGraph.ChartPropertiesModalViewModel.TitleContent;
             var originalAxisTitles = AnalysisGraph.GetAxisTitles();
             var originalShowViscosityOnYAxis = InjectabilityAnalysisWorkflowViewModel.ShowViscosityOnYAxis;
+            var originalAnalysisType = _analysisType;
 
             try
             {
@@ -332,6 +333,7 @@ namespace MelreTec.ViewModel
                 // rebuilt from the original state.
                 basicAnalysisGroup.YAxisDataType = originalParentYAxisDataType;
                 InjectabilityAnalysisWorkflowViewModel.ShowViscosityOnYAxis = originalShowViscosityOnYAxis;
+                _analysisType = originalAnalysisType;
                 // Set directly, without UpdateSelectedGroup.
                 PlotConfigurationViewModel.SelectedGroup = originalGroup;
                 PublishConfiguration(true, false);
