@@ -294,12 +294,12 @@ namespace MelreTec.Services
         public JobRunInfoData? MapJobRunInfoData(DataRow dataRow)
         {
             // Columns are read by position: 0 JobId, 1 user, 2 ChipId, 4 to 6 pressure and channel
-            // size, and column 3 is never read. These parses use the current culture, unlike the
-            // named-column helpers, and failures give -1.
+            // size, and column 3 is never read. The user id parse uses the current culture, the
+            // pressure and size parses use the invariant culture, and failures give -1.
             int runUserId = int.TryParse(dataRow[1].ToString(), out var runUserIdValue) ? runUserIdValue : -1;
-            double maxPressure = double.TryParse(dataRow[4].ToString(), out var maxPressureValue) ? maxPressureValue : -1;
-            double channelWidth = double.TryParse(dataRow[5].ToString(), out var channelWidthValue) ? channelWidthValue : -1;
-            double channelDepth = double.TryParse(dataRow[6].ToString(), out var channelDepthValue) ? channelDepthValue : -1;
+            double maxPressure = double.TryParse(Convert.ToString(dataRow[4], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var maxPressureValue) ? maxPressureValue : -1;
+            double channelWidth = double.TryParse(Convert.ToString(dataRow[5], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var channelWidthValue) ? channelWidthValue : -1;
+            double channelDepth = double.TryParse(Convert.ToString(dataRow[6], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var channelDepthValue) ? channelDepthValue : -1;
 
             return new JobRunInfoData
             {
