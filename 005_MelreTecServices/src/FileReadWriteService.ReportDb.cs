@@ -196,7 +196,7 @@ namespace MelreTec.Services
                                         trueShearRate = wrmRow.TrueShearRate_1_S_String;
                                     }
                                 }
-                                var key = $"{row.JobID}{dataRow.RunID}{dataRow.Description}{dataRow.CustomName}";
+                                var key = $"{dataRow.ID}{dataRow.RunID}{dataRow.Description}{dataRow.CustomName}";
                                 if (jobsInSummary.ContainsKey(key))
                                 {
                                     var jobInSummary = jobsInSummary[key];
