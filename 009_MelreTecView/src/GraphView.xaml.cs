@@ -933,7 +933,7 @@ namespace MelreTec.View
                 return false;
             }
             hitAxis = inner as Axis2D;
-            return true;
+            return hitAxis != null;
         }
 
         private void chart_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
