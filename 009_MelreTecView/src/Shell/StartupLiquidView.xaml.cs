@@ -197,8 +197,9 @@ namespace MelreTec.View.Shell
             { BeginTime = hold + TimeSpan.FromMilliseconds(150), FillBehavior = FillBehavior.Stop };
 
             // The captions leave the same beat the hold ends.
-            var cols = new DoubleAnimation(0, TimeSpan.FromMilliseconds(200))
-            { BeginTime = hold, FillBehavior = FillBehavior.Stop };
+            var cols = new DoubleAnimationUsingKeyFrames { BeginTime = hold, FillBehavior = FillBehavior.Stop };
+            cols.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200))));
+            cols.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(DrainDuration)));
             Caption.BeginAnimation(OpacityProperty, cols);
             Heave.BeginAnimation(ScaleTransform.ScaleYProperty, dissolve);
             TopLayer.BeginAnimation(OpacityProperty, fade);
