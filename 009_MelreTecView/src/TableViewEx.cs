@@ -50,10 +50,10 @@ namespace MelreTec.View
         return;
       }
       // Matched by header text, so the selection column must keep the header "Selection".
-      if (hitInfo.Column.Header.ToString() == "Selection") {
+      if (hitInfo.Column.Header?.ToString() == "Selection") {
         base.OnBeforeMouseLeftButtonDown(originalSource);
       }
-      keepSelection = (hitInfo.Column.Header.ToString() != "Selection");
+      keepSelection = (hitInfo.Column.Header?.ToString() != "Selection");
     }
   }
 }
