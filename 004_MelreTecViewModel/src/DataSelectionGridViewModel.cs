@@ -95,12 +95,12 @@ namespace MelreTec.ViewModel
         {
             get
             {
-                bool anyUnchecked = false;
+                bool anyChecked = false;
                 // With no listed groups the state is false, never true.
                 bool allChecked = _jobGroups.Count > 0;
                 foreach (var group in _jobGroups)
                 {
-                    if (group.IsChecked != false) anyUnchecked = true;
+                    if (group.IsChecked != false) anyChecked = true;
                     if (group.IsChecked != true) allChecked = false;
                 }
 
@@ -111,7 +111,7 @@ namespace MelreTec.ViewModel
 
                 // Null (indeterminate) when at least one listed group is checked or partly checked
                 // but not all are fully checked. False only when every group is unchecked.
-                return anyUnchecked ? null : (bool?)false;
+                return anyChecked ? null : (bool?)false;
             }
         }
 

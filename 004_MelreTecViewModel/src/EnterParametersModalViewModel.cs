@@ -81,7 +81,7 @@ namespace MelreTec.ViewModel
                     && !string.IsNullOrEmpty(analysisParameters[0].SecondColumn)
                     && !string.IsNullOrEmpty(analysisParameters[1].SecondColumn);
 
-                bool looksLikeLegacyButStale = false;
+                bool legacyTableMatchesRuns = false;
                 if (!standardizedShape)
                 {
                     // Builds the key as "RunID - Job ID". For RunID 3 and ID "J7" the key is "3 -
@@ -113,11 +113,11 @@ namespace MelreTec.ViewModel
                     var runsMatchExactly = distinctRunRows.SequenceEqual(cleanedList2);
 
                     // Also requires exactly two header rows plus one row per run.
-                    looksLikeLegacyButStale = distinctRunRows.Count + 2 == analysisParameters.Count && runsMatchExactly;
+                    legacyTableMatchesRuns = distinctRunRows.Count + 2 == analysisParameters.Count && runsMatchExactly;
                 }
 
                 // Kept tables retain user-entered values. The rebuild path drops them.
-                if (standardizedShape || looksLikeLegacyButStale)
+                if (standardizedShape || legacyTableMatchesRuns)
                 {
                     AnalysisParameters = analysisParameters;
                     FillMissingHeaders();

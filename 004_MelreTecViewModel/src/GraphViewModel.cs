@@ -26,7 +26,7 @@ namespace MelreTec.ViewModel
         /// Holds lines removed by undo or remove-all, newest removal on top. Redo pops from it.
         /// Drawing a new line or ClearDrawnLines empties it.
         /// </summary>
-        private readonly Stack<LineDraw> _undoStack = new Stack<LineDraw>();
+        private readonly Stack<LineDraw> _redoStack = new Stack<LineDraw>();
         public ObservableCollection<DataSeries> DataSeries { get; set; }
 
         private PlotConfigurationViewModel _plotConfigurationViewModel;
@@ -402,10 +402,10 @@ namespace MelreTec.ViewModel
         // Lines drawn in the previous default color follow the theme to the new default color.
         private void RecolorDefaultColoredLines(Color previousDefault, Color newDefault)
         {
-            // Lines waiting in _undoStack are recolored too, so a later redo brings them back in
+            // Lines waiting in _redoStack are recolored too, so a later redo brings them back in
             // the current theme color. Lines with any other color keep it.
             IEnumerable<LineDraw> lines = DrawnLines;
-            foreach (LineDraw line in (lines ?? Enumerable.Empty<LineDraw>()).Concat(_undoStack))
+            foreach (LineDraw line in (lines ?? Enumerable.Empty<LineDraw>()).Concat(_redoStack))
             {
                 if (line.LineColor == previousDefault)
                     line.LineColor = newDefault;
@@ -414,7 +414,7 @@ namespace MelreTec.ViewModel
 
         public bool HasDrawnLines => DrawnLines != null && DrawnLines.Count > 0;
 
-        public bool CanRedoLine => _undoStack.Count > 0;
+        public bool CanRedoLine => _redoStack.Count > 0;
 
         /// <summary>
         /// True while there is anything to undo or redo.
@@ -426,10 +426,10 @@ namespace MelreTec.ViewModel
             if (DrawnLines.Count > 0)
             {
                 LineDraw line = DrawnLines[DrawnLines.Count - 1];
-                // The last drawn line moves onto _undoStack, and redo appends it back at the end.
+                // The last drawn line moves onto _redoStack, and redo appends it back at the end.
                 // Does nothing when no line is drawn.
                 DrawnLines.RemoveAt(DrawnLines.Count - 1);
-                _undoStack.Push(line);
+                _redoStack.Push(line);
                 NotifyOfPropertyChange(nameof(DrawnLines));
                 RaiseRedoState();
             }
@@ -437,9 +437,9 @@ namespace MelreTec.ViewModel
 
         public void RedoLine()
         {
-            if (_undoStack.Count > 0)
+            if (_redoStack.Count > 0)
             {
-                LineDraw line = _undoStack.Pop();
+                LineDraw line = _redoStack.Pop();
                 DrawnLines.Add(line);
                 NotifyOfPropertyChange(nameof(DrawnLines));
                 RaiseRedoState();
@@ -450,12 +450,12 @@ namespace MelreTec.ViewModel
         {
             if (DrawnLines.Count > 0)
             {
-                // Pushing in reverse leaves the first drawn line on top of _undoStack, so redo
+                // Pushing in reverse leaves the first drawn line on top of _redoStack, so redo
                 // restores the lines in their drawn order. With [A, B, C] the stack ends up A over
                 // B over C, and redo re-adds A, B, C. Lines undone before this stay beneath them
                 // and are redone last, which keeps the overall order too.
                 foreach (LineDraw line in DrawnLines.Reverse())
-                    _undoStack.Push(line);
+                    _redoStack.Push(line);
                 DrawnLines.Clear();
                 NotifyOfPropertyChange(nameof(DrawnLines));
                 RaiseRedoState();
@@ -467,7 +467,7 @@ namespace MelreTec.ViewModel
             // Unlike RemoveAllLines this discards the redo history and any line in progress, so
             // nothing can be restored.
             CancelDrawingLine();
-            _undoStack.Clear();
+            _redoStack.Clear();
             DrawnLines.Clear();
             NotifyOfPropertyChange(nameof(DrawnLines));
             RaiseRedoState();
@@ -505,9 +505,9 @@ namespace MelreTec.ViewModel
             }
             finally { CurrentLine.EndGeometryUpdate(); }
             // Adding to DrawnLines raises CollectionChanged, which updates undo and remove-all. A
-            // new line empties _undoStack, so redo state has to be raised separately here.
+            // new line empties _redoStack, so redo state has to be raised separately here.
             DrawnLines.Add(CurrentLine);
-            _undoStack.Clear(); // New line invalidates the old redo range
+            _redoStack.Clear(); // New line invalidates the old redo range
             RaiseRedoState();
             CurrentLine = null;
             IsDrawingLine = false;
@@ -970,9 +970,9 @@ namespace MelreTec.ViewModel
             {
                 Add(AxisAt(axisTypes, 5));
 
-                string shearRateRange = AxisAt(axisTypes, 6);
-                if (!string.IsNullOrWhiteSpace(shearRateRange))
-                    Add(shearRateRange.Replace("(", "").Replace(")", "").Trim());
+                string segmentAxis = AxisAt(axisTypes, 6);
+                if (!string.IsNullOrWhiteSpace(segmentAxis))
+                    Add(segmentAxis.Replace("(", "").Replace(")", "").Trim());
 
                 Add("Run #");
                 Add("Sample Name");

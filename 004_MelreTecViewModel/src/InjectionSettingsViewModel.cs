@@ -457,14 +457,14 @@ namespace MelreTec.ViewModel
                 InjectionSettings.Values,
                 BehaviorThresholds.FromArray(InjectionSettings.Arguments),
                 out var plateauViscosity,
-                out var orangeShearRate,
-                out var index_n,
+                out var onsetShearRate,
+                out var powerLawIndex,
                 out var logs,
                 out var errorCode);
 
             SampleBehavior = isNewtonian ? NEWTONIAN : NON_NEWTONIAN;
-            OnSetShearRate = orangeShearRate;
-            PowerLawIndex = index_n;
+            OnSetShearRate = onsetShearRate;
+            PowerLawIndex = powerLawIndex;
             PlateauViscosity = plateauViscosity;
             Logs = logs;
 

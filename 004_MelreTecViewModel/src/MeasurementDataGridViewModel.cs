@@ -999,19 +999,19 @@ namespace MelreTec.ViewModel
       /// </summary>
       private string ConstructIdListFromIds(IEnumerable<string> ids)
       {
-         List<string> sortedIds = ids?.Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().Select(id => id.Replace("'", "''")).ToList() ?? new List<string>();
+         List<string> escapedIds = ids?.Where(id => !string.IsNullOrWhiteSpace(id)).Distinct().Select(id => id.Replace("'", "''")).ToList() ?? new List<string>();
          string newIdListOutput = "";
-         if (sortedIds.Any())
+         if (escapedIds.Any())
          {
-            int count = sortedIds.Count;
+            int count = escapedIds.Count;
             int index = 0;
             if (count == 1)
             {
-               newIdListOutput = newIdListOutput + "ID in ('" + sortedIds.FirstOrDefault() + "')";
+               newIdListOutput = newIdListOutput + "ID in ('" + escapedIds.FirstOrDefault() + "')";
             }
             else
             {
-               foreach (var s in sortedIds)
+               foreach (var s in escapedIds)
                {
                   if (index == 0)
                      newIdListOutput = newIdListOutput + "ID in ('" + s + "',";

@@ -224,7 +224,7 @@ namespace MelreTec.ViewModel
 
             // The fallback is the last group in the collection, and it is used when neither all
             // charts nor the selected group is requested.
-            var firstGroup = PlotConfigurationViewModel.MeasurementSummaryGroupData.LastOrDefault();
+            var lastGroup = PlotConfigurationViewModel.MeasurementSummaryGroupData.LastOrDefault();
 
             var selectedGroup = PlotConfigurationViewModel.SelectedGroup;
 
@@ -334,7 +334,7 @@ namespace MelreTec.ViewModel
             {
                 GenerateSeriesData(
                     measurementSummaryGroupData,
-                    firstGroup,
+                    lastGroup,
                     summaryData,
                     dataSeriesCollection,
                     ref xPoints,

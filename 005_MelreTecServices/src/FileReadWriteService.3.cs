@@ -443,7 +443,7 @@ namespace MelreTec.Services
         {
             // The scope label names the file with its spaces removed, e.g. "All Data" becomes
             // "AllData".
-            string orCreateDefaultReportsFolder = ReportPaths.GetOrCreateDefaultReportsFolder();
+            string reportsFolder = ReportPaths.GetOrCreateDefaultReportsFolder();
             string scopeLabel;
             switch (scope)
             {
@@ -463,12 +463,12 @@ namespace MelreTec.Services
                 ? "Excel_Export_" + scopeToken + "_" + DateTime.Now.ToString("MM_dd_yyyy_HH_mm_ss") + ".xlsx"
                 : "CSV_Export_" + scopeToken + "_" + DateTime.Now.ToString("MM_dd_yyyy_HH_mm_ss") + ".csv";
             // filePath holds this suggested path even when the dialog is cancelled.
-            filePath = Path.Combine(orCreateDefaultReportsFolder, fileName);
+            filePath = Path.Combine(reportsFolder, fileName);
             SaveFileDialog saveFileDialog = new SaveFileDialog();
             saveFileDialog.Filter = isExcel ? "Excel Files (*.xlsx)|*.xlsx" : "CSV Files (*.csv)|*.csv";
             saveFileDialog.Title = isExcel ? "Save " + scopeLabel + " as Excel" : "Save " + scopeLabel + " as CSV";
             saveFileDialog.FileName = fileName;
-            saveFileDialog.InitialDirectory = orCreateDefaultReportsFolder;
+            saveFileDialog.InitialDirectory = reportsFolder;
             SaveFileDialog saveFileDialog2 = saveFileDialog;
             // A null dialog result counts as cancelled.
             if (saveFileDialog2.ShowDialog().GetValueOrDefault())
