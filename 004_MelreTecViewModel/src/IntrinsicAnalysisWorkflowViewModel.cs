@@ -671,7 +671,7 @@ namespace MelreTec.ViewModel
             // HugginsSlope stores slope·[η]² and HugginsConstant stores the raw slope. Example:
             // slope 0.4 and [η] 0.05 give 0.4·0.0025 = 0.001. The same local is then reused for
             // Rh.
-            double huggins_ive = (double)hugginsSlope * Math.Pow(huggins, 2);
+            double huggins_ive = hugginsSlope * Math.Pow(huggins, 2);
             group.IntrinsicViscosityResults.HugginsSlope = (decimal)Extensions.RoundToSignificantDigits(huggins_ive, 4);
             group.IntrinsicViscosityResults.HugginsConstant = (decimal)Extensions.RoundToSignificantDigits(hugginsSlope, 4);
             huggins_ive = CalculateHydrodynamicRadius(group.IntrinsicViscosityResults.MolecularWeight ?? 0, huggins);
@@ -751,7 +751,7 @@ namespace MelreTec.ViewModel
             group.IntrinsicViscosityResults.KraemerIV = (decimal)Extensions.RoundToSignificantDigits(kraemerIV, 4);
             // The Kraemer product is negated. Example: slope 0.15 and [η] 0.05 give -0.15·0.0025 =
             // -0.000375.
-            double kraemer_ive = -(double)kraemerSlope * Math.Pow(kraemerIV, 2);
+            double kraemer_ive = -kraemerSlope * Math.Pow(kraemerIV, 2);
             group.IntrinsicViscosityResults.KraemerSlope = (decimal)Extensions.RoundToSignificantDigits(kraemer_ive, 4);
             group.IntrinsicViscosityResults.KraemerConstant = (decimal)Extensions.RoundToSignificantDigits(kraemerSlope, 4);
             kraemer_ive = CalculateHydrodynamicRadius(group.IntrinsicViscosityResults.MolecularWeight ?? 0, kraemerIV);

@@ -1496,7 +1496,7 @@ namespace MelreTec.ViewModel
          {
             return new GraphEvent
             {
-               RawData = (IEnumerable<GraphPoint>)null
+               RawData = null
             };
          }
 
@@ -1504,7 +1504,7 @@ namespace MelreTec.ViewModel
          {
             return new GraphEvent
             {
-               RawData = (IEnumerable<GraphPoint>)null
+               RawData = null
             };
          }
 
@@ -1515,7 +1515,7 @@ namespace MelreTec.ViewModel
          {
             return new GraphEvent
             {
-               RawData = (IEnumerable<GraphPoint>)null
+               RawData = null
             };
          }
 

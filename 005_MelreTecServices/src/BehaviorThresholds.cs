@@ -46,16 +46,16 @@ namespace MelreTec.Services
             // swaps thresholds without any error.
             return new BehaviorThresholds
             {   //0-indexing 
-                NewtonianThreshold = (double)arguments[0], 
-                RSquaredThreshold = (double)arguments[1],  
-                FullThinningThreshold = (double)arguments[2],  
-                MinimumLogDifference = (double)arguments[3],  
-                MixedPlateauThreshold = (double)arguments[4],  
-                MixedOnsetShearThreshold = (double)arguments[5],  
-                MixedPercentDifference = (double)arguments[6],  
-                EdgeCaseLowShearThreshold = (double)arguments[7], 
-                EdgeCaseHighShearThreshold = (double)arguments[8], 
-                EdgeCasePercentDifference = (double)arguments[9]   
+                NewtonianThreshold = arguments[0], 
+                RSquaredThreshold = arguments[1],  
+                FullThinningThreshold = arguments[2],  
+                MinimumLogDifference = arguments[3],  
+                MixedPlateauThreshold = arguments[4],  
+                MixedOnsetShearThreshold = arguments[5],  
+                MixedPercentDifference = arguments[6],  
+                EdgeCaseLowShearThreshold = arguments[7], 
+                EdgeCaseHighShearThreshold = arguments[8], 
+                EdgeCasePercentDifference = arguments[9]   
             };
         }
     }

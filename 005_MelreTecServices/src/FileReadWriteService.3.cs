@@ -218,7 +218,7 @@ namespace MelreTec.Services
                     { "Job", ds.ID },
                     {
                         "Reprocessed JobID",
-                        string.IsNullOrWhiteSpace(ds.ReprocessJobID) ? string.Empty : (object)ds.ReprocessJobID.Trim()
+                        string.IsNullOrWhiteSpace(ds.ReprocessJobID) ? string.Empty : ds.ReprocessJobID.Trim()
                     }
                 };
                 if (includeVialColumn)

@@ -109,11 +109,11 @@ namespace MelreTec.Services
                         // This UPDATE has no WHERE, so every metadata row is rewritten, while the
                         // reader takes only the first. Nulls are stored as empty strings, so they
                         // read back as "" rather than null.
-                        cmd.Parameters.Add("@xaxis", DbType.String).Value = (object)reportMetadata.XAxis ?? string.Empty;
-                        cmd.Parameters.Add("@yaxis", DbType.String).Value = (object)reportMetadata.YAxis ?? string.Empty;
-                        cmd.Parameters.Add("@imageUrl", DbType.String).Value = (object)reportMetadata.ImageUrl ?? string.Empty;
-                        cmd.Parameters.Add("@reporter", DbType.String).Value = (object)reportMetadata.Reporter ?? string.Empty;
-                        cmd.Parameters.Add("@description", DbType.String).Value = (object)reportMetadata.Title ?? string.Empty;
+                        cmd.Parameters.Add("@xaxis", DbType.String).Value = reportMetadata.XAxis ?? string.Empty;
+                        cmd.Parameters.Add("@yaxis", DbType.String).Value = reportMetadata.YAxis ?? string.Empty;
+                        cmd.Parameters.Add("@imageUrl", DbType.String).Value = reportMetadata.ImageUrl ?? string.Empty;
+                        cmd.Parameters.Add("@reporter", DbType.String).Value = reportMetadata.Reporter ?? string.Empty;
+                        cmd.Parameters.Add("@description", DbType.String).Value = reportMetadata.Title ?? string.Empty;
                         cmd.ExecuteNonQuery();
                     }
 
@@ -124,8 +124,8 @@ namespace MelreTec.Services
                         // own.
                         using (var cmd = new SQLiteCommand("UPDATE ReportCharts SET XAxisTitle = @xaxis, YAxisTitle = @yaxis WHERE Slot = 'A'", conn))
                         {
-                            cmd.Parameters.Add("@xaxis", DbType.String).Value = (object)reportMetadata.XAxis ?? string.Empty;
-                            cmd.Parameters.Add("@yaxis", DbType.String).Value = (object)reportMetadata.YAxis ?? string.Empty;
+                            cmd.Parameters.Add("@xaxis", DbType.String).Value = reportMetadata.XAxis ?? string.Empty;
+                            cmd.Parameters.Add("@yaxis", DbType.String).Value = reportMetadata.YAxis ?? string.Empty;
                             cmd.ExecuteNonQuery();
                         }
                         
