@@ -469,11 +469,10 @@ namespace MelreTec.Services
             saveFileDialog.Title = isExcel ? "Save " + scopeLabel + " as Excel" : "Save " + scopeLabel + " as CSV";
             saveFileDialog.FileName = fileName;
             saveFileDialog.InitialDirectory = reportsFolder;
-            SaveFileDialog saveFileDialog2 = saveFileDialog;
             // A null dialog result counts as cancelled.
-            if (saveFileDialog2.ShowDialog().GetValueOrDefault())
+            if (saveFileDialog.ShowDialog().GetValueOrDefault())
             {
-                filePath = saveFileDialog2.FileName;
+                filePath = saveFileDialog.FileName;
                 return true;
             }
 

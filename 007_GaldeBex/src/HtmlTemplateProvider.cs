@@ -69,9 +69,8 @@ public class HtmlTemplateProvider
     /// </summary>
     public IEnumerable<(string RelativePath, Func<Stream> Open)> EnumerateStaticAssets()
     {
-        foreach (string asset in StaticAssets)
+        foreach (string name in StaticAssets)
         {
-            string name = asset;
             // In directory mode a missing file is skipped. In embedded mode every asset is listed,
             // and a missing resource only throws once its Open delegate is called.
             if (_templateDirectory != null && !File.Exists(Path.Combine(_templateDirectory, name.Replace('/', Path.DirectorySeparatorChar))))

@@ -102,11 +102,10 @@ public static class SignatureAnchorLocator
                         int i = numbers.Count - 6;
                         // The new matrix is applied before the current one (M × CTM). For example,
                         // "2 0 0 2 10 20 cm" under the identity maps (1,1) to (12,22).
-                        Matrix concatenated = Matrix.Multiply(
+                        ctm = Matrix.Multiply(
                             new Matrix(numbers[i], numbers[i + 1], numbers[i + 2],
                                 numbers[i + 3], numbers[i + 4], numbers[i + 5]),
                             ctm);
-                        ctm = concatenated;
                     }
                     break;
 
