@@ -648,7 +648,7 @@ namespace MelreTec.Model
         /// Any stored value matching neither pattern falls back to culture-dependent parsing in
         /// RealDateTime.
         /// </summary>
-        public static readonly string[] StoredDateTimeFormats = new[] { "MM/dd/yy HH:mm:ss.fff", "MM/dd/yy HH:mm:ss" };
+        public static readonly string[] StoredDateTimeFormats = new[] { StoredDateTimeFormat, "MM/dd/yy HH:mm:ss" };
 
         /// <summary>
         /// gets the datatime in system format

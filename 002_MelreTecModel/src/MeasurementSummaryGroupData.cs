@@ -574,7 +574,7 @@ namespace MelreTec.Model
         public string KindChipText { get { return SeriesNaming.KindCode(DerivedKind); } }
         // Label for the derived kind; " (Ref)" is appended for references.
         [JsonIgnore]
-        public string DerivedLabel { get { return SeriesNaming.KindLabel(DerivedKind) + (IsReference ? " (Ref)" : string.Empty); } }
+        public string DerivedLabel { get { return SeriesNaming.KindLabel(DerivedKind) + (IsReference ? SeriesNaming.ReferenceTag : string.Empty); } }
 
         // Runtime-only one-line value summary. Not persisted.
         [JsonIgnore]

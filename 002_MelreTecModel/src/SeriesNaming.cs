@@ -23,7 +23,7 @@ namespace MelreTec.Model
         // The tags treated as reserved: no run may be named to collide with one — a user-typed
         // paren form such as "(WRM)" would look like a derived series.
         private static readonly string[] ReservedTags = new[]
-            { " (WRM)", " (IF)", " (IV)", " (Ref)" }
+            { WrmTag, InjectabilityTag, IntrinsicTag, ReferenceTag }
                 .Select(tag => tag.Trim())
                 .Append("(Reference)")
                 .ToArray();

@@ -1559,7 +1559,7 @@ namespace MelreTec.ViewModel
          var prefilteredRows = seriesPreFilteredList;
          for (int i = 1; i < seriesPreFilteredList.Count(); i++)
          {
-            prefilteredRows[i].Volume = Math.Round(previousVolume + initialShearRate * .2 / 60, 4);
+            prefilteredRows[i].Volume = Math.Round(previousVolume + initialShearRate * AnalysisService.SAMPLE_INTERVAL_S / 60, 4);
             previousVolume = prefilteredRows[i].Volume;
          }
 
@@ -1626,7 +1626,7 @@ namespace MelreTec.ViewModel
          var seriesFilteredList = new List<MeasurementRawData>();
          // Samples are 0.2 s apart, so an OnSetTime of 1.0 s gives index 5. The index is clamped
          // to 0 through Count - 1.
-         var indexOffSet = (int)Math.Round(dataRow.OnSetTime / .2);
+         var indexOffSet = (int)Math.Round(dataRow.OnSetTime / AnalysisService.SAMPLE_INTERVAL_S);
          if (indexOffSet < 0) indexOffSet = 0;
 
          if (prefilteredRows.Count == 0)

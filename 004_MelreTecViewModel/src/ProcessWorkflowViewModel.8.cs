@@ -132,7 +132,7 @@ namespace MelreTec.ViewModel
                                  var groupData = message.MeasurementSummaryData.Where(d => groupRowIds.Contains(d.RowId)).ToList();
                                  // Any value within 0.0001 mg/mL of zero counts as the
                                  // zero-concentration point.
-                                 bool hasZeroConcentration = groupData.Any(p => Math.Abs(p.Concentration_mg_mL) <= 0.0001);
+                                 bool hasZeroConcentration = groupData.Any(p => Math.Abs(p.Concentration_mg_mL) <= IvConcentrationTable.ConcentrationTolerance);
                                  int nonZeroConcentrationCount = IvConcentrationTable.CountDistinctNonZero(groupData.Select(p => p.Concentration_mg_mL));
 
                                  // Distinct non-zero concentrations decide the method. For

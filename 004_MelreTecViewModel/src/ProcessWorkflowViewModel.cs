@@ -114,8 +114,8 @@ namespace MelreTec.ViewModel
             this.IsGroupByShearRate = true;
 
             this.AvgType = AverageType.Segment;
-            this.TempMargin = 0.1;
-            this.ShearMargin = 1;
+            this.TempMargin = AverageModalViewModel.DefaultTempMargin;
+            this.ShearMargin = AverageModalViewModel.DefaultShearMargin;
 
             this.IntrinsicAnalysisWorkflowViewModel.ProcessWorkflowViewModel = this;
             this.InjectabilityAnalysisWorkflowViewModel.ProcessWorkflowViewModel = this;

@@ -519,7 +519,7 @@ namespace MelreTec.ViewModel
                 var folder = DefaultReportsFolder();
                 if (Directory.Exists(folder))
                 {
-                    fromFolder.AddRange(new DirectoryInfo(folder).GetFiles("*.rsrpt").OrderByDescending(f => f.LastWriteTime));
+                    fromFolder.AddRange(new DirectoryInfo(folder).GetFiles(ReportStaging.ReportFileSearchPattern).OrderByDescending(f => f.LastWriteTime));
                 }
 
                 // History entries come first and win duplicates, because GroupBy keeps the first

@@ -20,7 +20,7 @@ namespace MelreTec.Services
         /// Raw samples are 0.2 s apart; the data grid turns OnSetTime back into an index with the
         /// same step.
         /// </summary>
-        private const double SAMPLE_INTERVAL_S = 0.2;
+        public const double SAMPLE_INTERVAL_S = 0.2;
 
         /// <summary>
         /// Factory minimum R² of a reprocessed point when no override is given: the strict filter's

@@ -76,7 +76,7 @@ namespace MelreTec.Services
         {
             // Strips the characters Excel forbids in sheet names and trims spaces and apostrophes
             // from both ends.
-            var invalid = new string((seriesName ?? string.Empty).Where(c => !"[]:*?/\\".Contains(c)).ToArray()).Trim(' ', '\'');
+            var invalid = new string((seriesName ?? string.Empty).Where(c => !InvalidSheetNameChars.Contains(c)).ToArray()).Trim(' ', '\'');
             if (invalid.Length == 0) invalid = SeriesColumnName;
             // The tag is kept only when the cleaned name ends with it and it is at most 15
             // characters, which leaves room for the base name.

@@ -232,7 +232,7 @@ namespace MelreTec.Services {
             }
 
             foreach(var group in wrmGroups) {
-                group.GroupName += " (Ref)";
+                group.GroupName += SeriesNaming.ReferenceTag;
                 group.IsReference = true;
                 // Replay the job renames into the group's references too, so they still name the renamed rows.
                 ReplayJobRenames(group.Rows, WithReferenceTag, renamedRowIds);
@@ -256,7 +256,7 @@ namespace MelreTec.Services {
         }
 
         // Appends the " (Ref)" tag unless the job name already contains it, so a job is never tagged twice.
-        private static string WithReferenceTag(string jobId) => jobId.Contains(" (Ref)") ? jobId : jobId + " (Ref)";
+        private static string WithReferenceTag(string jobId) => jobId.Contains(SeriesNaming.ReferenceTag) ? jobId : jobId + SeriesNaming.ReferenceTag;
 
         // Re-keys one row under a new job name. A row that carries a RowId gets it re-stamped from the new key and the old-rowId -> new-rowId
         // rename recorded; a row without a RowId keeps it empty.
@@ -473,7 +473,7 @@ namespace MelreTec.Services {
         /// "X (Ref)" and "X(Ref)" both give "X".
         /// </summary>
         private static string WithoutReferenceTag(string name) =>
-            TryStripTrailingTag(name, " (Ref)".Trim(), out string stripped) ? stripped : name;
+            TryStripTrailingTag(name, SeriesNaming.ReferenceTag.Trim(), out string stripped) ? stripped : name;
 
         /// <summary>
         /// Matching is ordinal and case-sensitive. On a miss, stripped is the name unchanged (null

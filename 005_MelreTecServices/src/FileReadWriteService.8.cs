@@ -41,7 +41,7 @@ namespace MelreTec.Services
                         sheets.Add(new ExportSeriesSheet
                         {
                             SeriesName = group.GroupName,
-                            SheetTag = group.IsReference ? " (Ref)" : null,
+                            SheetTag = group.IsReference ? SeriesNaming.ReferenceTag : null,
                             Rows = rows,
                             Chart = addChart ? BuildExportChart(snapshot.MeasurementSummaryData, new[] { group }) : null
                         });

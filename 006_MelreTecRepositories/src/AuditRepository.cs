@@ -16,7 +16,7 @@ namespace MelreTec.Repositories
         /// audit file.
         /// </summary>
         private static readonly string AUDIT_DB_DIRECTORY = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MelreTec Clariti", "audit");
-        private static readonly string AUDIT_DB_PATH = Path.Combine(AUDIT_DB_DIRECTORY, "audit.db");
+        private static readonly string AUDIT_DB_PATH = Path.Combine(AUDIT_DB_DIRECTORY, AUDIT_DB_FILENAME);
         private const string AUDIT_DB_FILENAME = "audit.db";
 
         private SQLiteConnection _connection = null;

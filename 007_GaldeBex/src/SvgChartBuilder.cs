@@ -621,7 +621,7 @@ public static class SvgChartBuilder
             // Otherwise the drawn legend gets a different number of rows from the height reserved
             // for it. For example, 10-character names need 34 + 82 + 26 = 142 px, so 7 fit in 1080
             // px and the 8th wraps.
-            double itemWidth = LegendSwatchWidth + (name ?? string.Empty).Length * LegendCharWidth + 26.0;
+            double itemWidth = LegendSwatchWidth + (name ?? string.Empty).Length * LegendCharWidth + LegendItemGap;
             // The first item on a row never wraps, so a name wider than the whole row still gets a
             // row to itself.
             if (rowWidth > 0 && rowWidth + itemWidth > availableWidth)
@@ -642,7 +642,7 @@ public static class SvgChartBuilder
         foreach (var s in series)
         {
             string name = s.SeriesName ?? string.Empty;
-            double itemWidth = LegendSwatchWidth + name.Length * LegendCharWidth + 26.0;
+            double itemWidth = LegendSwatchWidth + name.Length * LegendCharWidth + LegendItemGap;
             // The wrap rule must match MeasureLegendRows, since the canvas height was sized from
             // its row count.
             if (x > left && x + itemWidth > right)

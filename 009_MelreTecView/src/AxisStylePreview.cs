@@ -591,8 +591,8 @@ namespace MelreTec.View
             // inclusive.
             double fontSize = axis?.FontInfo?.Size ?? 12.0;
             return double.IsFinite(fontSize) &&
-                fontSize >= 1.0 &&
-                fontSize <= 200.0;
+                fontSize >= AxisModalViewModel.MinTitleFontSize &&
+                fontSize <= AxisModalViewModel.MaxTitleFontSize;
         }
 
         /// <summary>

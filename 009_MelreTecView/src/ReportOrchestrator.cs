@@ -155,7 +155,7 @@ namespace MelreTec.View
             {
                 Filter = "Clariti Report (*.rsrpt)|*.rsrpt",
                 Title = "Save report",
-                FileName = $"report_{DateTime.Now:MM_dd_yyyy_HH_mm_ss}.rsrpt",
+                FileName = $"report_{DateTime.Now:MM_dd_yyyy_HH_mm_ss}{ReportStaging.ReportFileExtension}",
                 InitialDirectory = DefaultReportsFolder(),
             };
             if (dialog.ShowDialog() != true)

@@ -324,7 +324,7 @@ namespace MelreTec.ViewModel.Shell
             {
                 // Copies the first five entries into a new list. Later changes reach the welcome
                 // screen only through another RecentReports notification.
-                WelcomeViewModel.RecentReports = ReportWorkflowViewModel.RecentReports.Take( 5 ).ToList();
+                WelcomeViewModel.RecentReports = ReportWorkflowViewModel.RecentReports.Take( WelcomeViewModel.RecentReportLimit ).ToList();
             }
         }
 
