@@ -107,7 +107,7 @@ namespace MelreTec.Services
                     double totalViscosity = 0;
                     double fullScaleChannelPressure_Pa = 1;
                     double channelDepth_um = 1;
-                    double averageWallShearStress_Pa_per_um = 1;
+                    double channelWidth_mm = 1;
                     string chipId = "Chip ID";
                     string protocolName = "Protocol Name";
                     int jobRunTempCtrlOn = -1;
@@ -181,18 +181,18 @@ namespace MelreTec.Services
                         if (worksheet.Cells[14, 1].Text.Trim().Equals("Segment")
                             && worksheet.Cells[15, 1].Text.Trim().Equals("1"))
                         {
-                            double tempWall_Pa;
+                            double segment1FlowRate;
                             // A failed parse leaves 0, so an unreadable shear rate skips the
                             // calculation below.
-                            double.TryParse(worksheet.Cells[15, 4].Text.Trim(), out tempWall_Pa);
-                            double temp_AverageShearRate_per_second;
-                            double.TryParse(worksheet.Cells[15, 7].Text.Trim(), out temp_AverageShearRate_per_second);
-                            if (temp_AverageShearRate_per_second != 0 && channelDepth_um != 0)
+                            double.TryParse(worksheet.Cells[15, 4].Text.Trim(), out segment1FlowRate);
+                            double segment1ShearRate;
+                            double.TryParse(worksheet.Cells[15, 7].Text.Trim(), out segment1ShearRate);
+                            if (segment1ShearRate != 0 && channelDepth_um != 0)
                             {
-                                // For example, 200 Pa and 1000 1/s with a depth of 50 um give 200
+                                // For example, a flow rate of 200 and 1000 1/s with a depth of 50 um give 200
                                 // / 1000 * 100000 / 2500 = 8. When either divisor is 0, the
                                 // default of 1 is kept.
-                                averageWallShearStress_Pa_per_um = tempWall_Pa / temp_AverageShearRate_per_second * 100000 / (channelDepth_um * channelDepth_um);
+                                channelWidth_mm = segment1FlowRate / segment1ShearRate * 100000 / (channelDepth_um * channelDepth_um);
                             }
                         }
                         if (worksheet.Cells[4, 1].Text.Trim().Equals("Syringe Size, ml:"))
@@ -264,7 +264,7 @@ namespace MelreTec.Services
                             measurementRateTypeId = 2;
                         }
                         cellStart++;
-                        int priming = 1;
+                        int stepNumber = 1;
                         for (; worksheet.Cells[cellStart, 1].Text.Trim() != ""; cellStart++)
                         {
                             double rate;
@@ -290,8 +290,8 @@ namespace MelreTec.Services
                             }
                             // The step ID and the step order both come from the 1-based counter,
                             // while the Priming column is always written as 0.
-                            measurementStep.Rows.Add(priming, jobRunProtocolId, priming, rate, waitTime, measurementTime, 0, temperature);
-                            priming += 1;
+                            measurementStep.Rows.Add(stepNumber, jobRunProtocolId, stepNumber, rate, waitTime, measurementTime, 0, temperature);
+                            stepNumber += 1;
                         }
 
                         // Each segment row on the summary needs a matching "Segment N" sheet, with
@@ -325,7 +325,7 @@ namespace MelreTec.Services
                     // a division by zero.
                     jobRun.Rows.Add(jobRunId, time, vial, sampleName, jobRunProtocolId, (segmentCount>0 ? totalViscosity/segmentCount : 0));
                     measurementProtocol.Rows.Add(jobRunProtocolId, protocolName, measurementRateTypeId);
-                    jobRunInfo.Rows.Add(jobId, chipId, fullScaleChannelPressure_Pa, averageWallShearStress_Pa_per_um, channelDepth_um);
+                    jobRunInfo.Rows.Add(jobId, chipId, fullScaleChannelPressure_Pa, channelWidth_mm, channelDepth_um);
 
                     try
                     {
@@ -595,19 +595,19 @@ namespace MelreTec.Services
             // Column 2 goes to @sensorTemperature_c, 5 to @viscosity_mPa_S, 3 to @shearRate_1_S
             // and 4 to @shearStress_Pa. Columns 7 to 10 go to the four pressures, and 6 goes to
             // @rSquareSlopeFit. Reordering either list silently moves values into other columns.
-            var valid_shear_rates = new[] { 2, 5, 3, 4, 7, 8, 9, 10, 6 };
+            var rawValueColumns = new[] { 2, 5, 3, 4, 7, 8, 9, 10, 6 };
             for (var segCount = 0; segCount < segments.Count; ++segCount)
             {
                 var sheet = segments[segCount].Item1;
                 var start = segments[segCount].Item2;
                 // Data rows begin at row 3 of each segment sheet.
                 var cellStart = 3;
-                for (var channel_count = 0; channel_count < 2; channel_count++)
+                for (var rawDataTypeId = 0; rawDataTypeId < 2; rawDataTypeId++)
                 {
                     // The second block starts one row past the blank row that ended the first
                     // block, so the two blocks must be separated by exactly one empty row. A
                     // second blank row leaves no rows for the second block.
-                    if (channel_count == 1)
+                    if (rawDataTypeId == 1)
                     {
                         cellStart = cellStart + 1;
                     }
@@ -622,15 +622,15 @@ namespace MelreTec.Services
                         command.Parameters[0].Value = id;
                         command.Parameters[1].Value = 1;
                         command.Parameters[2].Value = (segCount + 1);
-                        for (var i = 0; i < valid_shear_rates.Length; i++)
+                        for (var i = 0; i < rawValueColumns.Length; i++)
                         {
                             double number;
-                            double.TryParse(sheet.Cells[cellStart, valid_shear_rates[i]].Text.Trim(), out number);
+                            double.TryParse(sheet.Cells[cellStart, rawValueColumns[i]].Text.Trim(), out number);
                             command.Parameters[i + 3].Value = number;
                         }
                         // MeasurementRawDataTypeId is 0 for the first block of rows and 1 for the
                         // block after the blank separator row.
-                        command.Parameters[12].Value = channel_count;
+                        command.Parameters[12].Value = rawDataTypeId;
                         // Column 1 is an offset in seconds from the sheet's start time. With a
                         // start of 10:00:00.000 and an offset of 1.5, the stored text ends in
                         // 10:00:01.500. An unparseable offset becomes 0, so the row gets the start
