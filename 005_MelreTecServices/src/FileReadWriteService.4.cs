@@ -76,13 +76,13 @@ namespace MelreTec.Services
         {
             // Strips the characters Excel forbids in sheet names and trims spaces and apostrophes
             // from both ends.
-            var invalid = new string((seriesName ?? string.Empty).Where(c => !InvalidSheetNameChars.Contains(c)).ToArray()).Trim(' ', '\'');
-            if (invalid.Length == 0) invalid = SeriesColumnName;
+            var cleanedName = new string((seriesName ?? string.Empty).Where(c => !InvalidSheetNameChars.Contains(c)).ToArray()).Trim(' ', '\'');
+            if (cleanedName.Length == 0) cleanedName = SeriesColumnName;
             // The tag is kept only when the cleaned name ends with it and it is at most 15
             // characters, which leaves room for the base name.
-            var ending = !string.IsNullOrEmpty(sheetTag) && invalid.EndsWith(sheetTag, StringComparison.Ordinal) ? sheetTag : string.Empty;
+            var ending = !string.IsNullOrEmpty(sheetTag) && cleanedName.EndsWith(sheetTag, StringComparison.Ordinal) ? sheetTag : string.Empty;
             if (ending.Length > 15) ending = string.Empty;
-            var baseName = invalid.Substring(0, invalid.Length - ending.Length);
+            var baseName = cleanedName.Substring(0, cleanedName.Length - ending.Length);
             var name = FitSheetName(baseName, ending);
             // Add both checks and records the name. "Run A" taken becomes "Run A (2)", then "Run A
             // (3)".
