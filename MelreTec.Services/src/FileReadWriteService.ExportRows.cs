@@ -309,17 +309,17 @@ namespace MelreTec.Services
                     modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) && fitSummary.ApproxRh.HasValue && entry.test(ds));
                 bool usesDafT = membership.Any(entry =>
                     modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) && fitSummary.UsesDafT && entry.test(ds));
-                // Takes the first intrinsic-viscosity member group whose fit has ApproxRh. First
-                // throws if none of those groups has one.
+                // Takes the first intrinsic-viscosity member group whose fit has ApproxRh, or null
+                // when none of those groups has one.
                 dictionary.Add("Change-in-State Approximated [η]", hasApprox ? membership.Where(entry => entry.group.IsIntrinsicSeries && entry.test(ds))
                                                                                            .Select(entry => modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) ? fitSummary.ApproxRh : null)
-                                                                                           .First(value => value.HasValue) : (double?)null);
+                                                                                           .FirstOrDefault(value => value.HasValue) : (double?)null);
                 dictionary.Add("Change-in-State Approximated Intrinsic [η∞]", usesDafT ? membership.Where(entry => entry.group.IsIntrinsicSeries && entry.test(ds))
                                                                                                   .Select(entry => modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) ? (double?)fitSummary.IntrinsicConstant : null)
-                                                                                                  .First(value => value.HasValue) : (double?)null);
+                                                                                                  .FirstOrDefault(value => value.HasValue) : (double?)null);
                 dictionary.Add("Change-in-State Approximated Fitting Parameter [m]", usesDafT ? membership.Where(entry => entry.group.IsIntrinsicSeries && entry.test(ds))
                                                                                                  .Select(entry => modelFits.TryGetValue(entry.group, out ModelFitSummary fitSummary) ? (double?)fitSummary.Parameter3 : null)
-                                                                                                 .First(value => value.HasValue) : (double?)null);
+                                                                                                 .FirstOrDefault(value => value.HasValue) : (double?)null);
                 dictionary.Add("Was Measurement Reprocessed?", ds.IsReprocessed ? "Yes" : "No");
                 dictionary.Add("Measurement Skipped?", ds.IsSkipped ? "Yes" : "No");
                 dictionary.Add("Viscosity Method Used", ds.MeasurementMethod);
@@ -347,10 +347,10 @@ namespace MelreTec.Services
                 double? avgShearStdev = null;
                 if (isAveragedSegment)
                 {
-                    // A lookup exists only when the row's first intrinsic-viscosity group is also
-                    // true single point. Among WRM rows with the same shear and viscosity, the one
+                    // A lookup exists only when the row is in an intrinsic-viscosity group and the
+                    // first such group is also true single point. Among WRM rows with the same shear and viscosity, the one
                     // with the highest specific viscosity is used.
-                    MeasurementSummaryData avg = wrmByShearViscosity.TryGetValue(membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds)).Select(p => p.group).FirstOrDefault(), out ILookup<SummaryRowKey, MeasurementSummaryData> lookup)
+                    MeasurementSummaryData avg = membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds)).Select(p => p.group).FirstOrDefault() is { } ivGroup && wrmByShearViscosity.TryGetValue(ivGroup, out ILookup<SummaryRowKey, MeasurementSummaryData> lookup)
                                                  && lookup.Contains(SummaryRowKey.ShearViscosity(ds))
                         ? lookup[SummaryRowKey.ShearViscosity(ds)]
                               .OrderByDescending(w => w.SpecificViscosity_ulpha_V_1)

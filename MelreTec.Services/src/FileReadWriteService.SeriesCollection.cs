@@ -234,14 +234,15 @@ namespace MelreTec.Services {
             foreach(var group in wrmGroups) {
                 group.GroupName += SeriesNaming.ReferenceTag;
                 group.IsReference = true;
-                // Replay the job renames into the group's references too, so they still name the renamed rows.
-                ReplayJobRenames(group.Rows, WithReferenceTag, renamedRowIds);
-
                 if (group.WRMData != null) {
                     foreach (MeasurementSummaryData row in group.WRMData) {
                         MarkAsReference(row, renamedRowIds);
                     }
                 }
+
+                // Replay the job renames into the group's references too, so they still name the renamed rows,
+                // the group's own WRM rows included.
+                ReplayJobRenames(group.Rows, WithReferenceTag, renamedRowIds);
             }
 
             refData.MeasurementSummaryData = wrmList;

@@ -98,11 +98,12 @@ public class IvConcentrationsViewModel : PropertyChangedBase
     // means " 1.5" matches a committed "1.5". The comparison is on text, so "1.50" against "1.5"
     // still counts as a change.
     string typed = string.IsNullOrWhiteSpace(row.Concentration) ? null : row.Concentration.Trim();
-    // A read-only pane or unchanged text only resets the cell's text and counts as success.
-    // Nothing is audited or published.
+    // A read-only pane or unchanged text only resets the cell's text and the status, which clears
+    // an earlier invalid entry, and counts as success. Nothing is audited or published.
     if (IsReadOnly || typed == row.CommittedConcentration)
     {
       row.ShowCommitted();
+      UpdateStatus();
       return true;
     }
     // A cleared entry (null) skips validation, so removing a value is always accepted.
