@@ -348,8 +348,8 @@ namespace MelreTec.Services
                 if (isAveragedSegment)
                 {
                     // A lookup exists only when the row is in an intrinsic-viscosity group and the
-                    // first such group is also true single point. Among WRM rows with the same shear and viscosity, the one
-                    // with the highest specific viscosity is used.
+                    // first such group is also true single point. Among WRM rows with the same
+                    // shear and viscosity, the one with the highest specific viscosity is used.
                     MeasurementSummaryData avg = membership.Where(p => p.group.IsIntrinsicSeries && p.test(ds)).Select(p => p.group).FirstOrDefault() is { } ivGroup && wrmByShearViscosity.TryGetValue(ivGroup, out ILookup<SummaryRowKey, MeasurementSummaryData> lookup)
                                                  && lookup.Contains(SummaryRowKey.ShearViscosity(ds))
                         ? lookup[SummaryRowKey.ShearViscosity(ds)]
